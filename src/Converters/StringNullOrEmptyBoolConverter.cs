@@ -1,0 +1,13 @@
+using System.Globalization;
+
+namespace RALNEVEX.Converters;
+
+partial class StringNullOrEmptyBoolConverter : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        // Non-string values count as empty and give false; whitespace-only strings also give
+        // false.
+        return !string.IsNullOrWhiteSpace(value as string);
+    }
+}
