@@ -1,4 +1,3 @@
-using InTheHand.Bluetooth;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
