@@ -1,8 +1,6 @@
 using Microsoft.Maui.Controls.Xaml;
 using Newtonsoft.Json;
-using RALNEVEX.HttpUtils;
-using RALNEVEX.Dal;
-using RALNEVEX.DataModels.Api;
+using static RALNEVEX.Dal;
 using RALNEVEX.DataModels.Models;
 using RALNEVEX.GarvaRex;
 
@@ -46,7 +44,7 @@ public partial class App : Application
 
     protected override void OnStart()
     {
-        Device.CheckForUpdate();
+        DependencyService.Get<IDevice>()?.CheckForUpdate();
     }
 
     protected override void OnSleep()

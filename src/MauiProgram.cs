@@ -1,4 +1,3 @@
-using InTheHand.Bluetooth;
 using Maui.Android.InAppUpdates;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Handlers;

@@ -6,7 +6,7 @@ using static RALNEVEX.DataModels.ModelMethods.BLEPairedDeviceMethods;
 
 namespace RALNEVEX.BLEDevices
 {
-    public abstract partial class BLEDevice : IBLEDevice
+    public abstract partial class BLEDevice
     {
         public bool IsConnecting = false;
         public CancellationTokenSource cancelToken;
@@ -74,6 +74,27 @@ namespace RALNEVEX.BLEDevices
                 await ConnectBLE(thisDevice);
             }
         }
+
+        public abstract string BLEDeviceType();
+
+        public abstract List<string> SupportedPrefixes();
+
+        public abstract Task ConnectBLE(BluetoothDevice bleDevice);
+
+        /// <summary>
+        /// Hands each device on to ConnectBLE in turn.
+        /// </summary>
+        public async Task ConnectBLE(List<BluetoothDevice> bleDevices)
+        {
+            foreach (var bleDevice in bleDevices)
+            {
+                await ConnectBLE(bleDevice);
+            }
+        }
+
+        public abstract Task StartListeningForSerialNumber(BluetoothDevice bleDevice);
+
+        public abstract Task StartPairing();
 
         public int PatientID { get; set; }
 

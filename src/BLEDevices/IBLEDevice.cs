@@ -1,6 +1,6 @@
 using InTheHand.Bluetooth;
 using static RALNEVEX.BLEDevices.BLEDevice;
-using static RALNEVEX.StatusHandler;
+using static RALNEVEX.BLEDevices.StatusHandler;
 
 namespace RALNEVEX.BLEDevices
 {
@@ -34,7 +34,7 @@ namespace RALNEVEX.BLEDevices
         /// <param name="status">The status to change to</param>
         /// <param name="shouldBlink">Determines whether the text should blink or not</param>
         /// <returns>Task.</returns>
-        Task ChangeStatus(string status, bool shouldBlink);
+        Task ChangeStatus(string status, bool shouldBlink = true);
 
         /// <summary>
         /// Changes the status label. This is the same as <see cref="ChangeStatus(string, bool)"/> but with a Strings enum for more efficient statues.
@@ -42,7 +42,7 @@ namespace RALNEVEX.BLEDevices
         /// <param name="status">The status to change to</param>
         /// <param name="shouldBlink">Determines whether the text should blink or not</param>
         /// <returns>Task.</returns>
-        Task ChangeStatus(Strings status, bool shouldBlink);
+        Task ChangeStatus(Strings status, bool shouldBlink = true);
 
         /// <summary>
         /// Clean up method to stop async.

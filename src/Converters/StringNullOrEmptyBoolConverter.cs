@@ -10,4 +10,9 @@ partial class StringNullOrEmptyBoolConverter : IValueConverter
         // false.
         return !string.IsNullOrWhiteSpace(value as string);
     }
+
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+    {
+        throw new NotSupportedException("StringNullOrEmptyBoolConverter only converts one way.");
+    }
 }

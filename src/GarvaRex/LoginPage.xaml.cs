@@ -1,7 +1,6 @@
 #nullable disable
 
 using System.ComponentModel;
-using RALNEVEX.ContentCaptureClient;
 
 namespace RALNEVEX.GarvaRex;
 

@@ -3,7 +3,6 @@ using InTheHand.Bluetooth;
 using System.Web;
 using Microsoft.VisualBasic;
 using RALNEVEX.BLEDevices;
-using RALNEVEX.TrackPlayers;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Xaml;
 using System.Net.NetworkInformation;

@@ -1,4 +1,3 @@
-using RALNEVEX.Repo;
 using RALNEVEX.RestAPI;
 using System.ComponentModel;
 using static RALNEVEX.RestAPI.CRACResponse.PatientsResponse;

@@ -1,6 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
-using RALNEVEX.RestAPI.CRACResponse;
+using static RALNEVEX.RestAPI.CRACResponse;
 using static RALNEVEX.RestAPI.CRACResponse.SitesResponse;
 
 namespace RALNEVEX.GarvaRex;

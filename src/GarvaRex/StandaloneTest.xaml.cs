@@ -1,4 +1,4 @@
-using RALNEVEX.Dal;
+using static RALNEVEX.Dal;
 using RALNEVEX.DataModels.Models;
 using RALNEVEX.BLEDevices;
 using System;

@@ -1,31 +1,28 @@
 using Newtonsoft.Json;
 using RALNEVEX;
+using RALNEVEX.RestAPI;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 
-namespace RALNEVEX.RestAPI
+namespace RALNEVEX
 {
     /// <summary>
     /// Wraps the care server REST calls. Each public call first checks Security.SOServerAuth and
     /// returns null when that fails, so callers must treat null as "not authenticated" and not as
     /// an empty result.
     /// </summary>
-    public class CRACMethods
+    public static class CRACMethods
     {
         /// <summary>
-        /// Static, so one HttpClient is shared by every instance of this class. It is created
+        /// Static, so one HttpClient is shared by every call. It is created
         /// lazily on the first request and never replaced afterwards.
         /// </summary>
         static HttpClient _hClient { get; set; }
 
-        public CRACMethods()
-        {
-        }
-
-        async Task<bool> CreateNewHttpClient()
+        static async Task<bool> CreateNewHttpClient()
         {
             // ConnectionLeaseTimeout is in milliseconds: 1000 * 60 * 30 = 1,800,000 ms, so
             // connections to the server are recycled every 30 minutes.
@@ -48,7 +45,7 @@ namespace RALNEVEX.RestAPI
         /// On any exception this returns a freshly built TResponse, never null. The HTTP status is
         /// not checked, so an error body is still deserialized as TResponse.
         /// </summary>
-        private async Task<TResponse> PostAsync<TResponse, TRequest>(TRequest request, string urlEndpoint, HttpContent data = null)
+        private static async Task<TResponse> PostAsync<TResponse, TRequest>(TRequest request, string urlEndpoint, HttpContent data = null)
             where TResponse : new()
 
         {
@@ -92,7 +89,7 @@ namespace RALNEVEX.RestAPI
         /// Unlike PostAsync, a non-success status code returns the default response without reading
         /// the body.
         /// </summary>
-        private async Task<TResponse> GetAsync<TResponse>(string urlEndpoint)
+        private static async Task<TResponse> GetAsync<TResponse>(string urlEndpoint)
             where TResponse : new()
         {
 
@@ -122,7 +119,7 @@ namespace RALNEVEX.RestAPI
             });
         }
 
-        public async Task<CRACResponse.JWTAuthTokenResponse> GetSOServerAuth(CRACRequest.JWTAuthTokenRequest request)
+        public static async Task<CRACResponse.JWTAuthTokenResponse> GetSOServerAuth(CRACRequest.JWTAuthTokenRequest request)
         {
             var endpointUrlPath = "api/v10/JWTAuth";
             // Relative paths resolve against the base Uri. If the base has a path without a
@@ -136,7 +133,7 @@ namespace RALNEVEX.RestAPI
         /// Uses the SOEURL passed in rather than Security.SOEURL, so sign-in can target a server
         /// chosen at login.
         /// </summary>
-        public async Task<CRACResponse.UserJWTAuthResponse> UserJWTAuthRequest(CRACRequest.UserJWTAuthRequest request, string SOEURL)
+        public static async Task<CRACResponse.UserJWTAuthResponse> UserJWTAuthRequest(CRACRequest.UserJWTAuthRequest request, string SOEURL)
         {
             if (await Security.SOServerAuth())
             {
@@ -148,7 +145,7 @@ namespace RALNEVEX.RestAPI
             return null;
         }
 
-        public async Task<CRACResponse.DeviceResponse> DeviceRequest(CRACRequest.DeviceRequest request, RALNEVEXSecurity.User author)
+        public static async Task<CRACResponse.DeviceResponse> DeviceRequest(CRACRequest.DeviceRequest request, RALNEVEXSecurity.User author)
         {
             // Get Authenticate SO server. Need to authenticate first with SO server to get JWT access towken.
             if (await Security.SOServerAuth())
@@ -173,7 +170,7 @@ namespace RALNEVEX.RestAPI
             return null;
         }
 
-        public async Task<CRACResponse.DeviceResponse> AssignDeviceRequest(CRACRequest.AssignDeviceRequest request, RALNEVEXSecurity.User author)
+        public static async Task<CRACResponse.DeviceResponse> AssignDeviceRequest(CRACRequest.AssignDeviceRequest request, RALNEVEXSecurity.User author)
         {
             if (await Security.SOServerAuth())
             {
@@ -188,7 +185,7 @@ namespace RALNEVEX.RestAPI
             return null;
         }
 
-        public async Task<CRACResponse.SitesResponse> SiteRequest(RALNEVEXSecurity.User author)
+        public static async Task<CRACResponse.SitesResponse> SiteRequest(RALNEVEXSecurity.User author)
         {
             if (await Security.SOServerAuth())
             {
@@ -205,7 +202,7 @@ namespace RALNEVEX.RestAPI
             return null;
         }
 
-        public async Task<CRACResponse.PatientsResponse> PatientRequest(RALNEVEXSecurity.User author, int SiteId)
+        public static async Task<CRACResponse.PatientsResponse> PatientRequest(RALNEVEXSecurity.User author, int SiteId)
         {
             if (await Security.SOServerAuth())
             {
@@ -224,7 +221,7 @@ namespace RALNEVEX.RestAPI
         /// Returns true only once a log entry is accepted. Device submits rely on this and send the
         /// reading only after it succeeds.
         /// </summary>
-        public async Task<bool> LogToHome(CRACRequest.SubmitDeviceRequirement request, string requestURL)
+        public static async Task<bool> LogToHome(CRACRequest.SubmitDeviceRequirement request, string requestURL)
         {
             // Get Authenticate SO server. Need to authenticate first with SO server to get JWT access token.
             if (await Security.SOServerAuth())
@@ -296,7 +293,7 @@ namespace RALNEVEX.RestAPI
             return false;
         }
 
-        public async Task<CRACResponse.ForaPremiumV10Response> SubmitForaPremiumV10(CRACRequest.ForaPremiumV10Request request, string soeURL)
+        public static async Task<CRACResponse.ForaPremiumV10Response> SubmitForaPremiumV10(CRACRequest.ForaPremiumV10Request request, string soeURL)
         {
 
             // Get Authenticate SO server. Need to authenticate first with SO server to get JWT access token.
@@ -320,7 +317,7 @@ namespace RALNEVEX.RestAPI
             return null;
         }
 
-        public async Task<CRACResponse.TrueMetrixAirResponse> SubmitTrueMetrixAir(CRACRequest.TrueMetrixAirRequest request, string soeURL)
+        public static async Task<CRACResponse.TrueMetrixAirResponse> SubmitTrueMetrixAir(CRACRequest.TrueMetrixAirRequest request, string soeURL)
         {
 
             // Get Authenticate SO server. Need to authenticate first with SO server to get JWT access token.
@@ -340,7 +337,7 @@ namespace RALNEVEX.RestAPI
             return null;
         }
 
-        public async Task<CRACResponse.ReliOnPremierBLUResponse> SubmitReliOnPremierBLU(CRACRequest.ReliOnPremierBLURequest request, string soeURL)
+        public static async Task<CRACResponse.ReliOnPremierBLUResponse> SubmitReliOnPremierBLU(CRACRequest.ReliOnPremierBLURequest request, string soeURL)
         {
 
             // Get Authenticate SO server. Need to authenticate first with SO server to get JWT access token.
@@ -360,7 +357,7 @@ namespace RALNEVEX.RestAPI
             return null;
         }
 
-        public async Task<CRACResponse.OneTouchResponse> SubmitOneTouch(CRACRequest.OneTouchRequest request, string soeURL)
+        public static async Task<CRACResponse.OneTouchResponse> SubmitOneTouch(CRACRequest.OneTouchRequest request, string soeURL)
         {
 
             // Get Authenticate SO server. Need to authenticate first with SO server to get JWT access token.
@@ -380,7 +377,7 @@ namespace RALNEVEX.RestAPI
             return null;
         }
 
-        public async Task<CRACResponse.OmronResponse> SubmitOmron(CRACRequest.OmronRequest request, string soeURL)
+        public static async Task<CRACResponse.OmronResponse> SubmitOmron(CRACRequest.OmronRequest request, string soeURL)
         {
 
             // Get Authenticate SO server. Need to authenticate first with SO server to get JWT access token.
@@ -400,7 +397,7 @@ namespace RALNEVEX.RestAPI
             return null;
         }
         // IGM
-        public async Task<CRACResponse.OhCareLiteIGM_1003FResponse> SubmitOhCareLiteIGM_1003F(CRACRequest.OhCareLiteIGM_1003FRequest request, string soeURL)
+        public static async Task<CRACResponse.OhCareLiteIGM_1003FResponse> SubmitOhCareLiteIGM_1003F(CRACRequest.OhCareLiteIGM_1003FRequest request, string soeURL)
         {
 
             // Get Authenticate SO server. Need to authenticate first with SO server to get JWT access token.
@@ -421,7 +418,7 @@ namespace RALNEVEX.RestAPI
         }
 
         // Blood Pressure Monitor
-        public async Task<CRACResponse.BraviFen51_1490Response> SubmitBraviFen51_1490(CRACRequest.BraviFen51_1490Request request, string soeURL)
+        public static async Task<CRACResponse.BraviFen51_1490Response> SubmitBraviFen51_1490(CRACRequest.BraviFen51_1490Request request, string soeURL)
         {
 
             // Get Authenticate SO server. Need to authenticate first with SO server to get JWT access token.
@@ -442,7 +439,7 @@ namespace RALNEVEX.RestAPI
         }
 
         // Thermometer Temperature sensor
-        public async Task<CRACResponse.BraviFenTS42BResponse> SubmitBraviFenTS42B(CRACRequest.BraviFenTS42BRequest request, string soeURL)
+        public static async Task<CRACResponse.BraviFenTS42BResponse> SubmitBraviFenTS42B(CRACRequest.BraviFenTS42BRequest request, string soeURL)
         {
 
             // Get Authenticate SO server. Need to authenticate first with SO server to get JWT access token.
@@ -463,7 +460,7 @@ namespace RALNEVEX.RestAPI
         }
 
         // Weight scale BraviFen51_102. Specific to BraviFen51_102 only
-        public async Task<CRACResponse.BraviFen51_102Response> SubmitBraviFen51_102(CRACRequest.BraviFen51_102Request request, string soeURL)
+        public static async Task<CRACResponse.BraviFen51_102Response> SubmitBraviFen51_102(CRACRequest.BraviFen51_102Request request, string soeURL)
         {
 
             // Get Authenticate SO server. Need to authenticate first with SO server to get JWT access token.
@@ -484,7 +481,7 @@ namespace RALNEVEX.RestAPI
         }
 
         // Finger Pulse Oximeter
-        public async Task<CRACResponse.ChoiceMMedMD300CI218Response> SubmitChoiceMMedMD300CI218(CRACRequest.ChoiceMMedMD300CI218Request request, string soeURL)
+        public static async Task<CRACResponse.ChoiceMMedMD300CI218Response> SubmitChoiceMMedMD300CI218(CRACRequest.ChoiceMMedMD300CI218Request request, string soeURL)
         {
 
             // Get Authenticate SO server. Need to authenticate first with SO server to get JWT access token.

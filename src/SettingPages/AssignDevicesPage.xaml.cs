@@ -11,12 +11,12 @@ using System.Linq;
 using System.Threading.Tasks;
 
 using RALNEVEX;
-using RALNEVEX.RestAPI.CRACResponse;
-using RALNEVEX.RestAPI.CRACRequest;
+using static RALNEVEX.RestAPI.CRACResponse;
+using static RALNEVEX.RestAPI.CRACRequest;
 using System.CodeDom.Compiler;
 using RALNEVEX.BLEDevices;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.Dal;
+using static RALNEVEX.Dal;
 namespace RALNEVEX.SettingPages
 {
     public partial class AssignDevicesPage : ContentPage, INotifyPropertyChanged

@@ -1,7 +1,7 @@
 using System;
 using Microsoft.Maui.Controls.Xaml;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.Dal;
+using static RALNEVEX.Dal;
 
 namespace RALNEVEX.SettingPages;
 

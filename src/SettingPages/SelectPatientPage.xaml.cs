@@ -1,4 +1,4 @@
-using RALNEVEX.RestAPI.CRACResponse;
+using static RALNEVEX.RestAPI.CRACResponse;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,12 +1,10 @@
-using RALNEVEX.RestAPI.AC2Request;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text.Json;
-using RALNEVEX.RestAPI.CommonRequest;
-using RALNEVEX.RestAPI.CRACResponse;
+using static RALNEVEX.RestAPI.CRACResponse;
 using static RALNEVEX.RestAPI.CRACResponse.SitesResponse;
 using System.ComponentModel;
 using System.Collections.Generic;

@@ -1,8 +1,8 @@
 using InTheHand.Bluetooth;
 using RALNEVEX.BLEDevices;
-using RALNEVEX.Dal;
+using static RALNEVEX.Dal;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.RestAPI.CRACRequest;
+using static RALNEVEX.RestAPI.CRACRequest;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

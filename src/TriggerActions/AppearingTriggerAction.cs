@@ -1,6 +1,6 @@
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using RALNEVEX.Dal;
+using static RALNEVEX.Dal;
 using System;
 using System.Collections.Generic;
 

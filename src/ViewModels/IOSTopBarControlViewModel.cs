@@ -1,6 +1,5 @@
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using RALNEVEX.Messages;
 
 namespace RALNEVEX.ViewModels {
     public class IOSTopBarControlViewModel : ObservableObject {
@@ -22,7 +21,7 @@ namespace RALNEVEX.ViewModels {
         }
         public GridLength IOSStatusBarHeight {
             get {
-                _iOSStatusBarHeight = Device.GetStatusBarHeight();
+                _iOSStatusBarHeight = DependencyService.Get<IDevice>().GetStatusBarHeight();
                 return _iOSStatusBarHeight;
             }
             set {

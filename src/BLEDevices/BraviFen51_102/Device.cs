@@ -1,13 +1,12 @@
 using InTheHand.Bluetooth;
 using RALNEVEX.BLEDevices;
-using RALNEVEX.Dal;
+using static RALNEVEX.Dal;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading;
 using System.Text;
 using System.Threading.Tasks;
-using static RALNEVEX.Dal.BLEPairedDeviceStore;
 using RALNEVEX;
 using RALNEVEX.DataModels.Models;
 using SYRETIX;

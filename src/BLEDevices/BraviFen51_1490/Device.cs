@@ -3,12 +3,11 @@ using System.Text;
 using System.Threading.Tasks;
 using InTheHand.Bluetooth;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.Dal;
-using StatusHandler;
+using static RALNEVEX.Dal;
+using static RALNEVEX.BLEDevices.StatusHandler;
 using System.Collections.Generic;
 using System.Threading;
 using RALNEVEX;
-using static RALNEVEX.DeviceView;
 using SYRETIX;
 using Microsoft.Maui.ApplicationModel;
 
@@ -66,7 +65,7 @@ namespace RALNEVEX.BLEDevices.BraviFen51_1490
             foreach (var item in results)
             {
                 deviceView.AddCapturedViewData(
-                new RALNEVEX.DeviceView.ViewData()
+                new DeviceView.ViewData()
                 {
                     CaptureDateTime = item.CaptureDateTime,
                     Diastolic = item.Diastolic,

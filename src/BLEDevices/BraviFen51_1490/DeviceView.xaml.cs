@@ -1,10 +1,10 @@
 using Microsoft.Maui.Animations;
 using Microsoft.Maui.Controls;
 using RALNEVEX.BLEDevices;
-using RALNEVEX.Dal;
+using static RALNEVEX.Dal;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.RestAPI.CRACRequest;
-using RALNEVEX.RestAPI.CRACResponse;
+using static RALNEVEX.RestAPI.CRACRequest;
+using static RALNEVEX.RestAPI.CRACResponse;
 using System.Collections.ObjectModel;
 
 namespace RALNEVEX.BLEDevices.BraviFen51_1490

@@ -1,6 +1,6 @@
 using InTheHand.Bluetooth;
 using RALNEVEX.DataModels.Models;
-using StatusHandler;
+using static RALNEVEX.BLEDevices.StatusHandler;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 
 namespace RALNEVEX.BLEDevices.BraviFenTS42B
 {
-    public class Device : RALNEVEX.BLEDevice
+    public class Device : BLEDevice
     {
         string bleDeviceType = "BraviFenTS42B";
         public override string BLEDeviceType()

@@ -7,8 +7,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using static RALNEVEX.BLEDevices.BLEDevice;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.RestAPI.CRACRequest;
-using RALNEVEX.RestAPI.CRACResponse;
+using static RALNEVEX.RestAPI.CRACRequest;
+using static RALNEVEX.RestAPI.CRACResponse;
 using System.Net.Http;
 
 namespace RALNEVEX.BLEDevices.BraviFenTS42B

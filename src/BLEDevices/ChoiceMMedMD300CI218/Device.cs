@@ -1,5 +1,5 @@
 using InTheHand.Bluetooth;
-using RALNEVEX.Dal;
+using static RALNEVEX.Dal;
 using RALNEVEX.DataModels.Models;
 using SYRETIX;
 using System.Diagnostics.CodeAnalysis;
@@ -223,7 +223,7 @@ public class Device : BLEDevice
                 };
                 BLEPairedDeviceStore.SaveChanges(bd);
             }
-            viewPage.ChangeStatus(StatusHandler.Strings.Connected.Value + ": " + deviceSerialNumber, connectionChange: false);
+            viewPage.ChangeStatus(StatusHandler.Strings.Connected.Value + ": " + deviceSerialNumber, shouldBlink: false);
             UiLogger.Log("device serial number: " + deviceSerialNumber);
         }
         catch (Exception e)
@@ -260,7 +260,7 @@ public class Device : BLEDevice
         }
         else
         {
-            viewPage.ChangeStatus(StatusHandler.Strings.Searching, connectionChange: true);
+            viewPage.ChangeStatus(StatusHandler.Strings.Searching, shouldBlink: true);
         }
         UiLogger.Log("Performed Additional Disconnect Tasks");
     }

@@ -1,7 +1,6 @@
 using InTheHand.Bluetooth;
 using Microsoft.Maui.Controls;
-using RALNEVEX.BLEDevices.Class;
-using RALNEVEX.Dal;
+using static RALNEVEX.Dal;
 using RALNEVEX.DataModels.Models;
 using System;
 using System.Collections.Generic;
@@ -9,7 +8,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using static RALNEVEX.BLEDevices.BLEDevice;
-using static RALNEVEX.BLEHandler;
 
 namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218
 {
@@ -158,6 +156,10 @@ namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218
         {
             return device.SupportedPrefixes();
         }
+
+        public Task ConnectBLE(BluetoothDevice bleDevice) => throw new NotSupportedException();
+
+        public virtual Task StartPairing() => throw new NotSupportedException();
 
         public async Task ChangeStatus(string status, bool shouldBlink)
         {

@@ -1,8 +1,6 @@
 using RALNEVEX.DataModels.Models;
 using InTheHand.Bluetooth;
 using static RALNEVEX.BLEDevices.ForaPremiumV10.Device;
-using static RALNEVEX.Dal.ForaPremiumV10Store;
-using static RALNEVEX.Dal.Shared;
 
 namespace RALNEVEX.BLEDevices.ForaPremiumV10
 {

@@ -190,6 +190,10 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
             return device.SupportedPrefixes();
         }
 
+        public Task ConnectBLE(BluetoothDevice bleDevice) => throw new NotSupportedException();
+
+        public virtual Task StartPairing() => throw new NotSupportedException();
+
         public async Task ChangeStatus(string status, bool shouldBlink)
         {
             statusHandler.Status = status;

@@ -7,8 +7,8 @@ using System.Threading.Tasks;
 using InTheHand.Bluetooth;
 using Microsoft.Maui.Controls;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.Dal;
-using RALNEVEX.RestAPI.CRACRequest;
+using static RALNEVEX.Dal;
+using static RALNEVEX.RestAPI.CRACRequest;
 using Newtonsoft.Json;
 
 namespace RALNEVEX.BLEDevices.OhCareLiteIGM_1003F

@@ -1,7 +1,7 @@
 using InTheHand.Bluetooth;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.RestAPI.CRACRequest;
-using RALNEVEX.RestAPI.CRACResponse;
+using static RALNEVEX.RestAPI.CRACRequest;
+using static RALNEVEX.RestAPI.CRACResponse;
 using System.Collections.ObjectModel;
 
 namespace RALNEVEX.BLEDevices.OmronBP7450;
@@ -160,6 +160,10 @@ public partial class DeviceView : ContentView , IBLEDevice
             
        
     }
+
+    public Task ConnectBLE(BluetoothDevice bleDevice) => throw new NotSupportedException();
+
+    public virtual Task StartPairing() => throw new NotSupportedException();
 
     public async Task ChangeStatus(string status, bool shouldBlink)
     {

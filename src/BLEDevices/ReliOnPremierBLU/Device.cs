@@ -45,7 +45,7 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 					SerialNumber = item.SerialNumber,
 					RawData = item.RawData,
 					PatientID = item.PatientID
-				}, load: true);
+				}, isInitialLoad: true);
 			}
 		}
 

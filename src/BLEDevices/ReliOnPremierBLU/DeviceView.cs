@@ -5,8 +5,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.Dal;
-using RALNEVEX.RestAPI.CRACRequest;
+using static RALNEVEX.Dal;
+using static RALNEVEX.RestAPI.CRACRequest;
 
 namespace RALNEVEX.BLEDevices.ReliOnPremierBLU;
 

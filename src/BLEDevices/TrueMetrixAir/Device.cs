@@ -1,7 +1,7 @@
 using InTheHand.Bluetooth;
 using RALNEVEX.DataModels.Models;
-using RALNEVEX.Dal;
-using StatusHandler;
+using static RALNEVEX.Dal;
+using static RALNEVEX.BLEDevices.StatusHandler;
 using System;
 using Microsoft.Maui.Controls;
 using System.Collections.Generic;
