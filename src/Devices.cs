@@ -16,6 +16,8 @@ namespace RALNEVEX
             new BLEDevices.BraviFenTS42B.DeviceView(BLEDevice.ViewMode.Connecting),
             new BLEDevices.BraviFen51_102.DeviceView(BLEDevice.ViewMode.Connecting),
             new BLEDevices.ChoiceMMedMD300CI218.DeviceView(BLEDevice.ViewMode.Connecting),
+            new BLEDevices.OhCareLiteIGM_1003F.DeviceView(BLEDevice.ViewMode.Connecting),
+            new BLEDevices.OmronBP7450.DeviceView(BLEDevice.ViewMode.Connecting),
         };
     }
 }

@@ -92,35 +92,18 @@ namespace RALNEVEX
         {
             System.Console.WriteLine("Recieving Omron Reponse");
 
-            // Only 19-byte notifications are parsed; any other length is ignored.
-            if (e.Value.Length == 19 )
+            // The decode is shared with the OmronBP7450 Device: 19-byte notifications only.
+            var reading = BLEDevices.OmronBP7450.Device.DecodeMeasurement(e.Value);
+            if (reading != null)
             {
-                // Each field here is read from a single byte, so values range 0..255.
-                int systolic = int.Parse(e.Value[1].ToString());
-                int diastolic = int.Parse(e.Value[3].ToString());
-                int meanArterialPressure = int.Parse(e.Value[5].ToString());
-
-                int pulseRate = int.Parse(e.Value[14].ToString());
-                // Bytes 7..8 give the year, low byte first.
-                short year = BitConverter.ToInt16(e.Value, 7);
-                int month = int.Parse(e.Value[9].ToString());
-                int day = int.Parse(e.Value[10].ToString());
-                int hour = int.Parse(e.Value[11].ToString());
-                int minute = int.Parse(e.Value[12].ToString());
-                int second = int.Parse(e.Value[13].ToString());
-
-                // An out-of-range field, such as month 0, makes this constructor throw and the
-                // reading is dropped.
-                var time = new DateTime(year, month,day, hour, minute, second, DateTimeKind.Local);
-
                 mainPage.AddCapturedOMRONValue(new MainPageOriginal.OMRONValues()
                 {
-                    Systolic = systolic,
-                    Diastolic = diastolic,
-                    MeanArterialPressure = meanArterialPressure,
+                    Systolic = reading.Systolic,
+                    Diastolic = reading.Diastolic,
+                    MeanArterialPressure = reading.MeanArterialPressure,
 
-                    PulseRate = pulseRate,
-                    CaptureDateTime = time.ToString(MainPageOriginal.DateTimeDisplayFormat),
+                    PulseRate = reading.PulseRate,
+                    CaptureDateTime = reading.CaptureDateTime,
                     SerialNumber = deviceSerialNumber
 
                 }, false);
