@@ -18,6 +18,7 @@ namespace RALNEVEX
             new BLEDevices.ChoiceMMedMD300CI218.DeviceView(BLEDevice.ViewMode.Connecting),
             new BLEDevices.OhCareLiteIGM_1003F.DeviceView(BLEDevice.ViewMode.Connecting),
             new BLEDevices.OmronBP7450.DeviceView(BLEDevice.ViewMode.Connecting),
+            new BLEDevices.OneTouchVerioFlex.DeviceView(BLEDevice.ViewMode.Connecting),
         };
     }
 }
