@@ -1,0 +1,57 @@
+using System.Text.Json.Nodes;
+using InTheHand.Bluetooth;
+
+namespace RALNEVEX.Tests
+{
+    /// <summary>
+    /// The developer screens and the legacy page, each opened as the host opens a PageClass,
+    /// over simulated devices.
+    /// </summary>
+    public class DeveloperScreenTests
+    {
+        /// <summary>
+        /// The devices of the given files, each listed as paired by the phone.
+        /// </summary>
+        static void LoadPaired(params string[] files)
+        {
+            var devices = new JsonArray();
+            foreach (var file in files)
+            {
+                var root = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "devices", file)), documentOptions: new System.Text.Json.JsonDocumentOptions { CommentHandling = System.Text.Json.JsonCommentHandling.Skip, AllowTrailingCommas = true });
+                foreach (var device in (root as JsonArray ?? root["devices"].AsArray()).ToList())
+                {
+                    device.Parent.AsArray().Remove(device);
+                    device["paired"] = true;
+                    devices.Add(device);
+                }
+            }
+            SimulatedDevices.Load(devices.ToJsonString());
+        }
+
+        [Fact]
+        public void TestPage_ReadsTheOneTouchSerialNumberAndSendsItsFirstCommand()
+        {
+            LoadPaired("onetouch.json");
+            try
+            {
+                var app = TestPlatform.StartApp("TestPage");
+                var page = (TestPage)app.TopPage;
+                TestPlatform.WaitFor(() => page.deviceSerialNumber == "OTVF0002345" && page.waitingForACK && page.actionQueue.Count == 3);
+            }
+            finally { SimulatedDevices.Clear(); }
+        }
+
+        [Fact]
+        public void MainPageOriginal_ShowsAnOmronMeasurementAndAOneTouchReading()
+        {
+            LoadPaired("omron.json", "onetouch.json");
+            try
+            {
+                var app = TestPlatform.StartApp("MainPageOriginal");
+                TestPlatform.WaitFor(() => app.Show().Contains("120/80 mmHg, pulse 70, 2024-03-05 08:30:00"), 30);
+                TestPlatform.WaitFor(() => app.Show().Contains("105 mg/dL, 2024-03-05 08:30:00"), 30);
+            }
+            finally { SimulatedDevices.Clear(); }
+        }
+    }
+}

@@ -1,0 +1,67 @@
+using RALNEVEX.DataModels.Models;
+using static RALNEVEX.Dal;
+
+namespace RALNEVEX.Tests
+{
+    /// <summary>
+    /// OneTouch, Omron and OhCare: pair from the pairing page, then capture for the page's
+    /// patient: each reading stored once with that patient, uploaded on its route, marked
+    /// uploaded.
+    /// </summary>
+    public class LegacyDriverMeterTests
+    {
+        static void AssertUploadedOnce<T>(List<T> rows, Func<T, string> key, params string[] expected) where T : BaseModelProperties
+        {
+            TestPlatform.WaitFor(() => rows.Count == expected.Length);
+            Assert.Equal(expected.OrderBy(x => x), rows.Select(key).OrderBy(x => x));
+            Assert.All(rows, r => Assert.Equal(171, r.PatientID));
+        }
+
+        [Fact]
+        public void OneTouch_PairsCapturesStoresOnceAndUploads()
+        {
+            var app = MeterSession.Start<OneTouch>("onetouch.json");
+            try
+            {
+                MeterSession.Pair(app, "OneTouch Verio Flex", "OneTouchVerioFlex");
+                MeterSession.Capture(app, "onetouch", 2);
+                TestPlatform.WaitFor(() => OneTouchStore.GetAll().All(r => r.IsUploaded) && OneTouchStore.GetAll().Count == 2);
+                Thread.Sleep(4000); // the meter comes back with the same records
+                AssertUploadedOnce(OneTouchStore.GetAll(), r => r.Glucose + "@" + r.CaptureDateTime + "#" + r.SerialNumber,
+                    "105@2024-03-05 08:30:00#OTVF0002345", "98@2024-03-06 07:15:00#OTVF0002345");
+                Assert.Equal(2, TestPlatform.Portal.Readings.Count(r => r.Route == "onetouch" && r.SerialNumber == "OTVF0002345"));
+            }
+            finally { MeterSession.End(app); }
+        }
+
+        [Fact]
+        public void Omron_PairsCapturesStoresOnceAndUploads()
+        {
+            var app = MeterSession.Start<Omron>("omron.json");
+            try
+            {
+                MeterSession.Pair(app, "OMRON BP7450 and BP7250", "OmronBP7450");
+                MeterSession.Capture(app, "omron", 2);
+                TestPlatform.WaitFor(() => OmronStore.GetAll().All(r => r.IsUploaded));
+                AssertUploadedOnce(OmronStore.GetAll(), r => r.Systolic + "/" + r.Diastolic + " " + r.PulseRate + "@" + r.CaptureDateTime,
+                    "120/80 70@2024-03-05 08:30:00", "118/76 65@2024-03-06 07:15:00");
+            }
+            finally { MeterSession.End(app); }
+        }
+
+        [Fact]
+        public void OhCare_PairsCapturesStoresOnceAndUploads()
+        {
+            var app = MeterSession.Start<OhCareLiteIGM_1003F>("ohcare.json");
+            try
+            {
+                MeterSession.Pair(app, "Oh'Care Lite Smart", "OhCareLiteIGM_1003F");
+                MeterSession.Capture(app, "OhCareLiteIGM_1003F", 2);
+                TestPlatform.WaitFor(() => OhCareLiteIGM_1003FStore.GetAll().All(r => r.IsUploaded));
+                AssertUploadedOnce(OhCareLiteIGM_1003FStore.GetAll(), r => r.Glucose + "@" + r.CaptureDateTime,
+                    "105@2024-03-05 08:30:00", "98@2024-03-06 07:15:00");
+            }
+            finally { MeterSession.End(app); }
+        }
+    }
+}

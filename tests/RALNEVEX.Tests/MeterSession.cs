@@ -1,0 +1,50 @@
+using InTheHand.Bluetooth;
+using RALNEVEX.DataModels.Models;
+using RALNEVEX.Host;
+using static RALNEVEX.Dal;
+
+namespace RALNEVEX.Tests
+{
+    /// <summary>
+    /// A meter's two jobs as the page drives them: pairing from the pairing page, and a capture
+    /// session for patient 171. Each run starts from an empty store and a fresh Listener.
+    /// </summary>
+    public static class MeterSession
+    {
+        public static HostSession Start<TReading>(string devicesFile) where TReading : BaseModelProperties, new()
+        {
+            TestPlatform.Init();
+            Listener.Reset();
+            lock (dbLock)
+            {
+                Conn.DeleteAll<BLEPairedDevice>();
+                Conn.DeleteAll<TReading>();
+            }
+            SimulatedDevices.LoadFile(Path.Combine(AppContext.BaseDirectory, "devices", devicesFile));
+            return TestPlatform.StartApp();
+        }
+
+        public static void Pair(HostSession app, string panelTitle, string bleDeviceType)
+        {
+            app.Js("ShowPairing");
+            Assert.StartsWith("tap: button", app.Tap("Pair Device in " + panelTitle));
+            TestPlatform.WaitFor(() => app.Show().Contains("Pair successful! Tap pair to pair new device"));
+            Assert.Equal(1, BLEPairedDeviceStore.GetAll().Count(d => d.bleDeviceType == bleDeviceType));
+            app.Back();
+        }
+
+        public static void Capture(HostSession app, string route, int readings)
+        {
+            app.SetPageAnswer("GetPatientIDForXamarin", "171");
+            app.Js("StartCapture");
+            TestPlatform.WaitFor(() => TestPlatform.Portal.Readings.Count(r => r.Route == route && r.PatientID == 171) >= readings, 40);
+        }
+
+        public static void End(HostSession app)
+        {
+            app.Js("StopCapture");
+            SimulatedDevices.Clear();
+            Listener.Reset();
+        }
+    }
+}
