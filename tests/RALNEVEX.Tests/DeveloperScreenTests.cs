@@ -42,6 +42,33 @@ namespace RALNEVEX.Tests
         }
 
         [Fact]
+        public void StandaloneTest_StoresTheThermometersReadings()
+        {
+            TestPlatform.Init();
+            lock (Dal.dbLock) Dal.Conn.DeleteAll<DataModels.Models.BraviFenTS42B>();
+            LoadPaired("ts42b.json");
+            try
+            {
+                TestPlatform.StartApp("GarvaRex.StandaloneTest");
+                TestPlatform.WaitFor(() => Dal.BraviFenTS42BStore.GetAll().Count == 2);
+            }
+            finally { SimulatedDevices.Clear(); }
+        }
+
+        [Fact]
+        public void StandaloneTest2_LogsADecodedPulseOximeterMeasurement()
+        {
+            LoadPaired("md300.json");
+            try
+            {
+                var app = TestPlatform.StartApp("GarvaRex.StandaloneTest2");
+                TestPlatform.WaitFor(() => app.Show().Contains("found md300"));
+                TestPlatform.WaitFor(() => app.Run(() => app.TopPage.FindByName<Label>("aLabel").Text).Contains("Recieved Reponse: 97 70"));
+            }
+            finally { SimulatedDevices.Clear(); }
+        }
+
+        [Fact]
         public void MainPageOriginal_ShowsAnOmronMeasurementAndAOneTouchReading()
         {
             LoadPaired("omron.json", "onetouch.json");
