@@ -113,7 +113,8 @@ public sealed class HostSession
         return text;
     }
 
-    /// <summary>Clicks a visible button by text or x:Name, else taps the TapGestureRecognizer of an element with that x:Name or a label with that text.</summary>
+    /// <summary>Clicks a visible button by text or x:Name, else taps the TapGestureRecognizer of an element with that x:Name or a label with that text,
+    /// else a TapGestureRecognizer whose Tapped handler has that method name (an unnamed tap area, e.g. "OpenMenu").</summary>
     /// A target "X in P" picks the X inside the panel (the nearest enclosing ContentView) that shows a label P.
     public string Tap(string target) => Command(() =>
     {
@@ -135,6 +136,9 @@ public sealed class HostSession
                 for (Element x = e; x != null && x != page.Parent; x = x.Parent)
                     if (x is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault() is TapGestureRecognizer tap)
                         return ($"tap: {target} ({v.GetType().Name} tap gesture)", () => SendTapped(tap, v));
+        foreach (var e in Visible(page, rows: true))
+            if (e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault(t => TappedHandlers(t).Contains(target)) is TapGestureRecognizer tap)
+                return ($"tap: {target} ({v.GetType().Name} tap gesture)", () => SendTapped(tap, v));
         return ($"tap: no button or tap target {target}", null);
     });
 
@@ -388,6 +392,12 @@ public sealed class HostSession
 
     /// <summary>NameScope keeps its names both ways; _values is element to name (internal).</summary>
     static readonly FieldInfo NameScopeValues = typeof(NameScope).GetField("_values", BindingFlags.Instance | BindingFlags.NonPublic);
+
+    /// <summary>The method names of a TapGestureRecognizer's Tapped handlers (its event's backing field).</summary>
+    static IEnumerable<string> TappedHandlers(TapGestureRecognizer tap) =>
+        (TappedField?.GetValue(tap) as Delegate)?.GetInvocationList().Select(d => d.Method.Name) ?? Enumerable.Empty<string>();
+
+    static readonly FieldInfo TappedField = typeof(TapGestureRecognizer).GetField("Tapped", BindingFlags.Instance | BindingFlags.NonPublic);
 
     static readonly MethodInfo SendTappedMethod = typeof(TapGestureRecognizer).GetMethod("SendTapped", BindingFlags.Instance | BindingFlags.NonPublic);
 

@@ -28,6 +28,17 @@ namespace RALNEVEX.Tests
             SimulatedDevices.Load(devices.ToJsonString());
         }
 
+        /// <summary>
+        /// These screens listen to every advertisement for as long as the process runs: the
+        /// other tests' meters are theirs again.
+        /// </summary>
+        static void End()
+        {
+            SimulatedDevices.Clear();
+            typeof(Bluetooth).GetField(nameof(Bluetooth.AdvertisementReceived), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            Listener.Reset();
+        }
+
         [Fact]
         public void TestPage_ReadsTheOneTouchSerialNumberAndSendsItsFirstCommand()
         {
@@ -38,7 +49,7 @@ namespace RALNEVEX.Tests
                 var page = (TestPage)app.TopPage;
                 TestPlatform.WaitFor(() => page.deviceSerialNumber == "OTVF0002345" && page.waitingForACK && page.actionQueue.Count == 3);
             }
-            finally { SimulatedDevices.Clear(); }
+            finally { End(); }
         }
 
         [Fact]
@@ -52,7 +63,7 @@ namespace RALNEVEX.Tests
                 TestPlatform.StartApp("GarvaRex.StandaloneTest");
                 TestPlatform.WaitFor(() => Dal.BraviFenTS42BStore.GetAll().Count == 2);
             }
-            finally { SimulatedDevices.Clear(); }
+            finally { End(); }
         }
 
         [Fact]
@@ -65,7 +76,7 @@ namespace RALNEVEX.Tests
                 TestPlatform.WaitFor(() => app.Show().Contains("found md300"));
                 TestPlatform.WaitFor(() => app.Run(() => app.TopPage.FindByName<Label>("aLabel").Text).Contains("Recieved Reponse: 97 70"));
             }
-            finally { SimulatedDevices.Clear(); }
+            finally { End(); }
         }
 
         [Fact]
@@ -78,7 +89,7 @@ namespace RALNEVEX.Tests
                 TestPlatform.WaitFor(() => app.Show().Contains("120/80 mmHg, pulse 70, 2024-03-05 08:30:00"), 30);
                 TestPlatform.WaitFor(() => app.Show().Contains("105 mg/dL, 2024-03-05 08:30:00"), 30);
             }
-            finally { SimulatedDevices.Clear(); }
+            finally { End(); }
         }
     }
 }

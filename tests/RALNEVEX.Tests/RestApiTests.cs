@@ -34,8 +34,8 @@ namespace RALNEVEX.Tests
             {
                 typeof(Security).GetProperty(nameof(Security.SOAuthJWTToken)).SetValue(null, null); // as at a new start
                 Assert.True(await Security.SOServerAuth());
-                await Task.Delay(1500);
                 Application.Current.Resources["SOEAppDeveloperKey"] = "not the key";
+                await Task.Delay(1500);
                 Assert.False(await Security.SOServerAuth());
                 Assert.Null(await CRACMethods.DeviceRequest(new CRACRequest.DeviceRequest { SerialNumber = "1234567890ABCDEF" }, null));
                 Assert.Null(await CRACMethods.SubmitForaPremiumV10(Reading("1234567890ABCDEF", 171), Security.SOEURL));
