@@ -21,6 +21,8 @@ namespace RALNEVEX.Tests
         public void OneTouch_PairsCapturesStoresOnceAndUploads()
         {
             var app = MeterSession.Start<OneTouch>("onetouch.json");
+            int Uploaded() => TestPlatform.Portal.Readings.Count(r => r.Route == "onetouch" && r.SerialNumber == "OTVF0002345");
+            var before = Uploaded();
             try
             {
                 MeterSession.Pair(app, "OneTouch Verio Flex", "OneTouchVerioFlex");
@@ -29,7 +31,21 @@ namespace RALNEVEX.Tests
                 Thread.Sleep(4000); // the meter comes back with the same records
                 AssertUploadedOnce(OneTouchStore.GetAll(), r => r.Glucose + "@" + r.CaptureDateTime + "#" + r.SerialNumber,
                     "105@2024-03-05 08:30:00#OTVF0002345", "98@2024-03-06 07:15:00#OTVF0002345");
-                Assert.Equal(2, TestPlatform.Portal.Readings.Count(r => r.Route == "onetouch" && r.SerialNumber == "OTVF0002345"));
+                Assert.Equal(before + 2, Uploaded());
+            }
+            finally { MeterSession.End(app); }
+        }
+
+        [Fact]
+        public void OneTouch_DropsAFrameWithABadChecksum_AndKeepsTheMetersTime()
+        {
+            // Record 4's reply loses its checksum; record 5 is the only reading.
+            var app = MeterSession.Start<OneTouch>("onetouch.json", json => json.Replace("00 00 00 00 00 00 03 99 F7", "00 00 00 00 00 00 03 00 00"));
+            try
+            {
+                MeterSession.Capture(app, "onetouch", 1);
+                Thread.Sleep(3000);
+                Assert.Equal(new[] { "98@2024-03-06 07:15:00" }, OneTouchStore.GetAll().Select(r => r.Glucose + "@" + r.CaptureDateTime));
             }
             finally { MeterSession.End(app); }
         }

@@ -11,7 +11,10 @@ namespace RALNEVEX.Tests
     /// </summary>
     public static class MeterSession
     {
-        public static HostSession Start<TReading>(string devicesFile) where TReading : BaseModelProperties, new()
+        /// <summary>
+        /// Starts the app over the meters of the file, changed by edit if given.
+        /// </summary>
+        public static HostSession Start<TReading>(string devicesFile, Func<string, string> edit = null) where TReading : BaseModelProperties, new()
         {
             TestPlatform.Init();
             Listener.Reset();
@@ -20,7 +23,8 @@ namespace RALNEVEX.Tests
                 Conn.DeleteAll<BLEPairedDevice>();
                 Conn.DeleteAll<TReading>();
             }
-            SimulatedDevices.LoadFile(Path.Combine(AppContext.BaseDirectory, "devices", devicesFile));
+            var devices = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "devices", devicesFile));
+            SimulatedDevices.Load(edit == null ? devices : edit(devices));
             return TestPlatform.StartApp();
         }
 
@@ -35,9 +39,11 @@ namespace RALNEVEX.Tests
 
         public static void Capture(HostSession app, string route, int readings)
         {
+            int Uploaded() => TestPlatform.Portal.Readings.Count(r => r.Route == route && r.PatientID == 171);
+            var before = Uploaded();
             app.SetPageAnswer("GetPatientIDForXamarin", "171");
             app.Js("StartCapture");
-            TestPlatform.WaitFor(() => TestPlatform.Portal.Readings.Count(r => r.Route == route && r.PatientID == 171) >= readings, 40);
+            TestPlatform.WaitFor(() => Uploaded() >= before + readings, 40);
         }
 
         public static void End(HostSession app)
