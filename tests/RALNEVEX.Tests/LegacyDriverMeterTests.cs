@@ -66,6 +66,23 @@ namespace RALNEVEX.Tests
         }
 
         [Fact]
+        public void Omron_SkipsAShortPacketAndABadDate_AndKeepsTheMonitorsTime()
+        {
+            // A third packet a byte short, and the first one's month made 13.
+            var app = MeterSession.Start<Omron>("omron.json", json => json
+                .Replace("\"1E 78 00 50 00 5D 00 E8 07 03 05", "\"1E 78 00 50 00 5D 00 E8 07 0D 05")
+                .Replace("\"1E 76 00 4C 00 5A 00 E8 07 03 06 07 0F 00 41 00 01 00 00\"", "\"1E 76 00 4C 00 5A 00 E8 07 03 06 07 0F 00 41 00 01 00 00\", \"1E 6E 00 46 00 55 00 E8 07 03 07 09 00 00 40 00 01 00\""));
+            BLEPairedDeviceStore.SaveChanges(new BLEPairedDevice { bleDeviceType = "OmronBP7450", DeviceType = "Blood Pressure" });
+            try
+            {
+                MeterSession.Capture(app, "omron", 1);
+                Thread.Sleep(2000);
+                Assert.Equal(new[] { "118/76 65@2024-03-06 07:15:00" }, OmronStore.GetAll().Select(r => r.Systolic + "/" + r.Diastolic + " " + r.PulseRate + "@" + r.CaptureDateTime));
+            }
+            finally { MeterSession.End(app); }
+        }
+
+        [Fact]
         public void OhCare_PairsCapturesStoresOnceAndUploads()
         {
             var app = MeterSession.Start<OhCareLiteIGM_1003F>("ohcare.json");

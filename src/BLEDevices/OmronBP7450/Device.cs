@@ -190,9 +190,21 @@ namespace RALNEVEX.BLEDevices.OmronBP7450
             await characteristic.StartNotificationsAsync();
         }
 
+        /// <summary>
+        /// A packet with an impossible date is dropped; the session goes on with the next one.
+        /// </summary>
         private async void CharacteristicValueChanged(object sender, GattCharacteristicValueChangedEventArgs e)
         {
-            var reading = DecodeMeasurement(e.Value);
+            DeviceView.ViewData reading;
+            try
+            {
+                reading = DecodeMeasurement(e.Value);
+            }
+            catch (ArgumentOutOfRangeException ex)
+            {
+                VSAppCenter.TrackError(ex, new Dictionary<string, string>());
+                return;
+            }
             if (reading != null)
             {
                 reading.SerialNumber = deviceSerialNumber;
