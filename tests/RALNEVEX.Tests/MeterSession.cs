@@ -32,7 +32,8 @@ namespace RALNEVEX.Tests
         {
             app.Js("ShowPairing");
             Assert.StartsWith("tap: button", app.Tap("Pair Device in " + panelTitle));
-            TestPlatform.WaitFor(() => app.Show().Contains("Pair successful! Tap pair to pair new device"));
+            // The record is stored as the meter drops the link, with "Pair successful!" shown until it comes back.
+            TestPlatform.WaitFor(() => BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType));
             Assert.Equal(1, BLEPairedDeviceStore.GetAll().Count(d => d.bleDeviceType == bleDeviceType));
             app.Back();
         }

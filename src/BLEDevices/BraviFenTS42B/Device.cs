@@ -420,7 +420,7 @@ namespace RALNEVEX.BLEDevices.BraviFenTS42B
                     // keeps running.
                     try
                     {
-                        measure = new RALNEVEX.DataModels.Models.BraviFenTS42B(year, month, day, hour, minute, displayIsCelsius, isFever);
+                        measure = new RALNEVEX.DataModels.Models.BraviFenTS42B(year, month, day, hour, minute, !displayIsCelsius, isFever);
                         measure.SerialNumber = this.deviceSerialNumber;
                         thermometerMeasurements.Enqueue(measure);
                         SYRETIX.UiLogger.Log("CharacteristicValueChanged: DateTime enqued: " + measure.CaptureDateTime, true);
