@@ -586,7 +586,9 @@ namespace InTheHand.Bluetooth
                 List<KeyValuePair<GattCharacteristic, EventHandler<GattCharacteristicValueChangedEventArgs>>> subscribers;
                 lock (Device.Gate)
                 {
-                    if (!up || !channel.Started)
+                    // Sent while the link was up: delivered even if the link dropped meanwhile (its
+                    // Disconnected follows on the same queue), as a phone delivers what it received.
+                    if (!channel.Started)
                     {
                         return;
                     }
