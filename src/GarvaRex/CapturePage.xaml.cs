@@ -71,12 +71,13 @@ public partial class CapturePage : ContentPage
 				stackLayout.Children.Remove(childToRemove);
 			}
 
+			listOfViews.ForEach(view => stackLayout.Children.Remove(view));
+			listOfViews.Clear();
+
             //Connect each device
             foreach (ContentView view in Devices.listOfDevices)
 			{
 				await (view as IBLEDevice)!.SwitchViewMode(BLEDevice.ViewMode.Connecting);
-				// listOfViews is never cleared, so each reload appends the same views again and
-				// can add a view to stackLayout twice.
 				listOfViews.Add(view);
 			}
 

@@ -125,9 +125,9 @@ namespace RALNEVEX.Tests
         // ---- TrueMetrix and ReliOn decoding: length, flags, the meter's time ----
 
         [Theory]
-        // TrueMetrix takes only 13-byte records (flags 02) and drops the seconds; a record with a
+        // TrueMetrix takes only 13-byte records (flags 02) and keeps the seconds; a record with a
         // time offset (flags 03, 15 bytes) is skipped.
-        [InlineData("TrueMetrixAir", "TMA0002", "02 03 00 E8 07 03 07 09 2D 1E 78 B0 11", "2024-03-07 09:45:00",
+        [InlineData("TrueMetrixAir", "TMA0002", "02 03 00 E8 07 03 07 09 2D 1E 78 B0 11", "2024-03-07 09:45:30",
             "03 04 00 E8 07 03 08 0A 00 00 3C 00 7B B0 11")]
         // ReliOn takes only 17-byte records (flags 0B) and keeps the seconds; a record without the
         // time offset (flags 0A, 15 bytes) is skipped.

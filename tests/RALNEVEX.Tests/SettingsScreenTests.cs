@@ -54,10 +54,10 @@ namespace RALNEVEX.Tests
         }
 
         /// <summary>Sets the meter's assignment on the portal as staff (patientId -1: none).</summary>
-        static async Task AssignOnServer(int patientId)
+        static async Task AssignOnServer(int patientId, string serial = OmronSerial)
         {
             Assert.True(await Security.TryLogin("nurse", "nurse-pass"));
-            Assert.True((await CRACMethods.AssignDeviceRequest(new CRACRequest.AssignDeviceRequest { SerialNumber = OmronSerial, PatientId = patientId }, Security.CurrentUser)).IsSuccess);
+            Assert.True((await CRACMethods.AssignDeviceRequest(new CRACRequest.AssignDeviceRequest { SerialNumber = serial, PatientId = patientId }, Security.CurrentUser)).IsSuccess);
         }
 
         static int? Assigned => TestPlatform.Portal.Assignments.TryGetValue(OmronSerial, out var id) ? id : null;
@@ -211,6 +211,13 @@ namespace RALNEVEX.Tests
                 var screen = app.Show();
                 Assert.Contains("label: Oh'Care Lite Smart", screen);
                 Assert.DoesNotContain("Pair devices in settings to get started.", screen);
+
+                app.Tap("OpenMenu");
+                Assert.IsType<SettingPages.SettingsPage>(app.TopPage);
+                app.Back();
+                WaitForScreen(app, "label: Oh'Care Lite Smart");
+                Thread.Sleep(1000); // the reload's awaits
+                Assert.Single(app.Show().Split('\n'), l => l.Trim() == "label: Oh'Care Lite Smart");
             }
             finally
             {
@@ -237,6 +244,34 @@ namespace RALNEVEX.Tests
                 Assert.IsType<CapturePage>(app.TopPage);
                 WaitForScreen(app, "label: Oh'Care Lite Smart");
                 Assert.DoesNotContain("Pair devices in settings to get started.", app.Show());
+            }
+            finally
+            {
+                Unpair();
+            }
+        }
+
+        [Fact]
+        public async Task RootCapturePage_AfterTheSerialNumberPageAndBack_StoresAndUploadsThePairedMetersReadings()
+        {
+            const string serial = "12345678F0000004"; // a Fora serial of its own, so no other test sees its readings
+            Unpair();
+            lock (dbLock) Conn.DeleteAll<ForaPremiumV10>();
+            BLEPairedDeviceStore.SaveChanges(new BLEPairedDevice { bleDeviceType = "ForaPremiumV10", DeviceType = "Glucose Meter" });
+            try
+            {
+                var app = TestPlatform.StartApp("CapturePage");
+                await AssignOnServer(171, serial);
+                app.Tap("OpenMenu");
+                app.Tap("View Device Serial Number");
+                WaitForScreen(app, "label: Waiting/Searching"); // the page has taken the meter for its serial number
+                SimulatedDevices.Load(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "devices", "fora.json")).Replace("51 27 EF CD AB 90 A5 14", "51 27 04 00 00 F0 A5 11"));
+                WaitForScreen(app, "label: All serial numbers captured");
+                app.Back();
+                app.Back();
+                Assert.IsType<CapturePage>(app.TopPage);
+                TestPlatform.WaitFor(() => { lock (dbLock) return Conn.Table<ForaPremiumV10>().Count(r => r.SerialNumber == serial && r.IsUploaded) == 2; });
+                Assert.Equal(2, TestPlatform.Portal.Readings.Count(r => r.Route == "ForaPremiumV10" && r.SerialNumber == serial && r.PatientID == 171));
             }
             finally
             {

@@ -59,6 +59,7 @@ public partial class DeviceView : ContentView, IBLEDevice
 
     public async Task InitConnectViewMode()
     {
+        device.isAssigning = false;
         device.isPairing = false;
         IsPairFrameVisible = false;
         // The connect frame is shown only when a scale is already paired; otherwise nothing is

@@ -98,6 +98,7 @@ namespace RALNEVEX.BLEDevices.BraviFen51_1490
 
         public async Task InitConnectViewMode()
         {
+            device.isAssigning = false;
             device.isPairing = false;
             IsPairFrameVisible = false;
             // Listening, loading and uploading start only when a paired device exists; otherwise

@@ -184,6 +184,7 @@ namespace RALNEVEX.BLEDevices.BraviFenTS42B
 
         public async Task InitConnectViewMode()
         {
+            device.isAssigning = false;
             device.isPairing = false;
             IsPairFrameVisible = false;
             // Listening, loading the store and uploading start only when a paired device exists;

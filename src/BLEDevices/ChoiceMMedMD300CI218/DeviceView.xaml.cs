@@ -73,6 +73,7 @@ namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218
 
         public async Task InitConnectViewMode()
         {
+            device.isAssigning = false;
             device.isPairing = false;
             IsPairFrameVisible = false;
             // The connect frame is shown only when a paired device exists; otherwise neither frame

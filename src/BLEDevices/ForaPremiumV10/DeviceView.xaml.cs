@@ -73,6 +73,7 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
         /// </summary>
         public async Task InitConnectViewMode()
         {
+            device.isAssigning = false;
             device.isPairing = false;
             IsPairFrameVisible = false;
             IsConnectFrameVisible = await device.IsAnyPaired();

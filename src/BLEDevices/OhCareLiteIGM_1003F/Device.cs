@@ -27,7 +27,7 @@ namespace RALNEVEX.BLEDevices.OhCareLiteIGM_1003F
 
         bool Connecting = false;
 
-        bool isAssigning = false;
+        public bool isAssigning { get; set; } = false;
 
         public bool isPairing = false;
 

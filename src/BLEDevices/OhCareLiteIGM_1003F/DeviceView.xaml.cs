@@ -98,6 +98,7 @@ namespace RALNEVEX.BLEDevices.OhCareLiteIGM_1003F
 
         public async Task InitConnectViewMode()
         {
+            device.isAssigning = false;
             device.isPairing = false;
             IsPairFrameVisible = false;
             // The connect frame is shown only when a meter is already paired; otherwise listening,

@@ -68,6 +68,7 @@ public partial class DeviceView : ContentView , IBLEDevice
     /// </summary>
     public async Task InitConnectViewMode()
     {
+        device.isAssigning = false;
         device.isPairing = false;
         this.IsPairFrameVisible = false;
         this.IsConnectFrameVisible = await device.IsAnyPaired();

@@ -80,6 +80,7 @@ public partial class DeviceView : ContentView, IBLEDevice
     public async Task InitConnectViewMode()
     {
         // Connect mode always clears the pairing flag before checking for a paired meter.
+        device.isAssigning = false;
         device.isPairing = false;
         IsPairFrameVisible = false;
         // Listening, loading the store and uploading start only when a paired meter exists;

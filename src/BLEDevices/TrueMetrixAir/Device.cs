@@ -334,9 +334,9 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
             int day = data[6];
             int hours = data[7];
             int minutes = data[8];
-            // The record carries no seconds, so the time is truncated to the minute. An
-            // out-of-range month, day or hour makes the DateTime constructor throw.
-            int seconds = 0;
+            // The seconds are byte 9. An out-of-range month, day or hour makes the DateTime
+            // constructor throw.
+            int seconds = data[9];
 
             return new DateTime(year, month, day, hours, minutes, seconds);
         }

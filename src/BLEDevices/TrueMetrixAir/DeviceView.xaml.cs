@@ -64,6 +64,7 @@ public partial class DeviceView : ContentView, IBLEDevice
     }
     public async Task InitConnectViewMode()
     {
+        device.isAssigning = false;
         device.isPairing = false;
         IsPairFrameVisible = false;
         // Listening, loading the store and uploading start only when a paired meter exists.
