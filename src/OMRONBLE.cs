@@ -44,7 +44,7 @@ namespace RALNEVEX
 
             var paired = await InTheHand.Bluetooth.Bluetooth.GetPairedDevicesAsync();
 
-            var bleDevice  = paired.Where(x => supportedPrefixes.Any(y => x.Name.ToLower().StartsWith(y))).FirstOrDefault();
+            var bleDevice  = paired.Where(x => supportedPrefixes.Any(y => x.Name?.ToLower().StartsWith(y) == true)).FirstOrDefault();
             if (bleDevice  != null)
             {
                 mainPage.omronPairVisible = false;

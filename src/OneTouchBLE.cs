@@ -62,7 +62,7 @@ namespace RALNEVEX
             var paired = await InTheHand.Bluetooth.Bluetooth.GetPairedDevicesAsync();
 
             // First paired device whose name starts with "onetouch", ignoring case.
-            BluetoothDevice bleDevice = paired.Where(x => supportedPrefixes.Any(y => x.Name.ToLower().StartsWith(y))).FirstOrDefault();
+            BluetoothDevice bleDevice = paired.Where(x => supportedPrefixes.Any(y => x.Name?.ToLower().StartsWith(y) == true)).FirstOrDefault();
                 
             if (bleDevice  != null)
             {

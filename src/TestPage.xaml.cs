@@ -42,10 +42,22 @@ public partial class TestPage : ContentPage
 	{
         this.BindingContext = this;
 		InitializeComponent();
+    }
 
-        // Scanning starts on a thread-pool thread so the page constructor does not wait on
-        // Bluetooth.
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
+        // Scanning starts on a thread-pool thread so the page does not wait on Bluetooth.
         Task.Run(() => abc2());
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        // The event is static, so a page left behind would keep connecting to devices.
+        Bluetooth.AdvertisementReceived -= Bluetooth_AdvertisementReceived;
+        bluetoothScanner?.Stop();
+        bluetoothScanner = null;
     }
 
 
@@ -93,7 +105,16 @@ public partial class TestPage : ContentPage
     {
         connecting = true;
         device.ConnectionChanged += BleDevice_ConnectionChanged;
-        await device.Gatt.ConnectAsync();
+        try
+        {
+            await device.Gatt.ConnectAsync();
+        }
+        catch (Exception ex)
+        {
+            // A failed attempt clears connecting, so a later advertisement can connect.
+            connecting = false;
+            VSAppCenter.TrackError(ex, new Dictionary<string, string>());
+        }
     }
 
     public string deviceSerialNumber { get; internal set; }
@@ -101,6 +122,8 @@ public partial class TestPage : ContentPage
     private async Task PerformAdditionalDisconnectTasks(string bleDeviceId)
     {
         connecting = false;
+        // Ends the RunActions loop at its next pass, so the next connection runs the only one.
+        stopActions = true;
         if (isPairing)
         {
             // check if we are actually paired now
@@ -195,44 +218,37 @@ public partial class TestPage : ContentPage
     /// </summary>
     private async Task SemaphoreRejectTasksUntilMainCompleteHandler(Func<Task> aTask)
     {
-        try
+        await semaphoreRejectTasksUntilComplete.WaitAsync();
+        if (semaphoreMain.CurrentCount != 0)
         {
-            await semaphoreRejectTasksUntilComplete.WaitAsync();
-            if (semaphoreMain.CurrentCount != 0)
+            try
             {
-                try
+                await semaphoreMain.WaitAsync();
+                semaphoreRejectTasksUntilComplete.Release();
+                continueAfterSafeWait = true;
+
+
+
+                using (semaphoreCancellationTokenSource = new CancellationTokenSource())
                 {
-                    await semaphoreMain.WaitAsync();
-                    semaphoreRejectTasksUntilComplete.Release();
-                    continueAfterSafeWait = true;
-
-
-
-                    using (semaphoreCancellationTokenSource = new CancellationTokenSource())
+                    var completionSource = new TaskCompletionSource<object>();
+                    semaphoreCancellationTokenSource.Token.Register(() =>
                     {
-                        var completionSource = new TaskCompletionSource<object>();
-                        semaphoreCancellationTokenSource.Token.Register(() =>
-                        {
-                            completionSource.TrySetCanceled();
-                            continueAfterSafeWait = false;
-                        });
+                        completionSource.TrySetCanceled();
+                        continueAfterSafeWait = false;
+                    });
 
-                        // WhenAny returns when the task finishes or cancellation fires, whichever
-                        // comes first.
-                        await Task.WhenAny(aTask(), completionSource.Task);
-                    }
-                }
-                finally
-                {
-                    semaphoreMain.Release();
+                    // WhenAny returns when the task finishes or cancellation fires, whichever
+                    // comes first.
+                    await Task.WhenAny(aTask(), completionSource.Task);
                 }
             }
-            else
+            finally
             {
-                semaphoreRejectTasksUntilComplete.Release();
+                semaphoreMain.Release();
             }
         }
-        finally
+        else
         {
             semaphoreRejectTasksUntilComplete.Release();
         }

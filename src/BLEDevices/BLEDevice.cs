@@ -19,7 +19,7 @@ namespace RALNEVEX.BLEDevices
         {
             var allPaired = await Bluetooth.GetPairedDevicesAsync();
             var thisDevice = allPaired.Where(
-                x => SupportedPrefixes().Any(y => x.Name.ToLower().StartsWith(y))
+                x => SupportedPrefixes().Any(y => x.Name?.ToLower().StartsWith(y) == true)
             )
             .FirstOrDefault();
 
@@ -65,7 +65,7 @@ namespace RALNEVEX.BLEDevices
             // Every paired device matching a prefix is passed on; an empty list skips connecting
             // without any status change.
             var thisDevice = allPaired.Where(
-                x => SupportedPrefixes().Any(y => x.Name.ToLower().StartsWith(y))
+                x => SupportedPrefixes().Any(y => x.Name?.ToLower().StartsWith(y) == true)
             )
             .ToList();
 

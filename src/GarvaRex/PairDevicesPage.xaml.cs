@@ -27,7 +27,8 @@ public partial class PairDevicesPage : ContentPage
 		Listener.Init();
 
 		// The list is filled only on the first appearance, so returning to the page reuses the
-		// same views instead of adding each device a second time.
+		// same views instead of adding each device a second time; leaving switched them to
+		// connecting, so they are switched back to pairing.
 		if (listOfViews.Count == 0)
 		{
 			foreach (var device in Devices.listOfDevices)
@@ -42,6 +43,13 @@ public partial class PairDevicesPage : ContentPage
 			foreach (var view in listOfViews)
 			{
 				stackLayout.Children.Add(view);
+			}
+		}
+		else
+		{
+			foreach (var view in listOfViews)
+			{
+				await (view as RALNEVEX.BLEDevices.IBLEDevice).SwitchViewMode(RALNEVEX.BLEDevices.BLEDevice.ViewMode.Pairing);
 			}
 		}
 

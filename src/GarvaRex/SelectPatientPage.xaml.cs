@@ -156,7 +156,7 @@ public partial class SelectPatientPage : ContentPage, INotifyPropertyChanged
         // The flag is set to true because the patients below are added in last-name order, keeping
         // the buttons in step with the list.
         IsSortedByLastName = true;
-        if (resp.Patients!=null)
+        if (resp?.Patients!=null)
         {
             var sortedPatients = resp.Patients.OrderBy(x => x.LastName).ToList();
             if (resp != null)

@@ -71,7 +71,7 @@ public partial class SelectSitePage : ContentPage, System.ComponentModel.INotify
         // list vanishes before the request completes; each appearance reloads from scratch.
         Sites = new ObservableCollection<SiteResponse>();
         SitesResponse sites = await RALNEVEX.CRACMethods.SiteRequest(RALNEVEX.Security.CurrentUser);
-        if (sites.Sites != null)
+        if (sites?.Sites != null)
         {
             // Sites are shown ordered by Name using the default string comparer.
             var siteData = sites.Sites.OrderBy(x => x.Name).ToList();

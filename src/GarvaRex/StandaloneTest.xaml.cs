@@ -31,7 +31,21 @@ public partial class StandaloneTest : ContentPage
     public StandaloneTest()
     {
         InitializeComponent();
+    }
+
+    protected override void OnAppearing()
+    {
+        base.OnAppearing();
         Init();
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        // The event is static, so a page left behind would keep connecting to devices.
+        Bluetooth.AdvertisementReceived -= Bluetooth_AdvertisementReceived;
+        bluetoothScanner?.Stop();
+        bluetoothScanner = null;
     }
 
     public async Task Init()
@@ -56,8 +70,13 @@ public partial class StandaloneTest : ContentPage
 
     public async Task ConnectBLE(BluetoothDevice bleDevice)
     {
-        bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
-        await bleDevice.Gatt.ConnectAsync();
+        // Connecting is cleared only by the disconnect, so repeated advertisements add no second
+        // connect or handler.
+        if (!bleDevice.Gatt.IsConnected && !Connecting)
+        {
+            bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
+            await bleDevice.Gatt.ConnectAsync();
+        }
     }
 
     private void BleDevice_ConnectionChanged(object sender, EventArgs e)
@@ -107,59 +126,55 @@ public partial class StandaloneTest : ContentPage
 
     private async Task SemaphoreRejectTasksUntilMainCompleteHandler(Func<Task> aTask)
     {
-        try
+        await semaphoreRejectTasksUntilComplete.WaitAsync();
+        // A zero count means another device's session holds semaphoreMain, so this connection
+        // is dropped rather than queued behind it.
+        if (semaphoreMain.CurrentCount == 0)
         {
-            await semaphoreRejectTasksUntilComplete.WaitAsync();
-            // A zero count means another device's session holds semaphoreMain, so this connection
-            // is dropped rather than queued behind it.
-            if (semaphoreMain.CurrentCount == 0)
+            // do nothing, running
+        }
+        else
+        {
+            try
             {
-                // do nothing, running
-            }
-            else
-            {
-                try
-                {
-                    // Released straight after taking semaphoreMain, so later connection events are
-                    // only blocked long enough to see that main is busy.
-                    await semaphoreMain.WaitAsync(); // wait for main to be complete
-                    semaphoreRejectTasksUntilComplete.Release();
-                    continueAfterSafeWait = true;
+                // Released straight after taking semaphoreMain, so later connection events are
+                // only blocked long enough to see that main is busy.
+                await semaphoreMain.WaitAsync(); // wait for main to be complete
+                semaphoreRejectTasksUntilComplete.Release();
+                continueAfterSafeWait = true;
 
-                    using (semaphoreCancellationTokenSource = new CancellationTokenSource())
+                using (semaphoreCancellationTokenSource = new CancellationTokenSource())
+                {
+                    var completionSource = new TaskCompletionSource<object>();
+                    // Cancelling from the Disconnected handler ends the awaited WhenAny and
+                    // sets continueAfterSafeWait to false.
+                    semaphoreCancellationTokenSource.Token.Register(() =>
                     {
-                        var completionSource = new TaskCompletionSource<object>();
-                        // Cancelling from the Disconnected handler ends the awaited WhenAny and
-                        // sets continueAfterSafeWait to false.
-                        semaphoreCancellationTokenSource.Token.Register(() =>
-                        {
-                            completionSource.TrySetCanceled();
-                            continueAfterSafeWait = false;
-                        });
+                        completionSource.TrySetCanceled();
+                        continueAfterSafeWait = false;
+                    });
 
-                        // Only the first of these to finish is awaited, so a cancellation stops
-                        // the wait even while aTask is still running; aTask keeps going but
-                        // SafeWait callers then see false.
-                        await Task.WhenAny(aTask(), completionSource.Task);
-                        return;
-                    }
-                }
-                finally
-                {
-                    semaphoreMain.Release();
+                    // Only the first of these to finish is awaited, so a cancellation stops
+                    // the wait even while aTask is still running; aTask keeps going but
+                    // SafeWait callers then see false.
+                    await Task.WhenAny(aTask(), completionSource.Task);
+                    return;
                 }
             }
-            semaphoreRejectTasksUntilComplete.Release();
+            finally
+            {
+                semaphoreMain.Release();
+            }
         }
-        finally
-        {
-            semaphoreRejectTasksUntilComplete.Release();
-        }
+        semaphoreRejectTasksUntilComplete.Release();
     }
 
     private async Task PerformAdditionalDisconnectTasks(string bleDeviceId)
     {
         Connecting = false;
+        // A time stamp whose temperature did not come in this session is not paired with the next
+        // session's temperature.
+        thermometerMeasurements.Clear();
     }
 
     private async Task DoIt(BluetoothDevice bleDevice)
@@ -202,16 +217,11 @@ public partial class StandaloneTest : ContentPage
         Guid CustomSubscriptionCharacteristic = new Guid("0000FFB2-0000-1000-8000-00805f9b34fb");
         var service = await device.Gatt.GetPrimaryServiceAsync(CustomSubscriptionService);
         GattCharacteristic characteristic = await service.GetCharacteristicAsync(CustomSubscriptionCharacteristic);
-        // didit is per page, not per device, so the handler is attached only to the first device's
-        // characteristic that reaches here.
-        if (!didit)
-        {
-            // Removing before adding keeps the handler from being attached twice to the same
-            // characteristic.
-            characteristic.CharacteristicValueChanged -= CharacteristicValueChanged;
-            characteristic.CharacteristicValueChanged += CharacteristicValueChanged;
-            didit = true;
-        }
+        // Removing before adding keeps the handler from being attached twice to the same
+        // characteristic, and each device or reconnect with a new characteristic gets it.
+        characteristic.CharacteristicValueChanged -= CharacteristicValueChanged;
+        characteristic.CharacteristicValueChanged += CharacteristicValueChanged;
+        didit = true;
         await characteristic.StartNotificationsAsync();
     }
 

@@ -41,12 +41,22 @@ public partial class StandaloneTest2 : ContentPage
 	public StandaloneTest2()
 		{
 		InitializeComponent();
+		}
 
-		// This is not awaited from the constructor, so a failure in the scan request goes
-		// unobserved.
+	protected override void OnAppearing ()
+		{
+		base.OnAppearing ();
+		// This is not awaited, so a failure in the scan request goes unobserved.
 		Init();
+		}
 
-
+	protected override void OnDisappearing ()
+		{
+		base.OnDisappearing ();
+		// The event is static, so a page left behind would keep connecting to devices.
+		InTheHand.Bluetooth.Bluetooth.AdvertisementReceived -= Bluetooth_AdvertisementReceived;
+		bluetoothScanner?.Stop ();
+		bluetoothScanner = null;
 		}
 
 		public async Task Init ()
@@ -96,70 +106,60 @@ public partial class StandaloneTest2 : ContentPage
 	/// </summary>
 	private async Task SemaphoreRejectTasksUntilMainCompleteHandler (Func<Task> aTask)
 		{
-		try
+		AppendLabelOnMainThread(Environment.NewLine + "Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString () + " is requesting");
+		// This outer semaphore makes the CurrentCount check and the WaitAsync below one step.
+		// Without it, two callers could both see a count of 1 and the second would block
+		// instead of being rejected.
+		await semaphoreRejectTasksUntilComplete.WaitAsync ();
+
+		if (semaphoreMain.CurrentCount != 0)
 			{
-			AppendLabelOnMainThread(Environment.NewLine + "Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString () + " is requesting");
-			// This outer semaphore makes the CurrentCount check and the WaitAsync below one step.
-			// Without it, two callers could both see a count of 1 and the second would block
-			// instead of being rejected.
-			await semaphoreRejectTasksUntilComplete.WaitAsync ();
-
-			if (semaphoreMain.CurrentCount != 0)
+			//no other tasks are running
+			try
 				{
-				//no other tasks are running
-				try
-					{
-					AppendLabelOnMainThread(Environment.NewLine + "Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString () + " is trying to enter");
-					//wait, but effectively block other processes that aren't able to use the safe wait immedietely
-					await semaphoreMain.WaitAsync ();
-					// Opening the gate once semaphoreMain is held lets later callers reach the
-					// CurrentCount check. They then see 0 and take the rejection branch.
-					semaphoreRejectTasksUntilComplete.Release ();
-
-					continueAfterSafeWait = true;
-
-					AppendLabelOnMainThread(Environment.NewLine + "Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString () + " has entered");
-
-					// Whoever cancels this source ends the wait early. The Task.WhenAny below then
-					// returns, and semaphoreMain is released even if aTask is still running.
-					using (semaphoreCancellationTokenSource = new CancellationTokenSource ())
-						{
-						var completionSource = new TaskCompletionSource<object> ();
-						semaphoreCancellationTokenSource.Token.Register (() =>
-						{
-							completionSource.TrySetCanceled ();
-							// This flips the shared flag read by SafeWait, so a waiter woken after
-							// the cancel sees false and can stop.
-							continueAfterSafeWait = false;//cancel the wait task as well
-						});
-						//operate on task
-						await Task.WhenAny (aTask (), completionSource.Task);
-						}
-
-					AppendLabelOnMainThread(Environment.NewLine + "Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString () + " has completed");
-
-					}
-				finally
-					{//release
-					semaphoreMain.Release ();
-					AppendLabelOnMainThread(Environment.NewLine + "semaphore main released");
-					}
-
-				}
-			else
-				{
-				AppendLabelOnMainThread(Environment.NewLine + "ID: " + Thread.CurrentThread.ManagedThreadId.ToString () + " being rejected for processing");
+				AppendLabelOnMainThread(Environment.NewLine + "Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString () + " is trying to enter");
+				//wait, but effectively block other processes that aren't able to use the safe wait immedietely
+				await semaphoreMain.WaitAsync ();
+				// Opening the gate once semaphoreMain is held lets later callers reach the
+				// CurrentCount check. They then see 0 and take the rejection branch.
 				semaphoreRejectTasksUntilComplete.Release ();
+
+				continueAfterSafeWait = true;
+
+				AppendLabelOnMainThread(Environment.NewLine + "Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString () + " has entered");
+
+				// Whoever cancels this source ends the wait early. The Task.WhenAny below then
+				// returns, and semaphoreMain is released even if aTask is still running.
+				using (semaphoreCancellationTokenSource = new CancellationTokenSource ())
+					{
+					var completionSource = new TaskCompletionSource<object> ();
+					semaphoreCancellationTokenSource.Token.Register (() =>
+					{
+						completionSource.TrySetCanceled ();
+						// This flips the shared flag read by SafeWait, so a waiter woken after
+						// the cancel sees false and can stop.
+						continueAfterSafeWait = false;//cancel the wait task as well
+					});
+					//operate on task
+					await Task.WhenAny (aTask (), completionSource.Task);
+					}
+
+				AppendLabelOnMainThread(Environment.NewLine + "Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString () + " has completed");
+
+				}
+			finally
+				{//release
+				semaphoreMain.Release ();
+				AppendLabelOnMainThread(Environment.NewLine + "semaphore main released");
 				}
 
 			}
-		finally
+		else
 			{
-			// The success and rejection branches have already released this semaphore once. This
-			// finally releases it again, so it runs once per call on every path.
+			AppendLabelOnMainThread(Environment.NewLine + "ID: " + Thread.CurrentThread.ManagedThreadId.ToString () + " being rejected for processing");
 			semaphoreRejectTasksUntilComplete.Release ();
-			AppendLabelOnMainThread(Environment.NewLine + "final semaphore release");
 			}
+
 
 
 		}
@@ -174,8 +174,8 @@ public partial class StandaloneTest2 : ContentPage
 				{
 				var n = e.Device.Name.ToLower ();
 
-				// Names are matched by lower-cased prefix. Every advertisement from a matching
-				// device triggers a new connect and adds ConnectionChanged again.
+				// Names are matched by lower-cased prefix. An advertisement from a matching device
+				// connects it unless a device is already connecting or connected.
 				if (n.StartsWith ("md300"))
 					{
 					AppendLabelOnMainThread(Environment.NewLine + "found md300");
@@ -298,10 +298,12 @@ public partial class StandaloneTest2 : ContentPage
 
 	public async Task ConnectBLE_511490bt (InTheHand.Bluetooth.BluetoothDevice bleDevice)
 		{
-		bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
+		if (!bleDevice.Gatt.IsConnected && !Connecting)
+			{
+			bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
 
-		await bleDevice.Gatt.ConnectAsync ();
-		
+			await bleDevice.Gatt.ConnectAsync ();
+			}
 		}
 
 	private async Task DoIt_511490bt (InTheHand.Bluetooth.BluetoothDevice bleDevice)
@@ -340,14 +342,11 @@ public partial class StandaloneTest2 : ContentPage
 
 		var charact = await (await device.Gatt.GetPrimaryServiceAsync (BloodPressureService)).GetCharacteristicAsync (BloodPressureMeasurementCharacteristic);
 
-		// This guard keeps CharacteristicValueChanged_511490bt from being attached twice and
-		// logging each reading twice. GetWeight, GetTemperature and GetSpotSPo2 also set didit but
-		// do not check it, so connecting another device first can make this branch skip.
-		if (didit == false)
-			{
-			charact.CharacteristicValueChanged += CharacteristicValueChanged_511490bt;
-			didit = true;
-			}
+		// Removing before adding keeps CharacteristicValueChanged_511490bt from being attached
+		// twice and logging each reading twice, whichever device set didit first.
+		charact.CharacteristicValueChanged -= CharacteristicValueChanged_511490bt;
+		charact.CharacteristicValueChanged += CharacteristicValueChanged_511490bt;
+		didit = true;
 
 		await charact.StartNotificationsAsync ();
 
@@ -436,10 +435,12 @@ public partial class StandaloneTest2 : ContentPage
 		}
 	public async Task ConnectBLE_51102 (InTheHand.Bluetooth.BluetoothDevice bleDevice)
 		{
-		bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
+		if (!bleDevice.Gatt.IsConnected && !Connecting)
+			{
+			bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
 
-		await bleDevice.Gatt.ConnectAsync ();
-		
+			await bleDevice.Gatt.ConnectAsync ();
+			}
 		}
 
 	private async Task DoIt_51102 (InTheHand.Bluetooth.BluetoothDevice bleDevice)
@@ -480,6 +481,7 @@ public partial class StandaloneTest2 : ContentPage
 		var charact = await (await device.Gatt.GetPrimaryServiceAsync (service)).GetCharacteristicAsync (WeightCharacteristic);
 
 		AppendLabelOnMainThread(Environment.NewLine + "setting CharacteristicValueChanged");
+		charact.CharacteristicValueChanged -= CharacteristicValueChanged_51102;
 		charact.CharacteristicValueChanged += CharacteristicValueChanged_51102;
 		didit = true;
 
@@ -556,10 +558,13 @@ public partial class StandaloneTest2 : ContentPage
 	public string deviceSerialNumber_ts42b { get; internal set; }
 	public async Task ConnectBLE_ts42b (InTheHand.Bluetooth.BluetoothDevice bleDevice)
 		{
-		AppendLabelOnMainThread(Environment.NewLine + "Connecting...");
-		bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
+		if (!bleDevice.Gatt.IsConnected && !Connecting)
+			{
+			AppendLabelOnMainThread(Environment.NewLine + "Connecting...");
+			bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
 
-		await bleDevice.Gatt.ConnectAsync ();
+			await bleDevice.Gatt.ConnectAsync ();
+			}
 		}
 
 	private async Task DoIt_ts42b (InTheHand.Bluetooth.BluetoothDevice bleDevice)
@@ -711,11 +716,13 @@ public partial class StandaloneTest2 : ContentPage
 
 	public async Task ConnectBLE_md300 (InTheHand.Bluetooth.BluetoothDevice bleDevice)
 		{
-		AppendLabelOnMainThread(Environment.NewLine + "Connecting...");
-		bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
+		if (!bleDevice.Gatt.IsConnected && !Connecting)
+			{
+			AppendLabelOnMainThread(Environment.NewLine + "Connecting...");
+			bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
 
-		await bleDevice.Gatt.ConnectAsync ();
-
+			await bleDevice.Gatt.ConnectAsync ();
+			}
 		}
 
 	private async Task DoIt_md300 (InTheHand.Bluetooth.BluetoothDevice bleDevice)

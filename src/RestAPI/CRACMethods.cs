@@ -252,7 +252,9 @@ namespace RALNEVEX
                     {
                         return true;
                     }
-
+                    // The reading belongs to this patient, so it is not logged under the device's
+                    // assignment instead.
+                    return false;
                 }
                 // When no patient is given, the site and patient come from the server's assignment
                 // for this serial number.

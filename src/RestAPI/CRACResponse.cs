@@ -178,6 +178,10 @@ namespace RALNEVEX.RestAPI
 
             public class SiteResponse
             {
+                public int ID { get; set; }
+                /// <summary>
+                /// SiteID, not ID, is what the selection page stores as current site.
+                /// </summary>
                 public int SiteID { get; set; }
                 public int Parent_SiteID { get; set; }
                 public string Name { get; set; }

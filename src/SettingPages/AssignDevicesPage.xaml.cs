@@ -32,6 +32,7 @@ namespace RALNEVEX.SettingPages
            
         }
         List<PairInfo> pairInfos;
+        CancellationTokenSource listening;
 
         public class ViewData
         {
@@ -137,14 +138,20 @@ namespace RALNEVEX.SettingPages
             BindingContext = this;
             DeterminGridColumns();
             Title = "Assign Devices to " + Security.CurrentPatientInfoDisplay;
-
-            // Scanning runs on the thread pool so that OnAppearing returns at once. The task
-            // result is not observed.
-            _ = Task.Run(() =>
-            {
-                return StartListeningForSerialNumbers();
-            });
             base.OnAppearing();
+            listening = new CancellationTokenSource();
+            try
+            {
+                // Awaited on the UI thread, where the list and the indicator are bound; the page
+                // has already appeared.
+                await StartListeningForSerialNumbers(listening.Token);
+            }
+            catch (Exception ex)
+            {
+                VSAppCenter.TrackError(ex, new Dictionary<string, string>());
+                ShowActivityIndicator = false;
+                ChangeStatus(ex.Message, false);
+            }
         }
         private async Task DeterminGridColumns()
         {
@@ -161,6 +168,8 @@ namespace RALNEVEX.SettingPages
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            // Polling stops with the page; the next appearance starts it again.
+            listening.Cancel();
         }
         public void AddViewData(ViewData x)
         {
@@ -206,7 +215,7 @@ namespace RALNEVEX.SettingPages
         }
 
 
-        public async Task StartListeningForSerialNumbers()
+        public async Task StartListeningForSerialNumbers(CancellationToken token)
         {
             ChangeStatus(StatusHandler.Strings.Initializing, false);
             var devices = new List<IBLEDevice>();
@@ -225,7 +234,7 @@ namespace RALNEVEX.SettingPages
             // name matching two types yields two entries.
             pairInfos = (from pd in pairedBluetoothDevices
                          from d in devices
-                         where d.SupportedPrefixes().Any(sd => pd.Name.ToLower().StartsWith(sd))
+                         where d.SupportedPrefixes().Any(sd => pd.Name?.ToLower().StartsWith(sd) == true)
                          select new { pd, d }).Select(b => new PairInfo { pairedDevice = b.pd, device = b.d, startedListening = false }).ToList();
 
             // Adds one entry per device type that has a stored pairing record, with no Bluetooth
@@ -238,9 +247,9 @@ namespace RALNEVEX.SettingPages
             {
 				ChangeStatus(RALNEVEX.BLEDevices.StatusHandler.Strings.Searching, true);
 
-				// Polls every 700 ms until every entry holds a non-empty serial number, and only
-				// then reports that all were captured.
-				while (pairInfos.Any(x => string.IsNullOrEmpty(x.serialNumber)))
+				// Polls every 700 ms while the page is shown, until every entry holds a non-empty
+				// serial number, and only then reports that all were captured.
+				while (!token.IsCancellationRequested && pairInfos.Any(x => string.IsNullOrEmpty(x.serialNumber)))
 				{
 					foreach (PairInfo x in pairInfos)
 					{

@@ -99,7 +99,7 @@ namespace RALNEVEX.SettingPages
             // Must match the order built below, because the sort commands act only when this flag
             // differs from the requested order.
             IsSortedByLastName = true;
-            if (patientsResponse.Patients != null)
+            if (patientsResponse?.Patients != null)
             {
                 List<PatientsResponse.PatientResponse> orderedPatients = patientsResponse.Patients.OrderBy(x => x.LastName).ToList();
                 if (patientsResponse != null)

@@ -76,7 +76,7 @@ public partial class SelectSitePage : ContentPage, INotifyPropertyChanged
         SitesResponse response = await CRACMethods.SiteRequest(Security.CurrentUser);
 
         // With no list from the server the page stays empty and the spinner stops.
-        if (response.Sites != null)
+        if (response?.Sites != null)
         {
             // Default string ordering, so sites with a null Name come first.
             List<SiteResponse> Sites2 = response.Sites.OrderBy(x => x.Name).ToList();

@@ -78,13 +78,32 @@ public partial class ViewDeviceSerialNumbersPage : ContentPage, INotifyPropertyC
     }
 
     List<PairInfo> pairInfos;
+    CancellationTokenSource listening;
     protected override async void OnAppearing()
     {
         // Bindings in the XAML resolve against this page's own properties.
         BindingContext = this;
-        // Runs on a background thread so the page appears without waiting for the scan.
-        Task.Run(() => StartListeningForSerialNumbers());
         base.OnAppearing();
+        listening = new CancellationTokenSource();
+        try
+        {
+            // Awaited on the UI thread, where the list and the indicator are bound; the page has
+            // already appeared.
+            await StartListeningForSerialNumbers(listening.Token);
+        }
+        catch (Exception ex)
+        {
+            VSAppCenter.TrackError(ex, new Dictionary<string, string>());
+            ShowActivityIndicator = false;
+            await ChangeStatus(ex.Message, false);
+        }
+    }
+
+    protected override void OnDisappearing()
+    {
+        base.OnDisappearing();
+        // Polling stops with the page; the next appearance starts it again.
+        listening.Cancel();
     }
 
     private ObservableCollection<ViewData> _LVViewData;
@@ -112,7 +131,7 @@ public partial class ViewDeviceSerialNumbersPage : ContentPage, INotifyPropertyC
         }
     }
 
-    public async Task StartListeningForSerialNumbers()
+    public async Task StartListeningForSerialNumbers(CancellationToken token)
     {
         await ChangeStatus(StatusHandler.Strings.Initializing, false);
 
@@ -139,7 +158,7 @@ public partial class ViewDeviceSerialNumbersPage : ContentPage, INotifyPropertyC
         // types yields two entries.
         pairInfos = pairedDevices.SelectMany(pd => devices, (pd, d) 
             => new { pd, d })
-            .Where(x => x.d.SupportedPrefixes().Any(sd => x.pd.Name.ToLower().StartsWith(sd)))
+            .Where(x => x.d.SupportedPrefixes().Any(sd => x.pd.Name?.ToLower().StartsWith(sd) == true))
             .Select(x => new PairInfo { pairedDevice = x.pd, device = x.d, startedListening = false }).ToList();
 
         // Device types with a stored pairing record get an entry with no paired device, so the
@@ -151,9 +170,9 @@ public partial class ViewDeviceSerialNumbersPage : ContentPage, INotifyPropertyC
         {
             await ChangeStatus(StatusHandler.Strings.Searching, true);
 
-            // Keeps polling while any entry lacks a serial number, so it finishes only after every
-            // matched device has reported one.
-            while (pairInfos.Any(x => String.IsNullOrEmpty(x.serialNumber)))
+            // Keeps polling while the page is shown and any entry lacks a serial number, so it
+            // finishes only after every matched device has reported one.
+            while (!token.IsCancellationRequested && pairInfos.Any(x => String.IsNullOrEmpty(x.serialNumber)))
             {
                 foreach (PairInfo p in pairInfos)
                 {

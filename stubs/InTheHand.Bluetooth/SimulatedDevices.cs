@@ -13,8 +13,8 @@
 //     "advertiseIntervalMs": 500,              optional, default 500
 //     "devices": [                             the top level may also be just this list
 //       {
-//         "name": "Generic Meter 01",           advertised name
-//         "id": "SIM-0001",                     optional, default the name; BluetoothDevice.Id
+//         "name": "Generic Meter 01",           advertised name; optional, absent = a device with no name
+//         "id": "SIM-0001",                     optional, default the name (one of the two is needed); BluetoothDevice.Id
 //         "paired": false,                      optional; listed by GetPairedDevicesAsync from the start
 //         "advertise": true,                    optional; false = found only via paired list / RequestDeviceAsync
 //         "idleDisconnectMs": 1500,             optional, default 1500; 0 = never drops the link
@@ -170,11 +170,11 @@ namespace InTheHand.Bluetooth
         {
             var device = new SimDevice();
             device.Name = GetString(json, "name", null);
-            if (device.Name == null)
-            {
-                throw new FormatException("BLE devices: a device has no \"name\".");
-            }
             device.Id = GetString(json, "id", device.Name);
+            if (device.Id == null)
+            {
+                throw new FormatException("BLE devices: a device has neither \"name\" nor \"id\".");
+            }
             device.Paired = GetBool(json, "paired", false);
             device.Advertise = GetBool(json, "advertise", true);
             device.IdleDisconnectMs = json.TryGetProperty("idleDisconnectMs", out var idle) ? idle.GetInt32() : DefaultIdleDisconnectMs;

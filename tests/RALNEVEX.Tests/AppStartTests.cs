@@ -98,7 +98,14 @@ namespace RALNEVEX.Tests
             var app = TestPlatform.StartApp();
             app.Js("ShowPairing");
             Assert.IsType<GarvaRex.PairDevicesPage>(app.TopPage);
-            Assert.Contains("Pair Device", app.Show());
+            int PairButtons() => app.Show().Split('\n').Count(l => l.Trim() == "button: Pair Device");
+            Assert.Equal(Devices.listOfDevices.Count, PairButtons());
+
+            // a page over it and back: every meter is in pairing mode again
+            app.Run(() => app.TopPage.Navigation.PushAsync(new ContentPage()));
+            app.Back();
+            Assert.IsType<GarvaRex.PairDevicesPage>(app.TopPage);
+            TestPlatform.WaitFor(() => PairButtons() == Devices.listOfDevices.Count);
             app.Back();
             Assert.IsType<WebViewTest>(app.TopPage);
         }

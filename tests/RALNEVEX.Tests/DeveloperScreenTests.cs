@@ -29,8 +29,8 @@ namespace RALNEVEX.Tests
         }
 
         /// <summary>
-        /// These screens listen to every advertisement for as long as the process runs: the
-        /// other tests' meters are theirs again.
+        /// A screen still shown listens to every advertisement: the other tests' meters are theirs
+        /// again.
         /// </summary>
         static void End()
         {
@@ -48,6 +48,7 @@ namespace RALNEVEX.Tests
                 var app = TestPlatform.StartApp("TestPage");
                 var page = (TestPage)app.TopPage;
                 TestPlatform.WaitFor(() => page.deviceSerialNumber == "OTVF0002345" && page.waitingForACK && page.actionQueue.Count == 3);
+                TestPlatform.AssertNoGateOverflow();
             }
             finally { End(); }
         }
@@ -62,6 +63,11 @@ namespace RALNEVEX.Tests
             {
                 TestPlatform.StartApp("GarvaRex.StandaloneTest");
                 TestPlatform.WaitFor(() => Dal.BraviFenTS42BStore.GetAll().Count == 2);
+
+                // the thermometer again, with a reading of 2024-03-07: a new link, its own characteristic
+                SimulatedDevices.Load(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "devices", "ts42b.json")).Replace("00 03 06 00 00 00 07 0F", "00 03 07 00 00 00 07 0F"));
+                TestPlatform.WaitFor(() => Dal.BraviFenTS42BStore.GetAll().Count == 3);
+                TestPlatform.AssertNoGateOverflow();
             }
             finally { End(); }
         }
@@ -69,12 +75,24 @@ namespace RALNEVEX.Tests
         [Fact]
         public void StandaloneTest2_LogsADecodedPulseOximeterMeasurement()
         {
-            LoadPaired("md300.json");
+            LoadPaired("md300.json", "bravifen51_102.json");
             try
             {
                 var app = TestPlatform.StartApp("GarvaRex.StandaloneTest2");
+                var page = app.TopPage;
+                string Log() => app.Run(() => page.FindByName<Label>("aLabel").Text);
                 TestPlatform.WaitFor(() => app.Show().Contains("found md300"));
-                TestPlatform.WaitFor(() => app.Run(() => app.TopPage.FindByName<Label>("aLabel").Text).Contains("Recieved Reponse: 97 70"));
+                TestPlatform.WaitFor(() => Log().Contains("Recieved Reponse: 97 70"));
+                TestPlatform.WaitFor(() => Log().Contains("Recieved Reponse: 70.5"), 30);
+                TestPlatform.AssertNoGateOverflow();
+
+                // left, the page connects to no meter any more
+                app.Back();
+                Thread.Sleep(500);
+                var found = Log().Split("found md300").Length;
+                LoadPaired("md300.json");
+                Thread.Sleep(1500);
+                Assert.Equal(found, Log().Split("found md300").Length);
             }
             finally { End(); }
         }

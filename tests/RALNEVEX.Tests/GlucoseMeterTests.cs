@@ -53,6 +53,7 @@ namespace RALNEVEX.Tests
         {
             var m = Models[type];
             Start(m, MeterJson(m));
+            TestPlatform.WatchLists(app);
             Pair(m);
             Assert.Single(PairedRecords(m));
 
@@ -74,6 +75,8 @@ namespace RALNEVEX.Tests
                 sent.Select(r => (r.CaptureDateTime, Convert.ToInt64(r.Values["Glucose"]))).OrderBy(r => r.CaptureDateTime));
             if (type != "ForaPremiumV10")
                 Assert.All(sent, r => Assert.Equal(rows.Single(x => x.CaptureDateTime == r.CaptureDateTime).RawData, r.RawData));
+            TestPlatform.AssertListsChangedOnTheUiThread();
+            TestPlatform.AssertNoGateOverflow();
         }
 
         // ---- Fora: pairing again, the same readings again, a reading the server refuses ----
@@ -120,6 +123,39 @@ namespace RALNEVEX.Tests
             WaitUploaded(m, serial, 2);
             Assert.All(Sent(m, serial), r => Assert.Equal((171, 0), (r.PatientID, r.SentPatientID)));
             Assert.Contains(TestPlatform.Portal.Logs, l => l.SerialNumber == serial && l.PatientId == 171);
+        }
+
+        [Fact]
+        public void Fora_ALinkDroppedWhileWaitingForAReply_LeavesTheNextSessionItsReplies()
+        {
+            var m = Models["ForaPremiumV10"];
+            const string serial = "12345678F0000005";
+            var json = MeterJson(m).Replace("51 27 EF CD AB 90 A5 14", "51 27 05 00 00 F0 A5 12");
+            Start(m, json.Replace("{ \"write\": \"51 2B 00 00 00 00 A3 1F\", \"notify\": [ \"51 2B 02 00 00 00 A5 23\" ] },", "")); // the count never comes
+            lock (dbLock) Conn.Insert(new BLEPairedDevice { bleDeviceType = m.Type, DeviceType = "Glucose Meter" });
+            Capture("171");
+            TestPlatform.WaitFor(() => panel.Sessions == 1);
+
+            panel.Dispose();
+            panel = new MeterPanel(app, app.Run(() => Devices.listOfDevices.Single(v => v.GetType().FullName == $"RALNEVEX.BLEDevices.{m.Type}.DeviceView")), json);
+            panel.SwitchOn();
+            WaitUploaded(m, serial, 2);
+        }
+
+        [Fact]
+        public void Fora_ReadsPastRecord230_WhereTheCommandsChecksumWraps()
+        {
+            var m = Models["ForaPremiumV10"];
+            const string serial = "12345678F0000006";
+            // 231 records: record 230 (checksums 00 and FF) is 105 mg/dL on 2024-03-05, every other one 98 on 2024-03-06.
+            Start(m, MeterJson(m).Replace("51 27 EF CD AB 90 A5 14", "51 27 06 00 00 F0 A5 13").Replace("51 2B 02 00 00 00 A5 23", "51 2B E7 00 00 00 A5 08")
+                .Replace("51 26 00 00 00 00 A3 1A", "51 26 E6 00 00 00 A3 00").Replace("51 25 00 00 00 00 A3 19", "51 25 E6 00 00 00 A3 FF")
+                .Replace("\"write\": \"51 26 01 00 00 00 A3 1B\"", "\"write\": \"51 26\"").Replace("\"write\": \"51 25 01 00 00 00 A3 1A\"", "\"write\": \"51 25\""));
+            lock (dbLock) Conn.Insert(new BLEPairedDevice { bleDeviceType = m.Type, DeviceType = "Glucose Meter" });
+            Capture("171");
+            WaitUploaded(m, serial, 2);
+            Assert.Equal(new[] { (105, "2024-03-05 08:30:00"), (98, "2024-03-06 07:15:00") },
+                Rows(m, serial).Select(r => (r.Glucose, r.CaptureDateTime)).OrderBy(r => r.CaptureDateTime));
         }
 
         // ---- TrueMetrix and ReliOn decoding: length, flags, the meter's time ----

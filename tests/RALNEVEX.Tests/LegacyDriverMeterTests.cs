@@ -21,6 +21,7 @@ namespace RALNEVEX.Tests
         public void OneTouch_PairsCapturesStoresOnceAndUploads()
         {
             var app = MeterSession.Start<OneTouch>("onetouch.json");
+            TestPlatform.WatchLists(app);
             int Uploaded() => TestPlatform.Portal.Readings.Count(r => r.Route == "onetouch" && r.SerialNumber == "OTVF0002345");
             var before = Uploaded();
             try
@@ -32,6 +33,19 @@ namespace RALNEVEX.Tests
                 AssertUploadedOnce(OneTouchStore.GetAll(), r => r.Glucose + "@" + r.CaptureDateTime + "#" + r.SerialNumber,
                     "105@2024-03-05 08:30:00#OTVF0002345", "98@2024-03-06 07:15:00#OTVF0002345");
                 Assert.Equal(before + 2, Uploaded());
+                TestPlatform.AssertListsChangedOnTheUiThread();
+                TestPlatform.AssertNoGateOverflow();
+            }
+            finally { MeterSession.End(app); }
+        }
+
+        [Fact]
+        public void OneTouch_PairedOnThePhoneBesideADeviceWithoutAName_Captures()
+        {
+            var app = MeterSession.Start<OneTouch>("onetouch.json", json => json.Replace("\"devices\": [", "\"devices\": [ { \"id\": \"SIM-NO-NAME\", \"paired\": true, \"advertise\": false },"));
+            try
+            {
+                MeterSession.Capture(app, "onetouch", 2);
             }
             finally { MeterSession.End(app); }
         }
@@ -54,6 +68,7 @@ namespace RALNEVEX.Tests
         public void Omron_PairsCapturesStoresOnceAndUploads()
         {
             var app = MeterSession.Start<Omron>("omron.json");
+            TestPlatform.WatchLists(app);
             try
             {
                 MeterSession.Pair(app, "OMRON BP7450 and BP7250", "OmronBP7450");
@@ -61,6 +76,8 @@ namespace RALNEVEX.Tests
                 TestPlatform.WaitFor(() => OmronStore.GetAll().All(r => r.IsUploaded));
                 AssertUploadedOnce(OmronStore.GetAll(), r => r.Systolic + "/" + r.Diastolic + " " + r.PulseRate + "@" + r.CaptureDateTime,
                     "120/80 70@2024-03-05 08:30:00", "118/76 65@2024-03-06 07:15:00");
+                TestPlatform.WaitFor(() => app.Run(() => ((dynamic)Devices.listOfDevices.Single(v => v is BLEDevices.OmronBP7450.DeviceView)).LVViewData.Count == 0));
+                TestPlatform.AssertListsChangedOnTheUiThread();
             }
             finally { MeterSession.End(app); }
         }

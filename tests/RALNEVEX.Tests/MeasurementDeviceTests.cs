@@ -37,6 +37,7 @@ namespace RALNEVEX.Tests
         public void PairsOnThePairingPage_ThenCapturesStoresAndUploadsEachReadingOnce(Type model, string file, string panel, string first, string second)
         {
             var app = TestPlatform.StartApp();
+            TestPlatform.WatchLists(app);
             using var meter = new Meter(app, model, model.Name + "-PAIR");
             var sim = FromFile(file, meter.Serial);
             SimulatedDevices.Load(sim.ToJsonString());
@@ -51,6 +52,8 @@ namespace RALNEVEX.Tests
             Assert.Equal(new[] { first, second }, meter.Stored());
             Assert.Equal(new[] { first, second }, meter.Uploaded());
             Assert.Equal(new[] { "2024-03-05 08:30:00", "2024-03-06 07:15:00" }, meter.Listed.Select(x => (string)x.CaptureDateTime).Order());
+            TestPlatform.AssertListsChangedOnTheUiThread();
+            TestPlatform.AssertNoGateOverflow();
         }
 
         [Fact]
@@ -66,6 +69,19 @@ namespace RALNEVEX.Tests
                 "00 00 03 DA 00"), 2);                                         // 98.6 takes the next
             Assert.Equal(new[] { "2024-03-05 08:30:00 Value=36.6 Source=Head Unit=Celsius", "2024-03-06 07:15:00 Value=98.6 Source=Ear Unit=Fahrenheit" }, meter.Stored());
             Assert.Equal(new[] { "36.6°C", "98.6°F" }, meter.Listed.Select(x => (string)x.dTemperature));
+        }
+
+        [Fact]
+        public void Thermometer_ForgetsATimeStampWithoutItsTemperatureWhenTheLinkDrops()
+        {
+            using var meter = Paired(typeof(BraviFenTS42B), "TS42B-DROP");
+            meter.Capture(Sim("TS42B", meter.Serial, "0000FFB0-0000-1000-8000-00805f9b34fb", "0000FFB2-0000-1000-8000-00805f9b34fb",
+                "00 00 00 18 00 00 00 03 05 00 00 00 08 1E 00 00 00 01 02 00"), 0); // 2024-03-05 08:30, no temperature
+            TestPlatform.WaitFor(() => meter.Statuses.Contains(StatusHandler.Strings.Disconnected.Value));
+            meter.Capture(Sim("TS42B", meter.Serial, "0000FFB0-0000-1000-8000-00805f9b34fb", "0000FFB2-0000-1000-8000-00805f9b34fb",
+                "00 00 00 18 00 00 00 03 06 00 00 00 07 0F 00 00 00 01 01 00",   // 2024-03-06 07:15
+                "00 00 01 73 00"), 1);                                           // 37.1
+            Assert.Equal(new[] { "2024-03-06 07:15:00 Value=37.1 Source=Ear Unit=Celsius" }, meter.Stored());
         }
 
         [Fact]

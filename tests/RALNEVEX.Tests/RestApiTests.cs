@@ -79,6 +79,11 @@ namespace RALNEVEX.Tests
             Assert.Equal(("1234567890ABCDEF", 171, 1, "MC-0171"), (log.SerialNumber, log.PatientId, log.SiteId, log.PatientVisibleId));
 
             Assert.False(await CRACMethods.LogToHome(Reading("NOT-ASSIGNED-1", 0), "http://x/api/v10/ForaPremiumV10"));
+
+            // the reading's patient is refused: not logged under the device's assignment (171) instead
+            var logs = TestPlatform.Portal.Logs.Count;
+            Assert.False(await CRACMethods.LogToHome(Reading("1234567890ABCDEF", 9999), "http://x/api/v10/ForaPremiumV10"));
+            Assert.Equal(logs, TestPlatform.Portal.Logs.Count);
         }
 
         [Fact]

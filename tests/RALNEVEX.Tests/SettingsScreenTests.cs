@@ -92,6 +92,30 @@ namespace RALNEVEX.Tests
             Assert.Equal("Assign Devices to Smith, Alice (MC-0171)", app.TopPage.Title);
         }
 
+        [Fact]
+        public void SelectPatient_AFailedPatientRequestLeavesTheListEmptyAndStopsTheSpinner()
+        {
+            var app = TestPlatform.StartApp("SettingPages.LoginPage");
+            SignIn(app, "nurse", "nurse-pass");
+            WaitForScreen(app, "row: Main Clinic");
+            var key = Application.Current.Resources["SOEAppDeveloperKey"];
+            try
+            {
+                // the portal refuses the app from now on
+                Application.Current.Resources["SOEAppDeveloperKey"] = "not the key";
+                typeof(Security).GetProperty(nameof(Security.SOAuthJWTToken)).SetValue(null, null);
+                app.Select("Main Clinic");
+                WaitForPage<SettingPages.SelectPatientPage>(app);
+                var page = (SettingPages.SelectPatientPage)app.TopPage;
+                TestPlatform.WaitFor(() => !page.ShowActivityIndicator, 10);
+                Assert.DoesNotContain("row: ", app.Show());
+            }
+            finally
+            {
+                Application.Current.Resources["SOEAppDeveloperKey"] = key;
+            }
+        }
+
         // ---- assignment ----
 
         [Fact]
@@ -301,8 +325,37 @@ namespace RALNEVEX.Tests
                 TestPlatform.WaitFor(() => BLEPairedDeviceStore.HasItemWithBLEDeviceType("OmronBP7450"));
                 app.Back();
                 app.Tap("View Device Serial Number");
-                Assert.IsType<SettingPages.ViewDeviceSerialNumbersPage>(app.TopPage);
+                var page = Assert.IsType<SettingPages.ViewDeviceSerialNumbersPage>(app.TopPage);
+                var offTheUiThread = 0;
+                app.Run(() => page.LVViewData.CollectionChanged += (s, e) => { if (!MainThread.IsMainThread) offTheUiThread++; });
                 WaitForScreen(app, "| " + OmronSerial);
+                Assert.Equal(0, offTheUiThread);
+            }
+            finally
+            {
+                Unpair();
+            }
+        }
+
+        [Fact]
+        public void ViewSerialNumbers_StopsLookingOnceLeft()
+        {
+            Unpair();
+            BLEPairedDeviceStore.SaveChanges(new BLEPairedDevice { bleDeviceType = "OmronBP7450", DeviceType = "Blood Pressure" });
+            var omron = Devices.listOfDevices.Single(v => v is BLEDevices.OmronBP7450.DeviceView);
+            var device = typeof(BLEDevices.OmronBP7450.DeviceView).GetField("device", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(omron);
+            device.GetType().GetProperty("deviceSerialNumber").SetValue(device, null); // as at a fresh start: the meter not seen yet
+            try
+            {
+                var app = TestPlatform.StartApp("SettingPages.ViewDeviceSerialNumbersPage");
+                WaitForScreen(app, "label: Waiting/Searching");
+                var page = (SettingPages.ViewDeviceSerialNumbersPage)app.TopPage;
+                app.Back();
+
+                SimulatedDevices.LoadFile(Path.Combine(AppContext.BaseDirectory, "devices", "omron.json"));
+                TestPlatform.WaitFor(() => ((BLEDevices.IBLEDevice)omron).GetSerialNumber() == OmronSerial);
+                Thread.Sleep(1500); // two passes of the page's polling
+                Assert.Empty(page.LVViewData);
             }
             finally
             {

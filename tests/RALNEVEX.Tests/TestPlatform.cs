@@ -20,6 +20,7 @@ namespace RALNEVEX.Tests
 
         static string CreateDataFolder()
         {
+            TaskScheduler.UnobservedTaskException += (s, e) => unobserved.Enqueue(e.Exception);
             var folder = Path.Combine(Path.GetTempPath(), "ralnevex-tests-" + Guid.NewGuid().ToString("N"));
             HostPlatform.Setup();
             HostPlatform.UseDataFolder(folder);
@@ -47,6 +48,38 @@ namespace RALNEVEX.Tests
             SettingsStore.SaveChanges(new Settings { SOEURL = url });
             return HostSession.Start(DataFolder, pageClass);
         }
+
+        static readonly System.Collections.Concurrent.ConcurrentQueue<AggregateException> unobserved = new();
+
+        /// <summary>
+        /// Fails if a session's gate was released past its count in a task that nobody awaits:
+        /// such a task's exception shows only once the task is collected.
+        /// </summary>
+        public static void AssertNoGateOverflow()
+        {
+            for (int i = 0; i < 2; i++) { GC.Collect(); GC.WaitForPendingFinalizers(); }
+            Assert.DoesNotContain(unobserved, e => e.InnerExceptions.Any(x => x is SemaphoreFullException));
+        }
+
+        static readonly HashSet<object> watchedLists = new();
+        static int listChangesOffTheUiThread;
+
+        /// <summary>
+        /// Watches every meter panel's list of readings (bound to the page) from now on.
+        /// </summary>
+        public static void WatchLists(HostSession app) => app.Run(() =>
+        {
+            Interlocked.Exchange(ref listChangesOffTheUiThread, 0);
+            foreach (dynamic view in Devices.listOfDevices)
+            {
+                var list = (System.Collections.Specialized.INotifyCollectionChanged)view.LVViewData;
+                if (watchedLists.Add(list))
+                    list.CollectionChanged += (s, e) => { if (!MainThread.IsMainThread) Interlocked.Increment(ref listChangesOffTheUiThread); };
+            }
+        });
+
+        /// <summary>Fails if a watched list changed off the UI thread.</summary>
+        public static void AssertListsChangedOnTheUiThread() => Assert.Equal(0, listChangesOffTheUiThread);
 
         /// <summary>
         /// Polls until the condition holds, or fails after the timeout.

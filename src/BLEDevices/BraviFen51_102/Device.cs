@@ -124,61 +124,53 @@ namespace RALNEVEX.BLEDevices.BraviFen51_102
         }
         async Task SemaphoreRejectTasksUntilMainCompleteHandler(Func<Task> aTask)
         {
-            try
+            UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " is requesting");
+            // This semaphore guards the CurrentCount test together with the wait on
+            // semaphoreMain, so two connection events cannot both see a free count and both
+            // enter.
+            await semaphoreRejectTasksUntilComplete.WaitAsync();
+
+            // When a main task is already running, a new connection event is rejected rather
+            // than queued, so only one GATT sequence runs at a time.
+            if (semaphoreMain.CurrentCount != 0)
             {
-                UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " is requesting");
-                // This semaphore guards the CurrentCount test together with the wait on
-                // semaphoreMain, so two connection events cannot both see a free count and both
-                // enter.
-                await semaphoreRejectTasksUntilComplete.WaitAsync();
-
-                // When a main task is already running, a new connection event is rejected rather
-                // than queued, so only one GATT sequence runs at a time.
-                if (semaphoreMain.CurrentCount != 0)
+                try
                 {
-                    try
-                    {
-                        UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " is trying to enter");
-                        await semaphoreMain.WaitAsync();
-                        semaphoreRejectTasksUntilComplete.Release();
-                        continueAfterSafeWait = true;
-
-                        UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " has entered");
-                        using (semaphoreCancellationTokenSource = new CancellationTokenSource())
-                        {
-                            var completionSource = new TaskCompletionSource<object>();
-                            // A disconnect cancels this token. That completes WhenAny even if the
-                            // GATT calls never return, so semaphoreMain is released in the finally
-                            // block. It also makes SafeWait report false.
-                            semaphoreCancellationTokenSource.Token.Register(() =>
-                            {
-                                completionSource.TrySetCanceled();
-                                continueAfterSafeWait = false;
-
-                            });
-                            // Only the first of the task and the cancellation is awaited. A task
-                            // still running after a disconnect is abandoned, not awaited.
-                            await Task.WhenAny(aTask(), completionSource.Task);
-                        }
-                        UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " has completed");
-                        return;
-                    }
-                    finally
-                    {
-                        semaphoreMain.Release();
-                        UiLogger.Log("semaphore main released");
-                    }
-                }
-                else
-                {
-                    UiLogger.Log("ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " being rejected for processing");
+                    UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " is trying to enter");
+                    await semaphoreMain.WaitAsync();
                     semaphoreRejectTasksUntilComplete.Release();
+                    continueAfterSafeWait = true;
+
+                    UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " has entered");
+                    using (semaphoreCancellationTokenSource = new CancellationTokenSource())
+                    {
+                        var completionSource = new TaskCompletionSource<object>();
+                        // A disconnect cancels this token. That completes WhenAny even if the
+                        // GATT calls never return, so semaphoreMain is released in the finally
+                        // block. It also makes SafeWait report false.
+                        semaphoreCancellationTokenSource.Token.Register(() =>
+                        {
+                            completionSource.TrySetCanceled();
+                            continueAfterSafeWait = false;
+
+                        });
+                        // Only the first of the task and the cancellation is awaited. A task
+                        // still running after a disconnect is abandoned, not awaited.
+                        await Task.WhenAny(aTask(), completionSource.Task);
+                    }
+                    UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " has completed");
+                    return;
+                }
+                finally
+                {
+                    semaphoreMain.Release();
+                    UiLogger.Log("semaphore main released");
                 }
             }
-            finally
+            else
             {
+                UiLogger.Log("ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " being rejected for processing");
                 semaphoreRejectTasksUntilComplete.Release();
-                UiLogger.Log("final semaphore release");
             }
         }
         private bool didit;

@@ -93,40 +93,43 @@ public partial class DeviceView : ContentView, IBLEDevice
 
     public void AddCapturedViewData(ViewData x, bool isInitialLoad)
     {
-        lock (LVViewDataLock)
+        MainThread.BeginInvokeOnMainThread(() =>
         {
-            // Readings are keyed by CaptureDateTime alone, so a second reading with the same
-            // timestamp string is ignored even if its weight differs.
-            if (LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime) == false)
+            lock (LVViewDataLock)
             {
-                // On the initial load the reading is shown even though it already exists in the
-                // store; for live readings it is shown only when the store did not already hold
-                // that date.
-                var isNewUploadRequired = isInitialLoad;
+                // Readings are keyed by CaptureDateTime alone, so a second reading with the same
+                // timestamp string is ignored even if its weight differs.
+                if (LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime) == false)
+                {
+                    // On the initial load the reading is shown even though it already exists in the
+                    // store; for live readings it is shown only when the store did not already hold
+                    // that date.
+                    var isNewUploadRequired = isInitialLoad;
 
-                var dataToSave = new global::RALNEVEX.DataModels.Models.BraviFen51_102
-                {
-                    Weight = x.Weight,
-                    isLBS = x.isLBS,
-                    CaptureDateTime = x.CaptureDateTime,
-                    SerialNumber = x.SerialNumber,
-                    PatientID = x.PatientID
-                };
-                // The store check keeps a reading that is re-sent after a reconnect from being
-                // saved twice and, outside the initial load, from reappearing in the list.
-                if(Dal.BraviFen51_102Store.HasItemWithDate(dataToSave) == false)
-                {
-                    Dal.BraviFen51_102Store.SaveChanges(dataToSave);
-                    isNewUploadRequired = true;
-                }
+                    var dataToSave = new global::RALNEVEX.DataModels.Models.BraviFen51_102
+                    {
+                        Weight = x.Weight,
+                        isLBS = x.isLBS,
+                        CaptureDateTime = x.CaptureDateTime,
+                        SerialNumber = x.SerialNumber,
+                        PatientID = x.PatientID
+                    };
+                    // The store check keeps a reading that is re-sent after a reconnect from being
+                    // saved twice and, outside the initial load, from reappearing in the list.
+                    if(Dal.BraviFen51_102Store.HasItemWithDate(dataToSave) == false)
+                    {
+                        Dal.BraviFen51_102Store.SaveChanges(dataToSave);
+                        isNewUploadRequired = true;
+                    }
                 
-                if(isNewUploadRequired)
-                {
-                    LVViewData.Add(x);
-                    OnPropertyChanged("LVViewData");
+                    if(isNewUploadRequired)
+                    {
+                        LVViewData.Add(x);
+                        OnPropertyChanged("LVViewData");
+                    }
                 }
             }
-        }
+        });
     }
 
     private bool _IsConnectFrameVisible { get; set; }
@@ -215,20 +218,22 @@ public partial class DeviceView : ContentView, IBLEDevice
 
     public void RemoveCapturedValue(global::RALNEVEX.DataModels.Models.BraviFen51_102 y)
     {
-        // Called from the upload loop on a background thread, so it takes the same lock as
-        // AddCapturedViewData to keep the check-then-change steps on the collection from
-        // interleaving.
-        lock (LVViewDataLock)
+        MainThread.BeginInvokeOnMainThread(() =>
         {
-            // Matching uses date, weight and unit together, so a row whose shown values differ
-            // from the stored record stays in the list.
-            ViewData itemToRemove = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime && x.Weight == y.Weight && x.isLBS == y.isLBS).FirstOrDefault();
-            if (itemToRemove != null)
+            // Called from the upload loop on a background thread, so the change is posted to the
+            // UI thread, where the list is bound; it takes the same lock as AddCapturedViewData.
+            lock (LVViewDataLock)
             {
-                LVViewData.Remove(itemToRemove);
-                OnPropertyChanged("LVViewData");
-            }
-        }   
+                // Matching uses date, weight and unit together, so a row whose shown values differ
+                // from the stored record stays in the list.
+                ViewData itemToRemove = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime && x.Weight == y.Weight && x.isLBS == y.isLBS).FirstOrDefault();
+                if (itemToRemove != null)
+                {
+                    LVViewData.Remove(itemToRemove);
+                    OnPropertyChanged("LVViewData");
+                }
+            }   
+        });
     }
 
     bool stopUploadProcess;

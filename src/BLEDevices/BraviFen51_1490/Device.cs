@@ -131,75 +131,65 @@ namespace RALNEVEX.BLEDevices.BraviFen51_1490
         private async Task SemaphoreRejectTasksUntilMainCompleteHandler(Func<Task> aTask)
         {
             //try to enter into semaphoreRejectTasksUntilComplete
-            try
+            UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " is requesting", true);
+            await semaphoreRejectTasksUntilComplete.WaitAsync();
+
+            //if it hasn't completed, this will attempt to enter main
+            if (semaphoreMain.CurrentCount != 0)
             {
-                UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " is requesting", true);
-                await semaphoreRejectTasksUntilComplete.WaitAsync();
-
-                //if it hasn't completed, this will attempt to enter main
-                if (semaphoreMain.CurrentCount != 0)
+                try
                 {
-                    try
-                    {
-                        UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " is trying to enter", true);
-                        await semaphoreMain.WaitAsync();
+                    UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " is trying to enter", true);
+                    await semaphoreMain.WaitAsync();
 
 
-                        //allow future Task entry into this handler while running
-                        semaphoreRejectTasksUntilComplete.Release();
-
-                        // This is reset on every entry because a previous disconnect may have set
-                        // it to false.
-                        continueAfterSafeWait = true;
-
-                        UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " has entered", true);
-
-                        using (semaphoreCancellationTokenSource = new CancellationTokenSource())
-                        {
-                            //this makes an empty Task that is triggered to complete on Cancelattion Request,
-                            //this prevents WhenAny from blocking later in the code
-                            var completionSource = new TaskCompletionSource<object>();
-
-                            // On disconnect, the cancel callback completes the dummy task and
-                            // tells SafeWait callers not to continue. WhenAny then returns even if
-                            // the device work never finishes, so semaphoreMain is still released.
-                            semaphoreCancellationTokenSource.Token.Register(() =>
-                            {
-                                completionSource.TrySetCanceled();
-                                continueAfterSafeWait = false;
-                            });
-
-                            //WhenAny waits for either task to finish, and gets rid of the others
-                            await Task.WhenAny(aTask.Invoke(), completionSource.Task);
-                        }
-
-                        UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " has completed", true);
-                    }
-                    finally
-                    {
-                        //return out of semaphoreMain
-                        semaphoreMain.Release();
-
-                        UiLogger.Log("semaphore main released", true);
-                    }
-                    //all done
-                }
-                else
-                {
-                    UiLogger.Log("ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " being rejected for processing", true);
-                    //else we just reject this task and try to enter again after it is successful
+                    //allow future Task entry into this handler while running
                     semaphoreRejectTasksUntilComplete.Release();
+
+                    // This is reset on every entry because a previous disconnect may have set
+                    // it to false.
+                    continueAfterSafeWait = true;
+
+                    UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " has entered", true);
+
+                    using (semaphoreCancellationTokenSource = new CancellationTokenSource())
+                    {
+                        //this makes an empty Task that is triggered to complete on Cancelattion Request,
+                        //this prevents WhenAny from blocking later in the code
+                        var completionSource = new TaskCompletionSource<object>();
+
+                        // On disconnect, the cancel callback completes the dummy task and
+                        // tells SafeWait callers not to continue. WhenAny then returns even if
+                        // the device work never finishes, so semaphoreMain is still released.
+                        semaphoreCancellationTokenSource.Token.Register(() =>
+                        {
+                            completionSource.TrySetCanceled();
+                            continueAfterSafeWait = false;
+                        });
+
+                        //WhenAny waits for either task to finish, and gets rid of the others
+                        await Task.WhenAny(aTask.Invoke(), completionSource.Task);
+                    }
+
+                    UiLogger.Log("Thread ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " has completed", true);
                 }
+                finally
+                {
+                    //return out of semaphoreMain
+                    semaphoreMain.Release();
 
-
+                    UiLogger.Log("semaphore main released", true);
+                }
+                //all done
             }
-            finally
+            else
             {
+                UiLogger.Log("ID: " + Thread.CurrentThread.ManagedThreadId.ToString() + " being rejected for processing", true);
+                //else we just reject this task and try to enter again after it is successful
                 semaphoreRejectTasksUntilComplete.Release();
-
-                UiLogger.Log("final semaphore release", true);
-
             }
+
+
         }
 
         public override async Task ConnectBLE(BluetoothDevice bleDevice)

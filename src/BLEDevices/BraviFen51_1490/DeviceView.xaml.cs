@@ -134,45 +134,48 @@ namespace RALNEVEX.BLEDevices.BraviFen51_1490
         }
         public void AddCapturedViewData( ViewData x, bool isInitialLoad)
         {
-            lock(LVViewDataLock) //lock for modification to avoid threading issues
+            MainThread.BeginInvokeOnMainThread(() =>
             {
-                // Duplicates are detected by capture time alone, so two readings with the same
-                // CaptureDateTime string but different values count as one and the second is
-                // dropped.
-                if (!LVViewData.Any(y => y.dCaptureDateTime == x.dCaptureDateTime)) // only add data if it doesn't already exist
+                lock(LVViewDataLock) //lock for modification to avoid threading issues
                 {
-                    // On initial load every reading is listed even if it is already stored;
-                    // otherwise a reading is listed only when it is newly saved below.
-                    bool isNew = isInitialLoad;
-                    RALNEVEX.DataModels.Models.BraviFen51_1490 capturedItem = new RALNEVEX.DataModels.Models.BraviFen51_1490()
+                    // Duplicates are detected by capture time alone, so two readings with the same
+                    // CaptureDateTime string but different values count as one and the second is
+                    // dropped.
+                    if (!LVViewData.Any(y => y.dCaptureDateTime == x.dCaptureDateTime)) // only add data if it doesn't already exist
                     {
-                        Systolic = x.Systolic,
-                        Diastolic = x.Diastolic,
-                        PulseRate = x.PulseRate,
-                        UserId = x.UserId,
-                        CaptureDateTime = x.CaptureDateTime,
-                        SerialNumber = x.SerialNumber,
-                        PatientID = x.PatientID
-                    };
+                        // On initial load every reading is listed even if it is already stored;
+                        // otherwise a reading is listed only when it is newly saved below.
+                        bool isNew = isInitialLoad;
+                        RALNEVEX.DataModels.Models.BraviFen51_1490 capturedItem = new RALNEVEX.DataModels.Models.BraviFen51_1490()
+                        {
+                            Systolic = x.Systolic,
+                            Diastolic = x.Diastolic,
+                            PulseRate = x.PulseRate,
+                            UserId = x.UserId,
+                            CaptureDateTime = x.CaptureDateTime,
+                            SerialNumber = x.SerialNumber,
+                            PatientID = x.PatientID
+                        };
 
-                    // The store check keeps a reading that was received again from being saved
-                    // twice and re-queued for upload.
-                    if (!RALNEVEX.Dal.BraviFen51_1490Store.HasItemWithDate(capturedItem))
-                    {
-                        RALNEVEX.Dal.BraviFen51_1490Store.SaveChanges(capturedItem);
-                        //if not intial load mark as new value only if it doesn't already exist and is added
-                        isNew = true;
-                    }
+                        // The store check keeps a reading that was received again from being saved
+                        // twice and re-queued for upload.
+                        if (!RALNEVEX.Dal.BraviFen51_1490Store.HasItemWithDate(capturedItem))
+                        {
+                            RALNEVEX.Dal.BraviFen51_1490Store.SaveChanges(capturedItem);
+                            //if not intial load mark as new value only if it doesn't already exist and is added
+                            isNew = true;
+                        }
 
-                    if( isNew) 
-                    {
-                        LVViewData.Add(x);
-                        OnPropertyChanged(nameof(LVViewData));
-                    }
+                        if( isNew) 
+                        {
+                            LVViewData.Add(x);
+                            OnPropertyChanged(nameof(LVViewData));
+                        }
               
+                    }
                 }
-            }
 
+            });
         }
 
 
@@ -262,24 +265,27 @@ namespace RALNEVEX.BLEDevices.BraviFen51_1490
 
         public void RemoveCapturedValue(RALNEVEX.DataModels.Models.BraviFen51_1490 y)
         {
-            lock (LVViewDataLock) //lock for modification to avoid threading issues
+            MainThread.BeginInvokeOnMainThread(() =>
             {
-                // Matches on capture time, user and the three measurements; SerialNumber and
-                // PatientID are not compared, so the first row with equal values is removed.
-                var searchVal = LVViewData.Where(x =>
-                    x.CaptureDateTime == y.CaptureDateTime &&
-                    x.Systolic == y.Systolic &&
-                    x.UserId == y.UserId &&
-                    x.PulseRate == y.PulseRate &&
-                    x.Diastolic == y.Diastolic
-
-                    ).FirstOrDefault();
-                if (searchVal != null)
+                lock (LVViewDataLock) //lock for modification to avoid threading issues
                 {
-                    LVViewData.Remove(searchVal);
-                   OnPropertyChanged(nameof(LVViewData));
+                    // Matches on capture time, user and the three measurements; SerialNumber and
+                    // PatientID are not compared, so the first row with equal values is removed.
+                    var searchVal = LVViewData.Where(x =>
+                        x.CaptureDateTime == y.CaptureDateTime &&
+                        x.Systolic == y.Systolic &&
+                        x.UserId == y.UserId &&
+                        x.PulseRate == y.PulseRate &&
+                        x.Diastolic == y.Diastolic
+
+                        ).FirstOrDefault();
+                    if (searchVal != null)
+                    {
+                        LVViewData.Remove(searchVal);
+                       OnPropertyChanged(nameof(LVViewData));
+                    }
                 }
-            }
+            });
         }
 
         private Task monitorForUploadTask;
@@ -339,8 +345,8 @@ namespace RALNEVEX.BLEDevices.BraviFen51_1490
             // record twice.
             if (monitorForUploadTask == null)
             {
-                // Runs on a thread pool thread, so list changes from RemoveCapturedValue come from
-                // off the UI thread and rely on LVViewDataLock.
+                // Runs on a thread pool thread, so RemoveCapturedValue posts its list change to the
+                // UI thread.
                 monitorForUploadTask = Task.Run(() => MonitorForUploadTask());
 
             }

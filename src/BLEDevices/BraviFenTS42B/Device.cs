@@ -110,54 +110,45 @@ namespace RALNEVEX.BLEDevices.BraviFenTS42B
         /// <param name="aTask">A task.</param>
         private async Task SemaphoreRejectTasksUntilMainCompleteHandler(Func<Task> aTask)
         {
+            await semaphoreRejectTasksUntilComplete.WaitAsync();
+
+            // If the main lock is already held, the new task is dropped rather than queued, so
+            // only one guarded block runs at a time and later requests are rejected.
+            if (semaphoreMain.CurrentCount == 0)
+            {
+                semaphoreRejectTasksUntilComplete.Release();
+                return;
+            }
             try
             {
-                await semaphoreRejectTasksUntilComplete.WaitAsync();
+                await semaphoreMain.WaitAsync();
+                // The gate is released as soon as the main lock is taken, so callers arriving
+                // later see the main lock held and return.
+                semaphoreRejectTasksUntilComplete.Release();
 
-                // If the main lock is already held, the new task is dropped rather than queued, so
-                // only one guarded block runs at a time and later requests are rejected.
-                if (semaphoreMain.CurrentCount == 0)
+                continueAfterSafeWait = true;
+
+                using (semaphoreCancellationTokenSource = new CancellationTokenSource())
                 {
-                    semaphoreRejectTasksUntilComplete.Release();
-                    return;
-                }
-                try
-                {
-                    await semaphoreMain.WaitAsync();
-                    // The gate is released as soon as the main lock is taken, so callers arriving
-                    // later see the main lock held and return.
-                    semaphoreRejectTasksUntilComplete.Release();
+                    var completionSource = new TaskCompletionSource<object>();
 
-                    continueAfterSafeWait = true;
-
-                    using (semaphoreCancellationTokenSource = new CancellationTokenSource())
+                    // On cancel, the pending wait ends and any SafeWait caller is told not to
+                    // continue. Only the awaiting is stopped; the task itself keeps running.
+                    semaphoreCancellationTokenSource.Token.Register(() =>
                     {
-                        var completionSource = new TaskCompletionSource<object>();
+                        completionSource.TrySetCanceled();
+                        continueAfterSafeWait = false;
+                        return;
+                    });
 
-                        // On cancel, the pending wait ends and any SafeWait caller is told not to
-                        // continue. Only the awaiting is stopped; the task itself keeps running.
-                        semaphoreCancellationTokenSource.Token.Register(() =>
-                        {
-                            completionSource.TrySetCanceled();
-                            continueAfterSafeWait = false;
-                            return;
-                        });
-
-                        // WhenAny returns when either the task finishes or a disconnect cancels
-                        // the token. Faults of the task are not observed here.
-                        await Task.WhenAny(aTask(), completionSource.Task).ConfigureAwait(false);
-                    }
-                }
-                finally
-                {
-                    semaphoreMain.Release();
+                    // WhenAny returns when either the task finishes or a disconnect cancels
+                    // the token. Faults of the task are not observed here.
+                    await Task.WhenAny(aTask(), completionSource.Task).ConfigureAwait(false);
                 }
             }
             finally
             {
-                // This release also runs after the early release on the paths above. On those
-                // paths the semaphore is released twice against a maximum of one, which throws.
-                semaphoreRejectTasksUntilComplete.Release();
+                semaphoreMain.Release();
             }
         }
 
@@ -268,6 +259,9 @@ namespace RALNEVEX.BLEDevices.BraviFenTS42B
         {
             didit = false;
             Connecting = false;
+            // A time stamp whose temperature did not come in this session is not paired with the
+            // next session's temperature.
+            thermometerMeasurements.Clear();
             viewPage.ChangeStatus(StatusHandler.Strings.Disconnected, false);
 
             // In pairing mode, a disconnect counts as a completed pairing. The record is written

@@ -60,40 +60,43 @@ namespace RALNEVEX.BLEDevices.BraviFenTS42B
 
         public void AddCapturedViewData(ViewData x, bool isInitialLoad)
         {
-            lock (LVViewDataLock)
+            MainThread.BeginInvokeOnMainThread(() =>
             {
-                // Readings are keyed by CaptureDateTime alone, so a second reading with the same
-                // timestamp string is dropped from the list even if its value or source differs.
-                if (!LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime))
+                lock (LVViewDataLock)
                 {
-                    // On initial load the reading comes from the store, so it is listed even
-                    // though HasItemWithDate finds it there; otherwise it is listed only when it
-                    // was newly saved here, so a live reading already in the store is not shown
-                    // twice.
-                    bool shouldSave = isInitialLoad;
-                    DataModels.Models.BraviFenTS42B m = new()
+                    // Readings are keyed by CaptureDateTime alone, so a second reading with the same
+                    // timestamp string is dropped from the list even if its value or source differs.
+                    if (!LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime))
                     {
-                        Value = x.Temperature,
-                        Source = x.Source,
-                        Unit = x.Unit,
-                        CaptureDateTime = x.CaptureDateTime,
-                        SerialNumber = x.SerialNumber,
-                        PatientID = x.PatientID
-                    };
-                    // The store check runs on every call, including initial load, so a reading is
-                    // written at most once whichever path brings it in.
-                    if (!Dal.BraviFenTS42BStore.HasItemWithDate(m))
-                    {
-                        Dal.BraviFenTS42BStore.SaveChanges(m);
-                        shouldSave = true;
-                    }
-                    if (shouldSave)
-                    {
-                        LVViewData.Add(x);
-                        OnPropertyChanged(nameof(LVViewData));
+                        // On initial load the reading comes from the store, so it is listed even
+                        // though HasItemWithDate finds it there; otherwise it is listed only when it
+                        // was newly saved here, so a live reading already in the store is not shown
+                        // twice.
+                        bool shouldSave = isInitialLoad;
+                        DataModels.Models.BraviFenTS42B m = new()
+                        {
+                            Value = x.Temperature,
+                            Source = x.Source,
+                            Unit = x.Unit,
+                            CaptureDateTime = x.CaptureDateTime,
+                            SerialNumber = x.SerialNumber,
+                            PatientID = x.PatientID
+                        };
+                        // The store check runs on every call, including initial load, so a reading is
+                        // written at most once whichever path brings it in.
+                        if (!Dal.BraviFenTS42BStore.HasItemWithDate(m))
+                        {
+                            Dal.BraviFenTS42BStore.SaveChanges(m);
+                            shouldSave = true;
+                        }
+                        if (shouldSave)
+                        {
+                            LVViewData.Add(x);
+                            OnPropertyChanged(nameof(LVViewData));
+                        }
                     }
                 }
-            }
+            });
         }
         private bool _IsConnectFrameVisible { get; set; }
         public bool IsConnectFrameVisible
@@ -232,17 +235,20 @@ namespace RALNEVEX.BLEDevices.BraviFenTS42B
 
         public void RemoveCapturedValue(DataModels.Models.BraviFenTS42B y)
         {
-            lock (LVViewDataLock)
+            MainThread.BeginInvokeOnMainThread(() =>
             {
-                // Matching on timestamp, value, source and unit ties the removal to the uploaded
-                // record; when no row matches (already removed or never listed) nothing happens.
-                var x = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime && x.Temperature == y.Value && x.Source == y.Source && x.Unit == y.Unit).FirstOrDefault();
-                if (x != null)
+                lock (LVViewDataLock)
                 {
-                    LVViewData.Remove(x);
-                    OnPropertyChanged(nameof(LVViewData));
+                    // Matching on timestamp, value, source and unit ties the removal to the uploaded
+                    // record; when no row matches (already removed or never listed) nothing happens.
+                    var x = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime && x.Temperature == y.Value && x.Source == y.Source && x.Unit == y.Unit).FirstOrDefault();
+                    if (x != null)
+                    {
+                        LVViewData.Remove(x);
+                        OnPropertyChanged(nameof(LVViewData));
+                    }
                 }
-            }
+            });
         }
 
         private bool stopUploadProcess = false;

@@ -96,47 +96,40 @@ public class Device : BLEDevice
     //Semaphore
     private async Task SemaphoreRejectTasksUntilMainCompleteHandler(Func<Task> aTask)
     {
-        try
-        {
-            await semaphoreRejectTasksUntilComplete.WaitAsync();
+        await semaphoreRejectTasksUntilComplete.WaitAsync();
 
-            // If a main task is already running, the new task is dropped rather than queued.
-            if (semaphoreMain.CurrentCount == 0)
-            {
-                semaphoreRejectTasksUntilComplete.Release();
-            }
-            else
-            {
-                try
-                {
-                    await semaphoreMain.WaitAsync();
-                    // Releasing here lets other callers reach the CurrentCount check while the
-                    // main task runs, so they see the main semaphore taken and return.
-                    semaphoreRejectTasksUntilComplete.Release();
-                    continueAfterSafeWait = true;
-                    using (semaphoreCancellationTokenSource = new CancellationTokenSource())
-                    {
-                        var completionSource = new TaskCompletionSource<object>();
-                        semaphoreCancellationTokenSource.Token.Register(() =>
-                        {
-                            completionSource.TrySetCanceled();
-                            continueAfterSafeWait = false;
-                        });
-
-                        // Whichever finishes first, the task or the cancellation triggered by a
-                        // disconnect, lets the main semaphore be released.
-                        await Task.WhenAny(aTask(), completionSource.Task);
-                    }
-                }
-                finally
-                {
-                    semaphoreMain.Release();
-                }
-            }
-        }
-        finally
+        // If a main task is already running, the new task is dropped rather than queued.
+        if (semaphoreMain.CurrentCount == 0)
         {
             semaphoreRejectTasksUntilComplete.Release();
+        }
+        else
+        {
+            try
+            {
+                await semaphoreMain.WaitAsync();
+                // Releasing here lets other callers reach the CurrentCount check while the
+                // main task runs, so they see the main semaphore taken and return.
+                semaphoreRejectTasksUntilComplete.Release();
+                continueAfterSafeWait = true;
+                using (semaphoreCancellationTokenSource = new CancellationTokenSource())
+                {
+                    var completionSource = new TaskCompletionSource<object>();
+                    semaphoreCancellationTokenSource.Token.Register(() =>
+                    {
+                        completionSource.TrySetCanceled();
+                        continueAfterSafeWait = false;
+                    });
+
+                    // Whichever finishes first, the task or the cancellation triggered by a
+                    // disconnect, lets the main semaphore be released.
+                    await Task.WhenAny(aTask(), completionSource.Task);
+                }
+            }
+            finally
+            {
+                semaphoreMain.Release();
+            }
         }
     }
 

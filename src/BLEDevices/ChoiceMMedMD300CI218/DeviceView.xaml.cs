@@ -106,37 +106,40 @@ namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218
 
         public void AddCapturedViewData(ViewData x, bool isInitialLoad)
         {
-            // Upload work runs on a pool thread while captures arrive from Bluetooth callbacks, so
-            // both add and remove take this lock before touching the list.
-            lock (LVViewDataLock)
+            MainThread.BeginInvokeOnMainThread(() =>
             {
-                Console.WriteLine("AddCapturedViewData: trying");
-                // First check that it isn't already there
-                // is this SpO2 value already recorded?
-                if (!LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime))
+                // Upload work runs on a pool thread while captures arrive from Bluetooth callbacks, so
+                // both add and remove run on the UI thread and take this lock before touching the list.
+                lock (LVViewDataLock)
                 {
-                    // On initial load the reading is shown even when the store already has it, so
-                    // stored readings reappear; for a live reading it is shown only when it was
-                    // new to the store.
-                    bool shouldAddToUI = isInitialLoad;                    
-                    Console.WriteLine("AddCapturedViewData: passed datetime check");
-                    DataModels.Models.ChoiceMMedMD300CI218 tempStore = new DataModels.Models.ChoiceMMedMD300CI218() { SPo2 = x.SPo2, Pulse = x.Pulse, CaptureDateTime = x.CaptureDateTime, SerialNumber = x.SerialNumber, PatientID = x.PatientID };
-                    // The store check stops a reading that is already saved, but not yet listed,
-                    // from being written twice.
-                    if (!ChoiceMMedMD300CI218Store.HasItemWithDate(tempStore))
+                    Console.WriteLine("AddCapturedViewData: trying");
+                    // First check that it isn't already there
+                    // is this SpO2 value already recorded?
+                    if (!LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime))
                     {
-                        Console.WriteLine("AddCapturedViewData: passed has entry check");
-                        ChoiceMMedMD300CI218Store.SaveChanges(tempStore);
-                        shouldAddToUI = true;
+                        // On initial load the reading is shown even when the store already has it, so
+                        // stored readings reappear; for a live reading it is shown only when it was
+                        // new to the store.
+                        bool shouldAddToUI = isInitialLoad;                    
+                        Console.WriteLine("AddCapturedViewData: passed datetime check");
+                        DataModels.Models.ChoiceMMedMD300CI218 tempStore = new DataModels.Models.ChoiceMMedMD300CI218() { SPo2 = x.SPo2, Pulse = x.Pulse, CaptureDateTime = x.CaptureDateTime, SerialNumber = x.SerialNumber, PatientID = x.PatientID };
+                        // The store check stops a reading that is already saved, but not yet listed,
+                        // from being written twice.
+                        if (!ChoiceMMedMD300CI218Store.HasItemWithDate(tempStore))
+                        {
+                            Console.WriteLine("AddCapturedViewData: passed has entry check");
+                            ChoiceMMedMD300CI218Store.SaveChanges(tempStore);
+                            shouldAddToUI = true;
+                        }
+                        if (shouldAddToUI)
+                        {
+                            LVViewData.Add(x);
+                            OnPropertyChanged(nameof(LVViewData));
+                        }
                     }
-                    if (shouldAddToUI)
-                    {
-                        LVViewData.Add(x);
-                        OnPropertyChanged(nameof(LVViewData));
-                    }
+                    Console.WriteLine("AddCapturedViewData: done");
                 }
-                Console.WriteLine("AddCapturedViewData: done");
-            }
+            });
         }
 
         private bool _IsConnectFrameVisible { get; set; }
@@ -210,16 +213,19 @@ namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218
 
         public void RemoveCapturedValue(DataModels.Models.ChoiceMMedMD300CI218 y)
         {
-            lock (LVViewDataLock)
+            MainThread.BeginInvokeOnMainThread(() =>
             {
-                // Remove from UI                
-                ViewData dataToRemove = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime && x.SPo2 == y.SPo2 && x.Pulse == y.Pulse).FirstOrDefault();                
-                if (dataToRemove != null)
+                lock (LVViewDataLock)
                 {
-                    LVViewData.Remove(dataToRemove);
-                    OnPropertyChanged(nameof(LVViewData));
-                }                
-            }
+                    // Remove from UI                
+                    ViewData dataToRemove = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime && x.SPo2 == y.SPo2 && x.Pulse == y.Pulse).FirstOrDefault();                
+                    if (dataToRemove != null)
+                    {
+                        LVViewData.Remove(dataToRemove);
+                        OnPropertyChanged(nameof(LVViewData));
+                    }                
+                }
+            });
         }
 
         private async Task MonitorForUploadTask()

@@ -77,11 +77,19 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
         /// <summary>
         /// Blocks until a notification handler releases semaphoreSafeWait. Its maximum count is 1,
         /// so each command must get exactly one matching reply before the next one is written. The
-        /// result reports whether the session was cancelled by a disconnect.
+        /// result reports whether the session was cancelled by a disconnect, which also ends a wait
+        /// still pending, so a reply of the next session is not taken by this one.
         /// </summary>
         private async Task<bool> SafeWait()
         {
-            await semaphoreSafeWait.WaitAsync();
+            try
+            {
+                await semaphoreSafeWait.WaitAsync(semaphoreCancellationTokenSource.Token);
+            }
+            catch (OperationCanceledException)
+            {
+                return false;
+            }
             return continueAfterSafeWait;
         }
         /// <summary>
@@ -91,47 +99,40 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
         /// </summary>
         private async Task SemaphoreRejectTasksUntilMainCompleteHandler(Func<Task> aTask)
         {
-            try
+            await semaphoreRejectTasksUntilComplete.WaitAsync();
+
+            if (semaphoreMain.CurrentCount != 0)
             {
-                await semaphoreRejectTasksUntilComplete.WaitAsync();
-
-                if (semaphoreMain.CurrentCount != 0)
+                try
                 {
-                    try
-                    {
-                        await semaphoreMain.WaitAsync();
+                    await semaphoreMain.WaitAsync();
 
-                        semaphoreRejectTasksUntilComplete.Release();
-                        continueAfterSafeWait = true;
-                        using (semaphoreCancellationTokenSource = new CancellationTokenSource())
+                    semaphoreRejectTasksUntilComplete.Release();
+                    continueAfterSafeWait = true;
+                    using (semaphoreCancellationTokenSource = new CancellationTokenSource())
+                    {
+                        var completionSource = new TaskCompletionSource<object>();
+                        // A disconnect cancels this token. That ends the WhenAny below without
+                        // waiting for aTask, and makes later SafeWait calls return false so
+                        // the read loop stops asking for records.
+                        semaphoreCancellationTokenSource.Token.Register(() =>
                         {
-                            var completionSource = new TaskCompletionSource<object>();
-                            // A disconnect cancels this token. That ends the WhenAny below without
-                            // waiting for aTask, and makes later SafeWait calls return false so
-                            // the read loop stops asking for records.
-                            semaphoreCancellationTokenSource.Token.Register(() =>
-                            {
-                                completionSource.TrySetCanceled();
-                                continueAfterSafeWait = false;
-                            });
+                            completionSource.TrySetCanceled();
+                            continueAfterSafeWait = false;
+                        });
 
-                            // WhenAny returns when either the session or the cancellation
-                            // finishes. semaphoreMain is then released in finally, so the next
-                            // connection can start a new session.
-                            await Task.WhenAny(aTask.Invoke(), completionSource.Task);
-                        }
-                    }
-                    finally
-                    {
-                        semaphoreMain.Release();
+                        // WhenAny returns when either the session or the cancellation
+                        // finishes. semaphoreMain is then released in finally, so the next
+                        // connection can start a new session.
+                        await Task.WhenAny(aTask.Invoke(), completionSource.Task);
                     }
                 }
-                else
+                finally
                 {
-                    semaphoreRejectTasksUntilComplete.Release();
+                    semaphoreMain.Release();
                 }
             }
-            finally
+            else
             {
                 semaphoreRejectTasksUntilComplete.Release();
             }
@@ -144,8 +145,9 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
             if (!bleDevice.Gatt.IsConnected && !Connecting)
             {
                 
-                // The handler is attached again on every connect attempt. A device that reconnects
-                // may therefore have it subscribed more than once.
+                // Removing before adding keeps a device that reconnects from having the handler
+                // subscribed more than once.
+                bleDevice.ConnectionChanged -= BleDevice_ConnectionChanged;
                 bleDevice.ConnectionChanged += BleDevice_ConnectionChanged;
                 await bleDevice.Gatt.ConnectAsync();
             }
@@ -250,16 +252,16 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
                 {
                     // The last byte tracks the index. For the 0x26 command, index 0 gives 0x1A and
                     // index 3 gives 0x1D. The 0x25 command for the same index uses one less, so
-                    // index 0 gives 0x19. Convert.ToByte throws once the index or checksum goes
-                    // past 255.
+                    // index 0 gives 0x19. The checksum is the byte sum, so it wraps past 255;
+                    // Convert.ToByte throws once the index goes past 255.
                     var checksum = 0x1a + i;
                     var index = i;
-                    var datacmds2 = new byte[] { 0x51, 0x26, Convert.ToByte(index), 0x00, 0x00, 0x00, 0xa3, Convert.ToByte(checksum) };
+                    var datacmds2 = new byte[] { 0x51, 0x26, Convert.ToByte(index), 0x00, 0x00, 0x00, 0xa3, (byte)checksum };
                     await valueChangedHandler1524.WriteValueWithResponseAsync(datacmds2);
                     doContinue = await SafeWait();
                     if (doContinue)
                     {
-                        datacmds2 = new byte[] { 0x51, 0x25, Convert.ToByte(index), 0x00, 0x00, 0x00, 0xa3, Convert.ToByte(checksum - 1) };
+                        datacmds2 = new byte[] { 0x51, 0x25, Convert.ToByte(index), 0x00, 0x00, 0x00, 0xa3, (byte)(checksum - 1) };
                         await valueChangedHandler1524.WriteValueWithResponseAsync(datacmds2);
                         doContinue = await SafeWait();
                     }

@@ -119,39 +119,42 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
         }
         public void AddCapturedViewData(ViewData x, bool isInitialLoad)
         {
-            lock (LVViewDataLock)
+            MainThread.BeginInvokeOnMainThread(() =>
             {
-                // Readings are deduplicated by CaptureDateTime alone, so two readings with the
-                // same timestamp but different glucose values collapse into the first one listed.
-                if (!LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime))
+                lock (LVViewDataLock)
                 {
-                    // On the initial load every stored reading is shown; on a live capture only
-                    // readings not yet in the store are shown, so a reading the store already
-                    // holds is never listed again.
-                    bool isNew = isInitialLoad;
+                    // Readings are deduplicated by CaptureDateTime alone, so two readings with the
+                    // same timestamp but different glucose values collapse into the first one listed.
+                    if (!LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime))
+                    {
+                        // On the initial load every stored reading is shown; on a live capture only
+                        // readings not yet in the store are shown, so a reading the store already
+                        // holds is never listed again.
+                        bool isNew = isInitialLoad;
 
-                    var newCaptureValue = new global::RALNEVEX.DataModels.Models.ForaPremiumV10()
-                    {
-                        Glucose = x.Glucose,
-                        CaptureDateTime = x.CaptureDateTime,
-                        SerialNumber = x.SerialNumber,
-                        PatientID = x.PatientID
+                        var newCaptureValue = new global::RALNEVEX.DataModels.Models.ForaPremiumV10()
+                        {
+                            Glucose = x.Glucose,
+                            CaptureDateTime = x.CaptureDateTime,
+                            SerialNumber = x.SerialNumber,
+                            PatientID = x.PatientID
 
-                    };
-                    // The store is checked before saving so a reading the meter sends again is not
-                    // written twice.
-                    if (!RALNEVEX.Dal.ForaPremiumV10Store.HasItemWithDate(newCaptureValue))
-                    {
-                        RALNEVEX.Dal.ForaPremiumV10Store.SaveChanges(newCaptureValue);
-                        isNew = true;
-                    }
-                    if (isNew)
-                    {
-                        LVViewData.Add(x);
-                        OnPropertyChanged(nameof(LVViewData));
+                        };
+                        // The store is checked before saving so a reading the meter sends again is not
+                        // written twice.
+                        if (!RALNEVEX.Dal.ForaPremiumV10Store.HasItemWithDate(newCaptureValue))
+                        {
+                            RALNEVEX.Dal.ForaPremiumV10Store.SaveChanges(newCaptureValue);
+                            isNew = true;
+                        }
+                        if (isNew)
+                        {
+                            LVViewData.Add(x);
+                            OnPropertyChanged(nameof(LVViewData));
+                        }
                     }
                 }
-            }
+            });
         }
 
         #endregion
@@ -237,23 +240,26 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
         }
 
         /// <summary>
-        /// Called from the upload loop off the UI thread; the lock keeps it from racing with
-        /// AddCapturedViewData on the same collection.
+        /// Called from the upload loop off the UI thread, so the change is posted to the UI thread;
+        /// the lock keeps it from racing with AddCapturedViewData on the same collection.
         /// </summary>
         public void RemoveCapturedValue(global::RALNEVEX.DataModels.Models.ForaPremiumV10 y)
         {
-            lock (LVViewDataLock)
+            MainThread.BeginInvokeOnMainThread(() =>
             {
-                // Matching uses both timestamp and glucose, while adding matches on timestamp
-                // only, so a listed row with a different glucose value for the same time is not
-                // removed here.
-                var item = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime && x.Glucose == y.Glucose).FirstOrDefault();
-                if (item != null)
+                lock (LVViewDataLock)
                 {
-                    LVViewData.Remove(item);
-                    OnPropertyChanged(nameof(LVViewData));
+                    // Matching uses both timestamp and glucose, while adding matches on timestamp
+                    // only, so a listed row with a different glucose value for the same time is not
+                    // removed here.
+                    var item = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime && x.Glucose == y.Glucose).FirstOrDefault();
+                    if (item != null)
+                    {
+                        LVViewData.Remove(item);
+                        OnPropertyChanged(nameof(LVViewData));
+                    }
                 }
-            }
+            });
         }
 
 

@@ -136,44 +136,48 @@ namespace RALNEVEX.BLEDevices.OhCareLiteIGM_1003F
 
         public void AddCapturedViewData(ViewData x, bool isInitialLoad)
         {
-
-
-            // The list is touched both by capture callbacks and by the upload loop on a
-            // thread-pool thread, so every add and remove goes through this lock.
-            lock (LVViewDataLock)
+            MainThread.BeginInvokeOnMainThread(() =>
             {
-                // Readings are deduplicated by capture time alone, so two readings with the same
-                // CaptureDateTime string but different glucose values count as one.
-                if (!LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime))
+
+
+                // The list is touched both by capture callbacks and by the upload loop on a
+                // thread-pool thread, so every add and remove runs on the UI thread and goes through
+                // this lock.
+                lock (LVViewDataLock)
                 {
-                    // On the initial load the reading is shown even when the store already has it;
-                    // on a live capture it is shown only if it was newly saved, so repeats of
-                    // stored readings stay off the list.
-                    bool isChanged = isInitialLoad;
-
-                    var newOhCareLiteIGM_1003F = new global::RALNEVEX.DataModels.Models.OhCareLiteIGM_1003F
-                                                    {
-                                                       Glucose = x.Glucose, 
-                                                       CaptureDateTime = x.CaptureDateTime, 
-                                                       SerialNumber = x.SerialNumber,
-                                                       PatientID = x.PatientID
-                                                    };
-
-                    // The store check also uses the capture date, so a reading already in the list
-                    // or the database is never saved twice.
-                    if (!OhCareLiteIGM_1003FStore.HasItemWithDate(newOhCareLiteIGM_1003F))
+                    // Readings are deduplicated by capture time alone, so two readings with the same
+                    // CaptureDateTime string but different glucose values count as one.
+                    if (!LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime))
                     {
-                        OhCareLiteIGM_1003FStore.SaveChanges(newOhCareLiteIGM_1003F);
-                        isChanged = true;
-                    }
+                        // On the initial load the reading is shown even when the store already has it;
+                        // on a live capture it is shown only if it was newly saved, so repeats of
+                        // stored readings stay off the list.
+                        bool isChanged = isInitialLoad;
 
-                    if (isChanged)
-                    {
-                        LVViewData.Add(x);
-                        OnPropertyChanged("LVViewData");
+                        var newOhCareLiteIGM_1003F = new global::RALNEVEX.DataModels.Models.OhCareLiteIGM_1003F
+                                                        {
+                                                           Glucose = x.Glucose, 
+                                                           CaptureDateTime = x.CaptureDateTime, 
+                                                           SerialNumber = x.SerialNumber,
+                                                           PatientID = x.PatientID
+                                                        };
+
+                        // The store check also uses the capture date, so a reading already in the list
+                        // or the database is never saved twice.
+                        if (!OhCareLiteIGM_1003FStore.HasItemWithDate(newOhCareLiteIGM_1003F))
+                        {
+                            OhCareLiteIGM_1003FStore.SaveChanges(newOhCareLiteIGM_1003F);
+                            isChanged = true;
+                        }
+
+                        if (isChanged)
+                        {
+                            LVViewData.Add(x);
+                            OnPropertyChanged("LVViewData");
+                        }
                     }
                 }
-            }
+            });
         }
 
 
@@ -270,17 +274,20 @@ namespace RALNEVEX.BLEDevices.OhCareLiteIGM_1003F
 
         public void RemoveCapturedValue(global::RALNEVEX.DataModels.Models.OhCareLiteIGM_1003F y)
         {
-            lock (LVViewDataLock)
+            MainThread.BeginInvokeOnMainThread(() =>
             {
-                // Matching needs both capture time and glucose, since the store item is a
-                // different object from the ViewData shown in the list.
-                var item = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime && x.Glucose == y.Glucose).FirstOrDefault();
-                if (item != null)
+                lock (LVViewDataLock)
                 {
-                    LVViewData.Remove(item);
-                    OnPropertyChanged("LVViewData");
+                    // Matching needs both capture time and glucose, since the store item is a
+                    // different object from the ViewData shown in the list.
+                    var item = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime && x.Glucose == y.Glucose).FirstOrDefault();
+                    if (item != null)
+                    {
+                        LVViewData.Remove(item);
+                        OnPropertyChanged("LVViewData");
+                    }
                 }
-            }
+            });
         }
 
         Task monitorForUploadTask;

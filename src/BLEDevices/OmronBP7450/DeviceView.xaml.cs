@@ -207,65 +207,71 @@ public partial class DeviceView : ContentView , IBLEDevice
 
     public void AddCapturedViewData(ViewData x, bool isInitialLoad)
     {
-        lock (LVViewDataLock)
+        MainThread.BeginInvokeOnMainThread(() =>
         {
-            // Duplicates are detected by capture time alone, so two readings with the same
-            // timestamp string but different values count as one and the second is dropped before
-            // it reaches the store.
-            if (LVViewData.Any(y => y.dCaptureDateTime == x.dCaptureDateTime))
-                return;
-
-            // On initial load the reading is shown even when the store already holds it; for live
-            // captures it is shown only if this call is the one that saves it, so a reading
-            // already stored stays off the list.
-            bool isAdd = isInitialLoad;
-
-            Omron testItem = new Omron() {  Systolic=x.Systolic,
-                                            Diastolic = x.Diastolic,
-                                            MeanArterialPressure = x.MeanArterialPressure,
-                                            PulseRate=x.PulseRate,
-                                            CaptureDateTime=x.CaptureDateTime,
-                                            SerialNumber=x.SerialNumber,
-                                            ErroredDate=x.ErroredDate,
-                                            PatientID = x.PatientID};
-
-            // The store check runs inside the list lock, so two captures of the same reading
-            // arriving together cannot both pass it and both be saved.
-            if(!Dal.OmronStore.HasItemWithDate(testItem))
+            lock (LVViewDataLock)
             {
-                Dal.OmronStore.SaveChanges(testItem);
+                // Duplicates are detected by capture time alone, so two readings with the same
+                // timestamp string but different values count as one and the second is dropped before
+                // it reaches the store.
+                if (LVViewData.Any(y => y.dCaptureDateTime == x.dCaptureDateTime))
+                    return;
 
-                isAdd = true;
-            }
+                // On initial load the reading is shown even when the store already holds it; for live
+                // captures it is shown only if this call is the one that saves it, so a reading
+                // already stored stays off the list.
+                bool isAdd = isInitialLoad;
+
+                Omron testItem = new Omron() {  Systolic=x.Systolic,
+                                                Diastolic = x.Diastolic,
+                                                MeanArterialPressure = x.MeanArterialPressure,
+                                                PulseRate=x.PulseRate,
+                                                CaptureDateTime=x.CaptureDateTime,
+                                                SerialNumber=x.SerialNumber,
+                                                ErroredDate=x.ErroredDate,
+                                                PatientID = x.PatientID};
+
+                // The store check runs inside the list lock, so two captures of the same reading
+                // arriving together cannot both pass it and both be saved.
+                if(!Dal.OmronStore.HasItemWithDate(testItem))
+                {
+                    Dal.OmronStore.SaveChanges(testItem);
+
+                    isAdd = true;
+                }
 
            
-            if (isAdd)
-            {
-                LVViewData.Add(x);
-                OnPropertyChanged("LVViewData");
+                if (isAdd)
+                {
+                    LVViewData.Add(x);
+                    OnPropertyChanged("LVViewData");
+                }
             }
-        }
+        });
     }
 
     public void RemoveCapturedValue(Omron y)
     {
-        lock (LVViewDataLock)
+        MainThread.BeginInvokeOnMainThread(() =>
         {
-            // Matching uses capture time, systolic and diastolic only; pulse rate and serial
-            // number are not compared, so the first entry agreeing on those three is the one
-            // removed.
-            var itemToRemove = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime
-                                                     && x.Systolic == y.Systolic
-                                                     && x.Diastolic == y.Diastolic).FirstOrDefault();
-
-            // Just double checking that we've found it. Shouldn't be any case where we don't, but defensive programming yada yada.
-            if (itemToRemove != null)
+            lock (LVViewDataLock)
             {
-                LVViewData.Remove(itemToRemove);
-                OnPropertyChanged("LVViewData");
-            }
+                // Matching uses capture time, systolic and diastolic only; pulse rate and serial
+                // number are not compared, so the first entry agreeing on those three is the one
+                // removed.
+                var itemToRemove = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime
+                                                         && x.Systolic == y.Systolic
+                                                         && x.Diastolic == y.Diastolic).FirstOrDefault();
 
-        }
+                // Just double checking that we've found it. Shouldn't be any case where we don't, but defensive programming yada yada.
+                if (itemToRemove != null)
+                {
+                    LVViewData.Remove(itemToRemove);
+                    OnPropertyChanged("LVViewData");
+                }
+
+            }
+        });
     }
 
     /// <summary>

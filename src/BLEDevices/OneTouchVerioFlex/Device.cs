@@ -146,54 +146,47 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
         /// </summary>
         private async Task SemaphoreRejectTasksUntilMainCompleteHandler(Func<Task> aTask)
         {
-            try
+            await semaphoreRejectTasksUntilComplete.WaitAsync();
+            // CurrentCount 0 means another task owns semaphoreMain, so this call returns
+            // without running its task.
+            if (semaphoreMain.CurrentCount == 0)
             {
-                await semaphoreRejectTasksUntilComplete.WaitAsync();
-                // CurrentCount 0 means another task owns semaphoreMain, so this call returns
-                // without running its task.
-                if (semaphoreMain.CurrentCount == 0)
-                {
-                    // resource blocked
-                    semaphoreRejectTasksUntilComplete.Release();
-                }
-                else
-                {
-                    try
-                    {
-                        await semaphoreMain.WaitAsync();
-                        // semaphoreRejectTasksUntilComplete is released only after semaphoreMain
-                        // is taken, so no second caller can see a count of 1 in between.
-                        semaphoreRejectTasksUntilComplete.Release();
-
-                        // Reset for each run because the token callback sets it to false on
-                        // cancel, and the field is static and shared by every Device.
-                        continueAfterSafeWait = true;
-                        using (this.semaphoreCancellationTokenSource = new CancellationTokenSource())
-                        {
-                            var completionSource = new TaskCompletionSource<object>();
-                            // Cancellation completes this source, so WhenAny returns on disconnect
-                            // even if the task is still awaiting the meter.
-                            semaphoreCancellationTokenSource.Token.Register(() =>
-                            {
-                                completionSource.TrySetCanceled();
-                                continueAfterSafeWait = false;
-                            });
-
-                            var myTask = aTask.Invoke();
-                            // WhenAny does not stop myTask; after a cancel it may keep running
-                            // after semaphoreMain has been released.
-                            await Task.WhenAny(myTask, completionSource.Task);
-                        }
-                    }
-                    finally
-                    {
-                        semaphoreMain.Release();
-                    }
-                }
-            }
-            finally
-            {
+                // resource blocked
                 semaphoreRejectTasksUntilComplete.Release();
+            }
+            else
+            {
+                try
+                {
+                    await semaphoreMain.WaitAsync();
+                    // semaphoreRejectTasksUntilComplete is released only after semaphoreMain
+                    // is taken, so no second caller can see a count of 1 in between.
+                    semaphoreRejectTasksUntilComplete.Release();
+
+                    // Reset for each run because the token callback sets it to false on
+                    // cancel, and the field is static and shared by every Device.
+                    continueAfterSafeWait = true;
+                    using (this.semaphoreCancellationTokenSource = new CancellationTokenSource())
+                    {
+                        var completionSource = new TaskCompletionSource<object>();
+                        // Cancellation completes this source, so WhenAny returns on disconnect
+                        // even if the task is still awaiting the meter.
+                        semaphoreCancellationTokenSource.Token.Register(() =>
+                        {
+                            completionSource.TrySetCanceled();
+                            continueAfterSafeWait = false;
+                        });
+
+                        var myTask = aTask.Invoke();
+                        // WhenAny does not stop myTask; after a cancel it may keep running
+                        // after semaphoreMain has been released.
+                        await Task.WhenAny(myTask, completionSource.Task);
+                    }
+                }
+                finally
+                {
+                    semaphoreMain.Release();
+                }
             }
         }
 
@@ -215,7 +208,7 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
                 try
                 {
                     var Devices = await InTheHand.Bluetooth.Bluetooth.GetPairedDevicesAsync();
-                    if (Devices.Where(x => SupportedPrefixes().Any(y => x.Name.ToLower().StartsWith(y))).FirstOrDefault() != null)
+                    if (Devices.Where(x => SupportedPrefixes().Any(y => x.Name?.ToLower().StartsWith(y) == true)).FirstOrDefault() != null)
                     {
                         isFound = true;
                     }

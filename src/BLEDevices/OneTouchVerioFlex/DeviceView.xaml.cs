@@ -105,36 +105,39 @@ public partial class DeviceView : ContentView , IBLEDevice
 	/// </summary>
 	public void AddCapturedViewData(VerioHelper.GlucoseReadingRx x, bool isInitialLoad)
 	{
-        lock (LVViewDataLock)
+        MainThread.BeginInvokeOnMainThread(() =>
         {
-            // Duplicates are judged by CaptureDateTime alone. Two readings at the same time with
-            // different values count as one.
-            if (LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime) == false)
+            lock (LVViewDataLock)
             {
-                // On initial load the reading comes from the store, so it is shown even though
-                // HasItemWithDate is true for it.
-                bool shouldAddCaptured = isInitialLoad;
-
-                DataModels.Models.OneTouch o = new DataModels.Models.OneTouch();
-                o.Glucose = x.mgdl;
-                o.CaptureDateTime = x.CaptureDateTime;
-                o.SerialNumber = x.SerialNumber;
-                o.PatientID = x.PatientID;
-
-                if (Dal.OneTouchStore.HasItemWithDate(o) == false)
+                // Duplicates are judged by CaptureDateTime alone. Two readings at the same time with
+                // different values count as one.
+                if (LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime) == false)
                 {
-                    Dal.OneTouchStore.SaveChanges(o);
-                    shouldAddCaptured = true;
-                }
+                    // On initial load the reading comes from the store, so it is shown even though
+                    // HasItemWithDate is true for it.
+                    bool shouldAddCaptured = isInitialLoad;
+
+                    DataModels.Models.OneTouch o = new DataModels.Models.OneTouch();
+                    o.Glucose = x.mgdl;
+                    o.CaptureDateTime = x.CaptureDateTime;
+                    o.SerialNumber = x.SerialNumber;
+                    o.PatientID = x.PatientID;
+
+                    if (Dal.OneTouchStore.HasItemWithDate(o) == false)
+                    {
+                        Dal.OneTouchStore.SaveChanges(o);
+                        shouldAddCaptured = true;
+                    }
 
 
-                if (shouldAddCaptured)
-                {
-                    LVViewData.Add(x);
-                    OnPropertyChanged("LVViewData");
+                    if (shouldAddCaptured)
+                    {
+                        LVViewData.Add(x);
+                        OnPropertyChanged("LVViewData");
+                    }
                 }
             }
-        }
+        });
     }
 
     bool _IsConnectFrameVisible { get; set; }
@@ -223,23 +226,26 @@ public partial class DeviceView : ContentView , IBLEDevice
 
     /// <summary>
     /// Matches on both time and glucose value, so a list entry whose value differs from the stored
-    /// row stays on screen. Takes the same lock as AddCapturedViewData because the upload loop
-    /// calls this off the UI thread.
+    /// row stays on screen. The upload loop calls this off the UI thread, so the change is posted
+    /// to the UI thread and takes the same lock as AddCapturedViewData.
     /// </summary>
     public void RemoveCapturedValue(DataModels.Models.OneTouch y)
     {
-        lock (LVViewDataLock)
+        MainThread.BeginInvokeOnMainThread(() =>
         {
-            var matchdata = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime &&
-                                                   x.mgdl == y.Glucose).FirstOrDefault();
-
-            if(matchdata != null)
+            lock (LVViewDataLock)
             {
-                LVViewData.Remove(matchdata);
-                OnPropertyChanged("LVViewData");
+                var matchdata = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime &&
+                                                       x.mgdl == y.Glucose).FirstOrDefault();
 
+                if(matchdata != null)
+                {
+                    LVViewData.Remove(matchdata);
+                    OnPropertyChanged("LVViewData");
+
+                }
             }
-        }
+        });
     }
 
     Task? monitorForUploadTask;

@@ -65,7 +65,7 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 			{
 				try
 				{
-					result = (await Bluetooth.GetPairedDevicesAsync()).Where(x => SupportedPrefixes().Any(y => x.Name.ToLower().StartsWith(y))).FirstOrDefault() != null;
+					result = (await Bluetooth.GetPairedDevicesAsync()).Where(x => SupportedPrefixes().Any(y => x.Name?.ToLower().StartsWith(y) == true)).FirstOrDefault() != null;
 				}
 				catch (Exception ex)
 				{
@@ -213,47 +213,40 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 		/// </summary>
 		private async Task SemaphoreRejectTasksUntilMainCompleteHandler(Func<Task> aTask)
 		{
-			try
+			await semaphoreRejectTasksUntilComplete.WaitAsync();
+
+			if (semaphoreMain.CurrentCount > 0)
 			{
-				await semaphoreRejectTasksUntilComplete.WaitAsync();
-
-				if (semaphoreMain.CurrentCount > 0)
+				try
 				{
-					try
+					await semaphoreMain.WaitAsync();
+
+					semaphoreRejectTasksUntilComplete.Release();
+
+					continueAfterSafeWait = true;
+
+
+					using (semaphoreCancellationTokenSource = new CancellationTokenSource())
 					{
-						await semaphoreMain.WaitAsync();
-
-						semaphoreRejectTasksUntilComplete.Release();
-
-						continueAfterSafeWait = true;
-
-
-						using (semaphoreCancellationTokenSource = new CancellationTokenSource())
+						var completionSource = new TaskCompletionSource<object>();
+						// A disconnect cancels this source, which ends the WhenAny below even
+						// if aTask never finishes, so semaphoreMain is released for the next
+						// connection.
+						semaphoreCancellationTokenSource.Token.Register(() =>
 						{
-							var completionSource = new TaskCompletionSource<object>();
-							// A disconnect cancels this source, which ends the WhenAny below even
-							// if aTask never finishes, so semaphoreMain is released for the next
-							// connection.
-							semaphoreCancellationTokenSource.Token.Register(() =>
-							{
-								completionSource.TrySetCanceled();
-								continueAfterSafeWait = false;
-							});
+							completionSource.TrySetCanceled();
+							continueAfterSafeWait = false;
+						});
 
-							await Task.WhenAny(aTask(), completionSource.Task);
-						}
-					}
-					finally
-					{
-						semaphoreMain.Release();
+						await Task.WhenAny(aTask(), completionSource.Task);
 					}
 				}
-				else
+				finally
 				{
-					semaphoreRejectTasksUntilComplete.Release();
+					semaphoreMain.Release();
 				}
 			}
-			finally
+			else
 			{
 				semaphoreRejectTasksUntilComplete.Release();
 			}
@@ -442,7 +435,7 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 					// Concentration arrives in kg/L, and multiplying by 100000 gives mg/dL: 0.001
 					// kg/L becomes 100. The 999 sentinel from DoubleFromSFloat is passed through
 					// unscaled so it stays recognisable.
-					GlucoseValue = (int)(DoubleVal == 999 ? DoubleVal : DoubleVal * 100000);
+					GlucoseValue = (int)Math.Round(DoubleVal == 999 ? DoubleVal : DoubleVal * 100000);
 					Console.WriteLine(GlucoseValue);
 					i += 3;
 				}

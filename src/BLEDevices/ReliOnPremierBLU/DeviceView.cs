@@ -114,40 +114,43 @@ public partial class DeviceView : ContentView, IBLEDevice
 
     public void AddCapturedViewData(ViewData x, bool isInitialLoad)
     {
-        lock (LVViewDataLock)
+        MainThread.BeginInvokeOnMainThread(() =>
         {
-            // Readings are matched only by CaptureDateTime, so two readings with the same
-            // timestamp count as one and the second is dropped from the list.
-            if (LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime) == false)
+            lock (LVViewDataLock)
             {
-                // On the initial load the reading is expected to be in the store already, so it is
-                // still shown; otherwise it is shown only when it is new to the store.
-                var shouldProceed = isInitialLoad;
-
-                var model = new RALNEVEX.DataModels.Models.ReliOnPremierBLU
+                // Readings are matched only by CaptureDateTime, so two readings with the same
+                // timestamp count as one and the second is dropped from the list.
+                if (LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime) == false)
                 {
-                    Glucose = x.Glucose,
-                    CaptureDateTime = x.CaptureDateTime,
-                    SerialNumber = x.SerialNumber,
-                    RawData = x.RawData,
-                    PatientID = x.PatientID,
-                };
+                    // On the initial load the reading is expected to be in the store already, so it is
+                    // still shown; otherwise it is shown only when it is new to the store.
+                    var shouldProceed = isInitialLoad;
 
-                // The store check keeps a reading the meter sends again from being saved twice;
-                // such a reading is not shown either unless this is the initial load.
-                if (ReliOnPremierBLUStore.HasItemWithDate(model) == false)
-                {
-                    ReliOnPremierBLUStore.SaveChanges(model);
-                    shouldProceed = true;
-                }
+                    var model = new RALNEVEX.DataModels.Models.ReliOnPremierBLU
+                    {
+                        Glucose = x.Glucose,
+                        CaptureDateTime = x.CaptureDateTime,
+                        SerialNumber = x.SerialNumber,
+                        RawData = x.RawData,
+                        PatientID = x.PatientID,
+                    };
 
-                if (shouldProceed)
-                {
-                    LVViewData.Add(x);
-                    OnPropertyChanged(nameof(LVViewData));
+                    // The store check keeps a reading the meter sends again from being saved twice;
+                    // such a reading is not shown either unless this is the initial load.
+                    if (ReliOnPremierBLUStore.HasItemWithDate(model) == false)
+                    {
+                        ReliOnPremierBLUStore.SaveChanges(model);
+                        shouldProceed = true;
+                    }
+
+                    if (shouldProceed)
+                    {
+                        LVViewData.Add(x);
+                        OnPropertyChanged(nameof(LVViewData));
+                    }
                 }
             }
-        }
+        });
     }
 
     private bool _IsConnectFrameVisible { get; set; }
@@ -228,19 +231,22 @@ public partial class DeviceView : ContentView, IBLEDevice
 
     public void RemoveCapturedValue(RALNEVEX.DataModels.Models.ReliOnPremierBLU y)
     {
-        lock (LVViewDataLock)
+        MainThread.BeginInvokeOnMainThread(() =>
         {
-            // Removal matches on CaptureDateTime and Glucose together, which is stricter than the
-            // CaptureDateTime-only match used when adding.
-            var resultViewData = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime
-            && x.Glucose == y.Glucose).FirstOrDefault();
-
-            if (resultViewData != null)
+            lock (LVViewDataLock)
             {
-                LVViewData.Remove(resultViewData);
-                OnPropertyChanged(nameof(LVViewData));
+                // Removal matches on CaptureDateTime and Glucose together, which is stricter than the
+                // CaptureDateTime-only match used when adding.
+                var resultViewData = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime
+                && x.Glucose == y.Glucose).FirstOrDefault();
+
+                if (resultViewData != null)
+                {
+                    LVViewData.Remove(resultViewData);
+                    OnPropertyChanged(nameof(LVViewData));
+                }
             }
-        }
+        });
     }
 
     /// <summary>

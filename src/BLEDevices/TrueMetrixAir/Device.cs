@@ -77,8 +77,8 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
                 {
                     var pairedDevices = await Bluetooth.GetPairedDevicesAsync();
                     // Name matching is a case-insensitive prefix match against SupportedPrefixes.
-                    // Any exception, including from a device with no name, reports nothing paired.
-                    var item = pairedDevices.Where(x => SupportedPrefixes().Any(y => x.Name.ToLower().StartsWith(y))).FirstOrDefault();
+                    // A device with no name is skipped; any exception reports nothing paired.
+                    var item = pairedDevices.Where(x => SupportedPrefixes().Any(y => x.Name?.ToLower().StartsWith(y) == true)).FirstOrDefault();
 
                     if (item != null)
                     {
@@ -134,48 +134,41 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
 		async private Task SemaphoreRejectTasksUntilMainCompleteHandler(Func<Task> aTask)
 		{
 
+			await semaphoreRejectTasksUntilComplete.WaitAsync();
+
+			// A count of 0 means a task is already running, so this one is skipped.
+			if (semaphoreMain.CurrentCount != 0)
+			{
+
 				try
 				{
-					await semaphoreRejectTasksUntilComplete.WaitAsync();
-
-					// A count of 0 means a task is already running, so this one is skipped.
-					if (semaphoreMain.CurrentCount != 0)
+					await semaphoreMain.WaitAsync();
+					semaphoreRejectTasksUntilComplete.Release();
+					continueAfterSafeWait = true;
+					using (semaphoreCancellationTokenSource = new CancellationTokenSource())
 					{
-
-						try
+						var cancellationCompletionSource = new TaskCompletionSource<object>();
+						semaphoreCancellationTokenSource.Token.Register(() =>
 						{
-							await semaphoreMain.WaitAsync();
-							semaphoreRejectTasksUntilComplete.Release();
-							continueAfterSafeWait = true;
-							using (semaphoreCancellationTokenSource = new CancellationTokenSource())
-							{
-								var cancellationCompletionSource = new TaskCompletionSource<object>();
-								semaphoreCancellationTokenSource.Token.Register(() =>
-								{
-									cancellationCompletionSource.TrySetCanceled();
-									// Tells any SafeWait caller to abandon its work after the link
-									// drops.
-									continueAfterSafeWait = false;
-								});
+							cancellationCompletionSource.TrySetCanceled();
+							// Tells any SafeWait caller to abandon its work after the link
+							// drops.
+							continueAfterSafeWait = false;
+						});
 
-								// Handled cancellation with cancellationCompletionSource;
-								await Task.WhenAny(aTask.Invoke(), cancellationCompletionSource.Task);
-							}
-						}
-						finally
-						{
-							semaphoreMain.Release();
-						}
-					}
-					else
-					{
-						semaphoreRejectTasksUntilComplete.Release();
+						// Handled cancellation with cancellationCompletionSource;
+						await Task.WhenAny(aTask.Invoke(), cancellationCompletionSource.Task);
 					}
 				}
 				finally
 				{
-					semaphoreRejectTasksUntilComplete.Release();
+					semaphoreMain.Release();
 				}
+			}
+			else
+			{
+				semaphoreRejectTasksUntilComplete.Release();
+			}
 		}
 
         public override async Task ConnectBLE(BluetoothDevice bleDevice)

@@ -21,7 +21,7 @@ public partial class DeviceView : ContentView, IBLEDevice
 
     /// <summary>
     /// This lock guards LVViewData, which is changed both by incoming readings and by the upload
-    /// loop running on a pool thread.
+    /// loop running on a pool thread; both post their changes to the UI thread.
     /// </summary>
     private object LVViewDataLock = new object();
 
@@ -92,35 +92,38 @@ public partial class DeviceView : ContentView, IBLEDevice
     }
     public void AddCapturedViewData(ViewData x, bool isInitialLoad)
     {
-        lock (LVViewDataLock)
+        MainThread.BeginInvokeOnMainThread(() =>
         {
-            // A reading counts as a duplicate when its CaptureDateTime matches, whatever its
-            // glucose value, so two readings with the same timestamp keep only the first.
-            if (!LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime))
+            lock (LVViewDataLock)
             {
-                // A reading already in the store is shown only during the initial load. A reading
-                // not yet in the store is always saved and shown.
-                bool ignoreInitialLoadFlag = isInitialLoad;
-                DataModels.Models.TrueMetrixAir c = new DataModels.Models.TrueMetrixAir()
+                // A reading counts as a duplicate when its CaptureDateTime matches, whatever its
+                // glucose value, so two readings with the same timestamp keep only the first.
+                if (!LVViewData.Any(y => y.CaptureDateTime == x.CaptureDateTime))
                 {
-                    Glucose = x.Glucose,
-                    CaptureDateTime = x.CaptureDateTime,
-                    SerialNumber = x.SerialNumber,
-                    RawData = x.RawData,
-                    PatientID = x.PatientID,
-                };
-                if (!Dal.TrueMetrixAirStore.HasItemWithDate(c))
-                {
-                    Dal.TrueMetrixAirStore.SaveChanges(c);
-                    ignoreInitialLoadFlag = true;
-                }
-                if (ignoreInitialLoadFlag)
-                {
-                    LVViewData.Add(x);
-                    OnPropertyChanged(nameof(LVViewData));
+                    // A reading already in the store is shown only during the initial load. A reading
+                    // not yet in the store is always saved and shown.
+                    bool ignoreInitialLoadFlag = isInitialLoad;
+                    DataModels.Models.TrueMetrixAir c = new DataModels.Models.TrueMetrixAir()
+                    {
+                        Glucose = x.Glucose,
+                        CaptureDateTime = x.CaptureDateTime,
+                        SerialNumber = x.SerialNumber,
+                        RawData = x.RawData,
+                        PatientID = x.PatientID,
+                    };
+                    if (!Dal.TrueMetrixAirStore.HasItemWithDate(c))
+                    {
+                        Dal.TrueMetrixAirStore.SaveChanges(c);
+                        ignoreInitialLoadFlag = true;
+                    }
+                    if (ignoreInitialLoadFlag)
+                    {
+                        LVViewData.Add(x);
+                        OnPropertyChanged(nameof(LVViewData));
+                    }
                 }
             }
-        }
+        });
     }
     #endregion
 
@@ -181,17 +184,20 @@ public partial class DeviceView : ContentView, IBLEDevice
 
     public void RemoveCapturedValue(DataModels.Models.TrueMetrixAir y)
     {
-        lock (LVViewDataLock)
+        MainThread.BeginInvokeOnMainThread(() =>
         {
-            // Matching uses both timestamp and glucose, which is stricter than the timestamp-only
-            // check used when adding.
-            var item = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime && x.Glucose == y.Glucose).FirstOrDefault();
-            if (item != null)
+            lock (LVViewDataLock)
             {
-                LVViewData.Remove(item);
-                OnPropertyChanged(nameof(LVViewData));
+                // Matching uses both timestamp and glucose, which is stricter than the timestamp-only
+                // check used when adding.
+                var item = LVViewData.Where(x => x.CaptureDateTime == y.CaptureDateTime && x.Glucose == y.Glucose).FirstOrDefault();
+                if (item != null)
+                {
+                    LVViewData.Remove(item);
+                    OnPropertyChanged(nameof(LVViewData));
+                }
             }
-        }
+        });
     }
 
     async Task MonitorForUploadTask()
