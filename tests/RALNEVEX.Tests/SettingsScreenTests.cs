@@ -46,6 +46,15 @@ namespace RALNEVEX.Tests
             BLEPairedDeviceStore.SaveChanges(new BLEPairedDevice { bleDeviceType = "OhCareLiteIGM_1003F", DeviceType = "Glucose Meter" });
         }
 
+        /// <summary>The Omron panel, its meter not seen yet in this run (as at a fresh start).</summary>
+        static BLEDevices.IBLEDevice UnseenOmron()
+        {
+            var omron = Devices.listOfDevices.Single(v => v is BLEDevices.OmronBP7450.DeviceView);
+            var device = typeof(BLEDevices.OmronBP7450.DeviceView).GetField("device", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(omron);
+            device.GetType().GetProperty("deviceSerialNumber").SetValue(device, null);
+            return (BLEDevices.IBLEDevice)omron;
+        }
+
         static void Unpair()
         {
             Listener.Reset();
@@ -324,10 +333,13 @@ namespace RALNEVEX.Tests
                 app.Tap("Pair Device in OMRON BP7450 and BP7250");
                 TestPlatform.WaitFor(() => BLEPairedDeviceStore.HasItemWithBLEDeviceType("OmronBP7450"));
                 app.Back();
+                UnseenOmron();
+                SimulatedDevices.Clear(); // the meter wakes once the page is open
                 app.Tap("View Device Serial Number");
                 var page = Assert.IsType<SettingPages.ViewDeviceSerialNumbersPage>(app.TopPage);
                 var offTheUiThread = 0;
                 app.Run(() => page.LVViewData.CollectionChanged += (s, e) => { if (!MainThread.IsMainThread) offTheUiThread++; });
+                SimulatedDevices.LoadFile(Path.Combine(AppContext.BaseDirectory, "devices", "omron.json"));
                 WaitForScreen(app, "| " + OmronSerial);
                 Assert.Equal(0, offTheUiThread);
             }
@@ -342,9 +354,7 @@ namespace RALNEVEX.Tests
         {
             Unpair();
             BLEPairedDeviceStore.SaveChanges(new BLEPairedDevice { bleDeviceType = "OmronBP7450", DeviceType = "Blood Pressure" });
-            var omron = Devices.listOfDevices.Single(v => v is BLEDevices.OmronBP7450.DeviceView);
-            var device = typeof(BLEDevices.OmronBP7450.DeviceView).GetField("device", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(omron);
-            device.GetType().GetProperty("deviceSerialNumber").SetValue(device, null); // as at a fresh start: the meter not seen yet
+            var omron = UnseenOmron();
             try
             {
                 var app = TestPlatform.StartApp("SettingPages.ViewDeviceSerialNumbersPage");
@@ -353,7 +363,7 @@ namespace RALNEVEX.Tests
                 app.Back();
 
                 SimulatedDevices.LoadFile(Path.Combine(AppContext.BaseDirectory, "devices", "omron.json"));
-                TestPlatform.WaitFor(() => ((BLEDevices.IBLEDevice)omron).GetSerialNumber() == OmronSerial);
+                TestPlatform.WaitFor(() => omron.GetSerialNumber() == OmronSerial);
                 Thread.Sleep(1500); // two passes of the page's polling
                 Assert.Empty(page.LVViewData);
             }
