@@ -11,9 +11,9 @@ public partial class LoginPage : ContentPage, INotifyPropertyChanged
 {
 	public event PropertyChangedEventHandler PropertyChanged;
 
-	protected void RaisePropertyChangedEvent([CallerMemberName] string propertyName = null) => this.PropertyChanged?.Invoke((object) this, new PropertyChangedEventArgs(propertyName));
+	protected void RaisePropertyChangedEvent([CallerMemberName] string propertyName = null) => this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
-	public ICommand OpenURLCommand => (ICommand) new DelegateCommand(new Action<object>(this.OpenURL));
+	public ICommand OpenURLCommand => new DelegateCommand(new Action<object>(this.OpenURL));
 
 	/// <summary>
 	/// The parameter comes from the XAML StringFormat, which appends a page path to SOEURL.
@@ -25,10 +25,10 @@ public partial class LoginPage : ContentPage, INotifyPropertyChanged
 		this.InitializeComponent();
 		// The XAML binds to this page's own properties, which is why the setters raise
 		// PropertyChanged.
-		this.BindingContext = (object) this;
+		this.BindingContext = this;
 	}
 
-	public ICommand LoginCommand => (ICommand) new DelegateCommand(new Action(this.TryLogin));
+	public ICommand LoginCommand => new DelegateCommand(new Action(this.TryLogin));
 
 	private bool _isLoginFail = false;
 
@@ -48,7 +48,7 @@ public partial class LoginPage : ContentPage, INotifyPropertyChanged
 		}
 	}
 
-	private string _username = (string) null;
+	private string _username = null;
 
 	public string Username
 	{
@@ -60,7 +60,7 @@ public partial class LoginPage : ContentPage, INotifyPropertyChanged
 		}
 	}
 
-	private string _password = (string) null;
+	private string _password = null;
 
 	public string Password
 	{
@@ -72,7 +72,7 @@ public partial class LoginPage : ContentPage, INotifyPropertyChanged
 		}
 	}
 
-	private string _usernameErrorText = (string) null;
+	private string _usernameErrorText = null;
 
 	public string UsernameErrorText
 	{
@@ -84,7 +84,7 @@ public partial class LoginPage : ContentPage, INotifyPropertyChanged
 		}
 	}
 
-	private string _passwordErrorText = (string) null;
+	private string _passwordErrorText = null;
 
 	public string PasswordErrorText
 	{
@@ -123,7 +123,7 @@ public partial class LoginPage : ContentPage, INotifyPropertyChanged
 	protected override void OnAppearing()
 	{
 		base.OnAppearing();
-		((VisualElement) this.usernameEntry).Focus();
+		this.usernameEntry.Focus();
 		Listener.Reset();
 		// This replaces the footer span's placeholder text each time the page appears.
 		this.TitleSpan.Text = "GarvaRex Mobile Gateway";
@@ -131,7 +131,7 @@ public partial class LoginPage : ContentPage, INotifyPropertyChanged
 
 	private void usernameEntry_Completed(object sender, EventArgs e)
 	{
-		((VisualElement) this.passwordEntry).Focus();
+		this.passwordEntry.Focus();
 	}
 
 	public async void TryLogin()
@@ -146,11 +146,11 @@ public partial class LoginPage : ContentPage, INotifyPropertyChanged
 		{
 			if(Security.CurrentUserIsPatient)
             {
-				await this.Navigation.PushAsync((Page) new AssignDevicesPage());
+				await this.Navigation.PushAsync(new AssignDevicesPage());
 			}
             else
             {
-				await this.Navigation.PushAsync((Page)new SelectSitePage());
+				await this.Navigation.PushAsync(new SelectSitePage());
 			}
 		}
         // The indicator clears only after the awaited navigation, so it stays up while the next

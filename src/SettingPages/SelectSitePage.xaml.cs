@@ -79,11 +79,11 @@ public partial class SelectSitePage : ContentPage, INotifyPropertyChanged
         if (response?.Sites != null)
         {
             // Default string ordering, so sites with a null Name come first.
-            List<SiteResponse> Sites2 = response.Sites.OrderBy(x => x.Name).ToList();
+            List<SiteResponse> orderedSites = response.Sites.OrderBy(x => x.Name).ToList();
 
-            if (Sites2 != null)
+            if (orderedSites != null)
             {
-                foreach (SiteResponse site in Sites2)
+                foreach (SiteResponse site in orderedSites)
                 {
                     Sites.Add(site);
                 }
