@@ -67,11 +67,10 @@ namespace RALNEVEX
 
             };
 
-            var device = await InTheHand.Bluetooth.Bluetooth.RequestDeviceAsync(options);
+            var bleDevice = await InTheHand.Bluetooth.Bluetooth.RequestDeviceAsync(options);
 
-            if (device != null)
+            if (bleDevice != null)
             {
-                var bleDevice = device;
                 if (supportedPrefixes.Any(y => bleDevice.Name.ToLower().StartsWith(y)))
                 {
                     isConnecting = false;
@@ -153,9 +152,9 @@ namespace RALNEVEX
             try
             {
                 var service = await bleDevice.Gatt.GetPrimaryServiceAsync(new Guid("0000180A-0000-1000-8000-00805F9B34FB"));
-                var fullName = await service.GetCharacteristicAsync(new Guid("00002A23-0000-1000-8000-00805F9B34FB"));
+                var characteristic = await service.GetCharacteristicAsync(new Guid("00002A23-0000-1000-8000-00805F9B34FB"));
 
-                var val = await fullName.ReadValueAsync();
+                var val = await characteristic.ReadValueAsync();
                 //hex version
                 deviceSerialNumber = BitConverter.ToString(val);
                 mainPage.ChangeOmronStatus("Connected: " + deviceSerialNumber);
@@ -191,7 +190,7 @@ namespace RALNEVEX
                 bytes[7] = (byte)(((int)(now.DayOfWeek + 5) % 7) + 1);
                 // Fractions of a second in 1/256 units: 500 ms gives 128, 999 ms gives 255.
                 bytes[8] = (byte)((now.Millisecond * 256) / 1000);
-                bytes[9] = (byte)1;
+                bytes[9] = 1;
                 await chara.WriteValueWithResponseAsync(bytes);
                 await chara.StartNotificationsAsync();
             }

@@ -216,11 +216,10 @@ namespace RALNEVEX
             };
             InTheHand.Bluetooth.Bluetooth.AdvertisementReceived +=
                 new EventHandler<BluetoothAdvertisingEvent>(Bluetooth_AdvertisementReceived);
-            var device = await InTheHand.Bluetooth.Bluetooth.RequestDeviceAsync(options);
+            var bleDevice = await InTheHand.Bluetooth.Bluetooth.RequestDeviceAsync(options);
 
-            if (device != null)
+            if (bleDevice != null)
             {
-                var bleDevice = device;
                 if (supportedPrefixes.Any(y => bleDevice.Name.ToLower().StartsWith(y)))
                 {
                     mainPage.oneTouchPairVisible = false;
@@ -283,11 +282,10 @@ namespace RALNEVEX
         };
         InTheHand.Bluetooth.Bluetooth.AdvertisementReceived +=
             new EventHandler<BluetoothAdvertisingEvent>(Bluetooth_AdvertisementReceived);
-        var device = await InTheHand.Bluetooth.Bluetooth.RequestDeviceAsync(options);
+        var bleDevice = await InTheHand.Bluetooth.Bluetooth.RequestDeviceAsync(options);
 
-        if (device != null)
+        if (bleDevice != null)
         {
-            var bleDevice = device;
             if (supportedPrefixes.Any(y => bleDevice.Name.ToLower().StartsWith(y)))
             {
                 mainPage.oneTouchPairVisible = false;

@@ -48,7 +48,7 @@ public partial class TestPage : ContentPage
     {
         base.OnAppearing();
         // Scanning starts on a thread-pool thread so the page does not wait on Bluetooth.
-        Task.Run(() => abc2());
+        Task.Run(() => Init());
     }
 
     protected override void OnDisappearing()
@@ -61,7 +61,7 @@ public partial class TestPage : ContentPage
     }
 
 
-    public async Task abc2()
+    public async Task Init()
     {
         bool availability = false;
         // Polls every 500 ms until Bluetooth reports itself available. This runs with no limit
@@ -94,14 +94,14 @@ public partial class TestPage : ContentPage
             if (!connecting)
             {
                 connecting = true;
-                con(e.Device);
+                ConnectBLE(e.Device);
             }
 
 
         }
     }
 
-    async Task con(BluetoothDevice device)
+    async Task ConnectBLE(BluetoothDevice device)
     {
         connecting = true;
         device.ConnectionChanged += BleDevice_ConnectionChanged;
@@ -381,8 +381,8 @@ public partial class TestPage : ContentPage
                 {
                     // An async lambda passed as Action runs as async void here, so the task
                     // completes before the write finishes and its exceptions are not observed.
-                    var foo = new Task(item.action);
-                    foo.Start();
+                    var task = new Task(item.action);
+                    task.Start();
                 }
             }
             await Task.Delay(500);
