@@ -387,13 +387,13 @@ public partial class StandaloneTest2 : ContentPage
 		{
 		var systolic = new byte [] { data [1], data [2], 0, 0 };
 		var diastolic = new byte [] { data [3], data [4], 0, 0 };
-		var year = new byte [] { data [7], data [8], data [9], data [10], data [11], data [12], data [13] };
+		var timestamp = new byte [] { data [7], data [8], data [9], data [10], data [11], data [12], data [13] };
 		var pulserate = new byte [] { data [14], data [15], 0, 0 };
 		var userid = new byte [] { data [16], 0, 0, 0 };
 
 		var syst = BitConverter.ToInt32 (systolic);
 		var dast = BitConverter.ToInt32 (diastolic);
-		var cpdt = DecodeDateTime (year);
+		var cpdt = DecodeDateTime (timestamp);
 		var pr = BitConverter.ToInt32 (pulserate);
 		var u = BitConverter.ToInt32 (userid);
 
@@ -524,12 +524,12 @@ public partial class StandaloneTest2 : ContentPage
 		{
 		var flagbytes = new byte [] { data [0] } ;
 		var weightbytes = new byte [] { data [1], data [2], 0, 0 };
-		var year = new byte [] { data [3], data [4], data [5], data [6], data [7], data [8], data [9] };
+		var timestamp = new byte [] { data [3], data [4], data [5], data [6], data [7], data [8], data [9] };
 
 		BitArray ba = new BitArray (flagbytes);
 
 		var w = BitConverter.ToInt32 (weightbytes) * .01;
-		var cpdt = DecodeDateTime (year);
+		var cpdt = DecodeDateTime (timestamp);
 
 
 		return new WeightMeasurment ()
@@ -665,8 +665,8 @@ public partial class StandaloneTest2 : ContentPage
 				var day = e.Value [8];
 				var hour = e.Value [12];
 				var minute = e.Value [13];
-				var number = e.Value [17] == 1;
-				var end = e.Value [18] == 2;
+				var isFahrenheit = e.Value [17] == 1;
+				var isSourceHead = e.Value [18] == 2;
 
 				BraviFenTS42B ts42b = new BraviFenTS42B ();
 
@@ -674,7 +674,7 @@ public partial class StandaloneTest2 : ContentPage
 
 				try
 					{
-					ts42b = new BraviFenTS42B (year, month, day, hour, minute, number, end);
+					ts42b = new BraviFenTS42B (year, month, day, hour, minute, isFahrenheit, isSourceHead);
 					ts42b.SerialNumber = deviceSerialNumber_ts42b;
 					thermometerMeasurements.Enqueue (ts42b);
 					AppendLabelOnMainThread(Environment.NewLine + "CharacteristicValueChanged: DateTime enqued: " + ts42b.CaptureDateTime);
@@ -850,17 +850,17 @@ public partial class StandaloneTest2 : ContentPage
 
 		var spo2 = new byte [] { data [1], data [2], 0, 0 };
 		var pulse = new byte [] { data [3], data [4], 0, 0 };
-		var year = new byte [] { data [5], data [6], data [7], data [8], data [9], data [10], data [11] };
+		var timestamp = new byte [] { data [5], data [6], data [7], data [8], data [9], data [10], data [11] };
 
-		var syst = BitConverter.ToInt32 (spo2);
-		var dast = BitConverter.ToInt32 (pulse);
-		var cpdt = DecodeDateTime (year);
+		var spo2Value = BitConverter.ToInt32 (spo2);
+		var pulseValue = BitConverter.ToInt32 (pulse);
+		var cpdt = DecodeDateTime (timestamp);
 
 
 		SpotSPo2 returner = new SpotSPo2 ();
 		returner.CapturedDateTime = cpdt;
-		returner.SPo2 = syst;
-		returner.Pulse = dast;
+		returner.SPo2 = spo2Value;
+		returner.Pulse = pulseValue;
 		returner.SerialNumber = deviceSerialNumber_md300;
 
 
