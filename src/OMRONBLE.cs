@@ -129,15 +129,15 @@ namespace RALNEVEX
                         await device.Gatt.ConnectAsync();
                     }
 
-                    // Runs before WriteThird so readings carry this device's serial; on failure
-                    // the previous value is kept.
+                    // Runs before StartMeasurementNotifications so readings carry this device's serial; on
+                    // failure the previous value is kept.
                     await AssociateSerialNumber(device);
 
-                    await WriteFirst(device);
+                    await WriteCurrentTime(device);
 
-                    await WriteSecond(device);
+                    await StartBatteryLevelNotifications(device);
 
-                    await WriteThird(device);
+                    await StartMeasurementNotifications(device);
                 }
                 isConnecting = false;
             }
@@ -169,7 +169,7 @@ namespace RALNEVEX
         /// Writes the phone's local time to the Current Time characteristic (0x2A2B), then enables
         /// its notifications.
         /// </summary>
-        private async Task WriteFirst(BluetoothDevice device)
+        private async Task WriteCurrentTime(BluetoothDevice device)
         {
             var service = (await device.Gatt.GetPrimaryServicesAsync(new Guid("00001805-0000-1000-8000-00805f9b34fb"))).First();
             if (service != null)
@@ -200,7 +200,7 @@ namespace RALNEVEX
         /// <summary>
         /// Only enables Battery Level (0x2A19) notifications; no handler is attached here.
         /// </summary>
-        private async Task WriteSecond(BluetoothDevice device)
+        private async Task StartBatteryLevelNotifications(BluetoothDevice device)
         {
             var service = (await device.Gatt.GetPrimaryServicesAsync(new Guid("0000180f-0000-1000-8000-00805f9b34fb"))).First();
             if (service != null)
@@ -214,7 +214,7 @@ namespace RALNEVEX
         /// Subscribes to Blood Pressure Measurement (0x2A35); the handler is attached before
         /// notifications start so none are missed.
         /// </summary>
-        private async Task WriteThird(BluetoothDevice device)
+        private async Task StartMeasurementNotifications(BluetoothDevice device)
         {
             var service = (await device.Gatt.GetPrimaryServicesAsync(new Guid("00001810-0000-1000-8000-00805f9b34fb"))).First();
             if (service != null)

@@ -119,10 +119,10 @@ namespace RALNEVEX.BLEDevices.OmronBP7450
             if (bleDevice.Gatt.IsConnected)
             {
                 await AssociateSerialNumber(bleDevice);
-                await WriteFirst(bleDevice);
-                await WriteSecond(bleDevice);
+                await WriteCurrentTime(bleDevice);
+                await StartBatteryLevelNotifications(bleDevice);
                 if (!isAssigning && !isPairing)
-                    await WriteThird(bleDevice);
+                    await StartMeasurementNotifications(bleDevice);
             }
         }
 
@@ -147,7 +147,7 @@ namespace RALNEVEX.BLEDevices.OmronBP7450
         /// <summary>
         /// Writes the phone's local time to Current Time (0x2A2B), then enables its notifications.
         /// </summary>
-        private async Task WriteFirst(BluetoothDevice device)
+        private async Task WriteCurrentTime(BluetoothDevice device)
         {
             var service = (await device.Gatt.GetPrimaryServicesAsync(new Guid("00001805-0000-1000-8000-00805f9b34fb"))).First();
             var characteristic = await service.GetCharacteristicAsync(new Guid("00002a2b-0000-1000-8000-00805f9b34fb"));
@@ -171,7 +171,7 @@ namespace RALNEVEX.BLEDevices.OmronBP7450
         /// <summary>
         /// Only enables Battery Level (0x2A19) notifications; nothing handles them.
         /// </summary>
-        private async Task WriteSecond(BluetoothDevice device)
+        private async Task StartBatteryLevelNotifications(BluetoothDevice device)
         {
             var service = (await device.Gatt.GetPrimaryServicesAsync(new Guid("0000180f-0000-1000-8000-00805f9b34fb"))).First();
             var characteristic = await service.GetCharacteristicAsync(new Guid("00002a19-0000-1000-8000-00805f9b34fb"));
@@ -181,7 +181,7 @@ namespace RALNEVEX.BLEDevices.OmronBP7450
         /// <summary>
         /// Subscribes to Blood Pressure Measurement (0x2A35); the device then sends its stored readings.
         /// </summary>
-        private async Task WriteThird(BluetoothDevice device)
+        private async Task StartMeasurementNotifications(BluetoothDevice device)
         {
             var service = (await device.Gatt.GetPrimaryServicesAsync(new Guid("00001810-0000-1000-8000-00805f9b34fb"))).First();
             var characteristic = await service.GetCharacteristicAsync(new Guid("00002a35-0000-1000-8000-00805f9b34fb"));
