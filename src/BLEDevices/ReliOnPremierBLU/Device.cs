@@ -24,7 +24,6 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 
 		public Device(DeviceView deviceView) : base(deviceView)
 		{
-			this.viewPage = this.viewPage;
 			this.deviceView = deviceView;
 		}
 
@@ -112,8 +111,8 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 		private void BleDevice_ConnectionChanged(object sender, EventArgs e)
 		{
 			BluetoothDevice bleDevice = null;
-			var e2 = e as BluetoothDevice.ConnectionChangedEventArgs;
-			switch (e2.NewState)
+			var args = e as BluetoothDevice.ConnectionChangedEventArgs;
+			switch (args.NewState)
 			{
 				case BluetoothDevice.ConnectionState.Connected:
 					{
@@ -139,7 +138,7 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 						}
 						finally
 						{
-							PerformAdditionalDisconnectTasks(e2.BLEDeviceId);
+							PerformAdditionalDisconnectTasks(args.BLEDeviceId);
 						}
 						break;
 					}
@@ -275,10 +274,9 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 		{
 			try
 			{
-				var device = bleDevice;
 				// Standard Device Information service and its Serial Number String characteristic.
 				// On failure the serial number keeps its previous value.
-				var service = await device.Gatt.GetPrimaryServiceAsync(new Guid("0000180A-0000-1000-8000-00805F9B34FB"));
+				var service = await bleDevice.Gatt.GetPrimaryServiceAsync(new Guid("0000180A-0000-1000-8000-00805F9B34FB"));
 				var characteristic = await service.GetCharacteristicAsync(new Guid("00002A25-0000-1000-8000-00805F9B34FB"));
 				var result = await characteristic.ReadValueAsync();
 				deviceSerialNumber = Encoding.UTF8.GetString(result, 0, result.Length);
@@ -295,13 +293,13 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 			var service = await device.Gatt.GetPrimaryServiceAsync(new Guid("00001808-0000-1000-8000-00805f9b34fb"));
 			var characteristic = await service.GetCharacteristicAsync(new Guid("00002a52-0000-1000-8000-00805f9b34fb"));
 
-			var result = await characteristic.WriteValueWithResponseAsync(new byte[] { 0x04, 0x03, 0x01, 0x00, 0x00 });
+			await characteristic.WriteValueWithResponseAsync(new byte[] { 0x04, 0x03, 0x01, 0x00, 0x00 });
 		}
 
 
 
-		private GattCharacteristic valueChangedHandler2A18;
-		private GattCharacteristic valueChangedHandler2A52;
+		private GattCharacteristic characteristic2A18;
+		private GattCharacteristic characteristic2A52;
 		/// <summary>
 		/// Both subscriptions are made and notifications started before the request is written, so
 		/// records sent right after the write are not missed.
@@ -313,8 +311,8 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 				// Detaches the handler left from an earlier connection so each record is not
 				// delivered twice. On the first call the field is null and the exception is
 				// swallowed.
-				valueChangedHandler2A52.CharacteristicValueChanged -= CharacteristicValueChanged;
-				valueChangedHandler2A52 = null;
+				characteristic2A52.CharacteristicValueChanged -= CharacteristicValueChanged;
+				characteristic2A52 = null;
 			}
 			catch (Exception d)
 			{
@@ -322,29 +320,29 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 			}
 
 			var service = await device.Gatt.GetPrimaryServiceAsync(new Guid("00001808-0000-1000-8000-00805f9b34fb"));
-			valueChangedHandler2A52 = await service.GetCharacteristicAsync(new Guid("00002a52-0000-1000-8000-00805f9b34fb"));
-			valueChangedHandler2A52.CharacteristicValueChanged += CharacteristicValueChanged;
+			characteristic2A52 = await service.GetCharacteristicAsync(new Guid("00002a52-0000-1000-8000-00805f9b34fb"));
+			characteristic2A52.CharacteristicValueChanged += CharacteristicValueChanged;
 
-			await valueChangedHandler2A52.StartNotificationsAsync();
+			await characteristic2A52.StartNotificationsAsync();
 
 			try
 			{
-				valueChangedHandler2A18.CharacteristicValueChanged -= CharacteristicValueChanged;
-				valueChangedHandler2A18 = null;
+				characteristic2A18.CharacteristicValueChanged -= CharacteristicValueChanged;
+				characteristic2A18 = null;
 			}
 			catch (Exception d)
 			{
 
 			}
 
-			valueChangedHandler2A18 = await service.GetCharacteristicAsync(new Guid("00002a18-0000-1000-8000-00805f9b34fb"));
+			characteristic2A18 = await service.GetCharacteristicAsync(new Guid("00002a18-0000-1000-8000-00805f9b34fb"));
 			// Measurement and control-point notifications share one handler, and only 17-byte
 			// payloads are treated as readings.
-			valueChangedHandler2A18.CharacteristicValueChanged += CharacteristicValueChanged;
+			characteristic2A18.CharacteristicValueChanged += CharacteristicValueChanged;
 
-			await valueChangedHandler2A18.StartNotificationsAsync();
+			await characteristic2A18.StartNotificationsAsync();
 
-			var result = await valueChangedHandler2A52.WriteValueWithResponseAsync(new byte[] { 0x01, 0x03, 0x01, 0x00, 0x00 });
+			await characteristic2A52.WriteValueWithResponseAsync(new byte[] { 0x01, 0x03, 0x01, 0x00, 0x00 });
 		}
 
 		public bool isAssigning { get; set; } = false;
@@ -421,17 +419,17 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 			/// 0, base time in bytes 3–9, then an optional 2-byte time offset, so the concentration
 			/// starts at byte 10, or at byte 12 when the offset is present.
 			/// </summary>
-			public RelionPremierBlueGlucoseMeasurement(byte[] bArr2)
+			public RelionPremierBlueGlucoseMeasurement(byte[] data)
 			{
 				int i = 10;
-				List<GlucoseMeasurementFlag> enumSetFromBitmask = EnumSetFromBitmask(bArr2[0]);
+				List<GlucoseMeasurementFlag> enumSetFromBitmask = EnumSetFromBitmask(data[0]);
 				if (enumSetFromBitmask.Contains(GlucoseMeasurementFlag.TimeOffsetPresent))
 				{
 					i = 12;
 				}
 				if (enumSetFromBitmask.Contains(GlucoseMeasurementFlag.ConcentrationTypeAndSampleLocationPresent))
 				{
-					double DoubleVal = DoubleFromSFloat(bArr2, i);
+					double DoubleVal = DoubleFromSFloat(data, i);
 					// Concentration arrives in kg/L, and multiplying by 100000 gives mg/dL: 0.001
 					// kg/L becomes 100. The 999 sentinel from DoubleFromSFloat is passed through
 					// unscaled so it stays recognisable.
@@ -456,16 +454,16 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 
 			private List<GlucoseMeasurementFlag> EnumSetFromBitmask(int i)
 			{
-				List<GlucoseMeasurementFlag> arrayList = new List<GlucoseMeasurementFlag>();
+				List<GlucoseMeasurementFlag> flags = new List<GlucoseMeasurementFlag>();
 				foreach (var t in Enum.GetValues(typeof(GlucoseMeasurementFlag)))
 				{
 					int value = (int)t;
 					if (((1 << value) & i) != 0)
 					{
-						arrayList.Add((GlucoseMeasurementFlag)t);
+						flags.Add((GlucoseMeasurementFlag)t);
 					}
 				}
-				return arrayList;
+				return flags;
 			}
 
 			/// <summary>
@@ -473,9 +471,9 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 			/// signed 12-bit mantissa below it. For example, raw 0xB064 gives exponent 0xB, read as
 			/// -5, and mantissa 0x064, read as 100, so the value is 100 × 10^-5 = 0.001.
 			/// </summary>
-			private double DoubleFromSFloat(byte[] bArr, int i)
+			private double DoubleFromSFloat(byte[] data, int offset)
 			{
-				int unsignedVal = UIntFromByteArray(bArr, i, 2);
+				int unsignedVal = UIntFromByteArray(data, offset, 2);
 				switch (unsignedVal)
 				{
 					// Reserved raw values are not treated as numbers: 2046 maps to 999 and the
@@ -487,26 +485,26 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 					case 2050:
 						return 0.0d;
 					default:
-						return ((double)Math.Pow(10.0d, (double)intWithSignBit(unsignedVal >> 12, 8)))
-							* (double)intWithSignBit(unsignedVal & 4095, (int)2048);
+						return Math.Pow(10.0d, intWithSignBit(unsignedVal >> 12, 8))
+							* intWithSignBit(unsignedVal & 4095, 2048);
 				}
 			}
 
 			/// <summary>
-			/// Assembles i2 bytes starting at i, least significant byte first.
+			/// Assembles length bytes starting at offset, least significant byte first.
 			/// </summary>
-			private int UIntFromByteArray(byte[] bArr, int i, int i2)
+			private int UIntFromByteArray(byte[] data, int offset, int length)
 			{
-				int i3 = i2 + i;
-				int i4 = 0;
-				int i5 = 0;
-				while (i < i3)
+				int end = length + offset;
+				int result = 0;
+				int shift = 0;
+				while (offset < end)
 				{
-					i4 += unsignedValue(bArr[i]) << i5;
-					i5 += 8;
-					i++;
+					result += unsignedValue(data[offset]) << shift;
+					shift += 8;
+					offset++;
 				}
-				return i4;
+				return result;
 			}
 
 			private int unsignedValue(byte b)
@@ -515,16 +513,17 @@ namespace RALNEVEX.BLEDevices.ReliOnPremierBLU
 			}
 
 			/// <summary>
-			/// Two's-complement sign extension, where i2 is the sign-bit mask; `i &amp; i2 - 1`
-			/// means i &amp; (i2 - 1). With mask 8, 13 becomes -(8 - 5) = -3.
+			/// Two's-complement sign extension, where signBit is the sign-bit mask;
+			/// `value &amp; signBit - 1` means value &amp; (signBit - 1). With mask 8, 13 becomes
+			/// -(8 - 5) = -3.
 			/// </summary>
-			private int intWithSignBit(int i, int i2)
+			private int intWithSignBit(int value, int signBit)
 			{
-				if ((i & i2) == 0)
+				if ((value & signBit) == 0)
 				{
-					return i;
+					return value;
 				}
-				return -(i2 - (i & i2 - 1));
+				return -(signBit - (value & signBit - 1));
 			}
 		}
 	}
