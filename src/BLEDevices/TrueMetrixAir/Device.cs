@@ -31,14 +31,13 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
         private static SemaphoreSlim semaphoreMain = new SemaphoreSlim(1, 1);
         private static SemaphoreSlim semaphoreRejectTasksUntilComplete = new SemaphoreSlim(1, 1);
         bool Connecting = false;
-        GattCharacteristic valueChangedHandler2a52 = null;
-        GattCharacteristic valueChangedHandler2a18 = null;
-        GattCharacteristic valueChangedHandler2a34 = null;
+        GattCharacteristic characteristic2a52 = null;
+        GattCharacteristic characteristic2a18 = null;
+        GattCharacteristic characteristic2a34 = null;
         public bool isPairing;
 
         public Device(DeviceView deviceView) : base(deviceView)
         {
-            this.viewPage = viewPage;
             this.deviceView = deviceView;
         }
 
@@ -55,8 +54,8 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
         {
             // Reloads records not yet uploaded into the view. The true flag tells
             // AddCapturedViewData they come from storage, not from the meter.
-            var ard = TrueMetrixAirStore.GetAllPendingUploads();
-            foreach (var b in ard)
+            var pendingUploads = TrueMetrixAirStore.GetAllPendingUploads();
+            foreach (var b in pendingUploads)
             {
                 this.deviceView.AddCapturedViewData(new ViewData() { CaptureDateTime = b.CaptureDateTime, Glucose = b.Glucose, SerialNumber = b.SerialNumber, RawData = b.RawData, PatientID = b.PatientID }, true);
             }
@@ -109,7 +108,7 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
 
             viewPage.ChangeStatus(Strings.Searching);
 
-            Listener.TryAddDevice((BLEDevice)this);
+            Listener.TryAddDevice(this);
         }
 
         public void StopListening()
@@ -242,8 +241,8 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
         {
             try
             {
-                var manufacturerNameService = await bleDevice.Gatt.GetPrimaryServiceAsync(new Guid("0000180A-0000-1000-8000-00805F9B34FB"));
-                var serialNumberCharacteristic = await manufacturerNameService.GetCharacteristicAsync(new Guid("00002A25-0000-1000-8000-00805F9B34FB"));
+                var deviceInformationService = await bleDevice.Gatt.GetPrimaryServiceAsync(new Guid("0000180A-0000-1000-8000-00805F9B34FB"));
+                var serialNumberCharacteristic = await deviceInformationService.GetCharacteristicAsync(new Guid("00002A25-0000-1000-8000-00805F9B34FB"));
                 byte[] data = await serialNumberCharacteristic.ReadValueAsync();
                 // Serial Number String (2A25) from Device Information (180A), read as UTF-8. If
                 // the read fails, the previous serial number is kept.
@@ -263,50 +262,50 @@ namespace RALNEVEX.BLEDevices.TrueMetrixAir
                 // Unhooking the previous handler stops a reconnect from firing
                 // CharacteristicValueChanged twice per value. On the first connection the field is
                 // null, the NullReferenceException is swallowed, and the field stays null.
-                valueChangedHandler2a52.CharacteristicValueChanged -= CharacteristicValueChanged;
-                valueChangedHandler2a52 = null;
+                characteristic2a52.CharacteristicValueChanged -= CharacteristicValueChanged;
+                characteristic2a52 = null;
             }
             catch (Exception ex) { }
 
             // All three characteristics share one handler, so only the 13-byte length check
             // separates glucose records from other notifications.
-            var aserv = await device.Gatt.GetPrimaryServiceAsync(new Guid("00001808-0000-1000-8000-00805F9B34FB"));
-            valueChangedHandler2a52 = await aserv.GetCharacteristicAsync(new Guid("00002a52-0000-1000-8000-00805f9b34fb"));
-            valueChangedHandler2a52.CharacteristicValueChanged += CharacteristicValueChanged;
-            await valueChangedHandler2a52.StartNotificationsAsync();
+            var service = await device.Gatt.GetPrimaryServiceAsync(new Guid("00001808-0000-1000-8000-00805F9B34FB"));
+            characteristic2a52 = await service.GetCharacteristicAsync(new Guid("00002a52-0000-1000-8000-00805f9b34fb"));
+            characteristic2a52.CharacteristicValueChanged += CharacteristicValueChanged;
+            await characteristic2a52.StartNotificationsAsync();
 
             try
             {
-                valueChangedHandler2a18.CharacteristicValueChanged -= CharacteristicValueChanged;
-                valueChangedHandler2a18 = null;
+                characteristic2a18.CharacteristicValueChanged -= CharacteristicValueChanged;
+                characteristic2a18 = null;
             }
             catch (Exception ex) { }
 
-            valueChangedHandler2a18 = await aserv.GetCharacteristicAsync(new Guid("00002a18-0000-1000-8000-00805f9b34fb"));
-            valueChangedHandler2a18.CharacteristicValueChanged += CharacteristicValueChanged;
-            await valueChangedHandler2a18.StartNotificationsAsync();
+            characteristic2a18 = await service.GetCharacteristicAsync(new Guid("00002a18-0000-1000-8000-00805f9b34fb"));
+            characteristic2a18.CharacteristicValueChanged += CharacteristicValueChanged;
+            await characteristic2a18.StartNotificationsAsync();
 
             try
             {
-                valueChangedHandler2a34.CharacteristicValueChanged -= CharacteristicValueChanged;
-                valueChangedHandler2a34 = null;
+                characteristic2a34.CharacteristicValueChanged -= CharacteristicValueChanged;
+                characteristic2a34 = null;
             }
             catch (Exception ex) { }
 
-            valueChangedHandler2a34 = await aserv.GetCharacteristicAsync(new Guid("00002a34-0000-1000-8000-00805f9b34fb"));
-            valueChangedHandler2a34.CharacteristicValueChanged += CharacteristicValueChanged;
-            await valueChangedHandler2a34.StartNotificationsAsync();
+            characteristic2a34 = await service.GetCharacteristicAsync(new Guid("00002a34-0000-1000-8000-00805f9b34fb"));
+            characteristic2a34.CharacteristicValueChanged += CharacteristicValueChanged;
+            await characteristic2a34.StartNotificationsAsync();
 
 
             
-            var valueChangedHandler2aW2 = await aserv.GetCharacteristicAsync(new Guid("00002a52-0000-1000-8000-00805f9b34fb"));
+            var writeCharacteristic2a52 = await service.GetCharacteristicAsync(new Guid("00002a52-0000-1000-8000-00805f9b34fb"));
 
 
             // This write goes to characteristic 2A52, the same one subscribed above, to ask the
             // meter for its stored records. Notifications must already be on, or the replies sent
             // back would be lost.
-            byte[] byteatt = { 0x01, 0x03, 0x01, 0x01, 0x00 };
-            await valueChangedHandler2aW2.WriteValueWithResponseAsync(byteatt);
+            byte[] command = { 0x01, 0x03, 0x01, 0x01, 0x00 };
+            await writeCharacteristic2a52.WriteValueWithResponseAsync(command);
         }
 
         public bool isAssigning { get; set; }
