@@ -18,13 +18,12 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
 
         DeviceView.ViewData intermediateReading = new DeviceView.ViewData();
 
-        GattCharacteristic valueChangedHandler1524;
+        GattCharacteristic characteristic1524;
 
         bool clearedForNextReading;
 
         public Device(DeviceView deviceView) : base(deviceView)
         {
-            viewPage = viewPage;
             this.deviceView = deviceView;
         }
 
@@ -206,28 +205,27 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
         private async Task AssociateSerialNumber(BluetoothDevice bleDevice)
         {
             var servicePrimary = await bleDevice.Gatt.GetPrimaryServiceAsync(Guid.Parse("00001523-1212-efde-1523-785feabcd123"));
-            var commands = servicePrimary;
             try
             {
                 // On the first connection the field is still null, and the exception from this
                 // line is swallowed on purpose. On later connections it removes the old handler so
                 // notifications are not handled twice.
-                valueChangedHandler1524.CharacteristicValueChanged -= CharacteristicValueChanged;
-                valueChangedHandler1524 = null;
+                characteristic1524.CharacteristicValueChanged -= CharacteristicValueChanged;
+                characteristic1524 = null;
             }
             catch (Exception e)
             {
 
             }
 
-            valueChangedHandler1524 = await commands.GetCharacteristicAsync(Guid.Parse("00001524-1212-efde-1523-785feabcd123"));
-            valueChangedHandler1524.CharacteristicValueChanged += CharacteristicValueChanged;
-            await valueChangedHandler1524.StartNotificationsAsync();
+            characteristic1524 = await servicePrimary.GetCharacteristicAsync(Guid.Parse("00001524-1212-efde-1523-785feabcd123"));
+            characteristic1524.CharacteristicValueChanged += CharacteristicValueChanged;
+            await characteristic1524.StartNotificationsAsync();
 
             // Both serial-number halves are requested before waiting. Only the 0x27 reply releases
             // SafeWait, and the 0x27 handler assumes the 0x28 reply has already arrived.
-            await valueChangedHandler1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x28, 0x00, 0x00, 0x00, 0x00, 0xa3, 0x1C }); //First half of serial number
-            await valueChangedHandler1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x27, 0x00, 0x00, 0x00, 0x00, 0xa3, 0x1B });
+            await characteristic1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x28, 0x00, 0x00, 0x00, 0x00, 0xa3, 0x1C }); //First half of serial number
+            await characteristic1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x27, 0x00, 0x00, 0x00, 0x00, 0xa3, 0x1B });
 
             await SafeWait();
 
@@ -241,7 +239,7 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
             dataCount = -1;
             firstSNHalf = null;
             secondSNHalf = null;
-            await valueChangedHandler1524.WriteValueWithResponseAsync(datacmds);
+            await characteristic1524.WriteValueWithResponseAsync(datacmds);
             var doContinue = await SafeWait();
             if (doContinue)
             {
@@ -257,12 +255,12 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
                     var checksum = 0x1a + i;
                     var index = i;
                     var datacmds2 = new byte[] { 0x51, 0x26, Convert.ToByte(index), 0x00, 0x00, 0x00, 0xa3, (byte)checksum };
-                    await valueChangedHandler1524.WriteValueWithResponseAsync(datacmds2);
+                    await characteristic1524.WriteValueWithResponseAsync(datacmds2);
                     doContinue = await SafeWait();
                     if (doContinue)
                     {
                         datacmds2 = new byte[] { 0x51, 0x25, Convert.ToByte(index), 0x00, 0x00, 0x00, 0xa3, (byte)(checksum - 1) };
-                        await valueChangedHandler1524.WriteValueWithResponseAsync(datacmds2);
+                        await characteristic1524.WriteValueWithResponseAsync(datacmds2);
                         doContinue = await SafeWait();
                     }
                 }
@@ -356,8 +354,8 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
             int day;
             int month;
             int year;
-            int d;
-            int m;
+            int hour;
+            int minute;
 
             // Bytes 2 and 3 form a 16-bit big-endian bit string: byte 3 first, then byte 2. Bits
             // 0–6 hold the year after 2000, bits 7–10 the month, and bits 11–15 the day. For
@@ -375,12 +373,11 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
             year = 2000 + Convert.ToInt32(yearBinary, 2);
 
             //Swapped 4 and 5 to match v7
-            var minuteBytes = data.Skip(4).Take(2).ToArray();
             // Byte 5 is used as the hour and byte 4 as the minute, and seconds are always 0.
             // Values out of range throw in the DateTime constructor.
-            d = data[5];
-            m = data[4];
-            return new DateTime(year, month, day, d, m, 0);
+            hour = data[5];
+            minute = data[4];
+            return new DateTime(year, month, day, hour, minute, 0);
         }
 
         private async Task PerformAdditionalDisconnectTasks(string bleDeviceId)
@@ -393,10 +390,10 @@ namespace RALNEVEX.BLEDevices.ForaPremiumV10
                 // shows the success status.
                 if (!RALNEVEX.Dal.BLEPairedDeviceStore.HasItemWithBLEDeviceType(bleDeviceType))
                 {
-                    var existingPairedDeviceRecord = new BLEPairedDevice();
-                    existingPairedDeviceRecord.bleDeviceType = bleDeviceType;
-                    existingPairedDeviceRecord.DeviceType = "Glucose Meter";
-                    RALNEVEX.Dal.BLEPairedDeviceStore.SaveChanges(existingPairedDeviceRecord);
+                    var newPairedDeviceRecord = new BLEPairedDevice();
+                    newPairedDeviceRecord.bleDeviceType = bleDeviceType;
+                    newPairedDeviceRecord.DeviceType = "Glucose Meter";
+                    RALNEVEX.Dal.BLEPairedDeviceStore.SaveChanges(newPairedDeviceRecord);
                 }
                 viewPage.ChangeStatus(StatusHandler.Strings.PairSuccess, false);
             }

@@ -17,7 +17,7 @@ namespace RALNEVEX.BLEDevices.OhCareLiteIGM_1003F
 
         DeviceView.ViewData intermediateReading = new DeviceView.ViewData();
 
-        GattCharacteristic valueChangedHandler1524;
+        GattCharacteristic characteristic1524;
 
         static bool continueAfterSafeWait = true;
         static SemaphoreSlim semaphoreSafeWait = new(0, 1);
@@ -198,18 +198,18 @@ namespace RALNEVEX.BLEDevices.OhCareLiteIGM_1003F
             var service = await bleDevice.Gatt.GetPrimaryServiceAsync(Guid.Parse("00001523-1212-efde-1523-785feabcd123"));
 
             // A handler from the previous connection is removed so replies aren't handled twice.
-            if (valueChangedHandler1524 != null)
+            if (characteristic1524 != null)
             {
-                valueChangedHandler1524.CharacteristicValueChanged -= CharacteristicValueChanged;
+                characteristic1524.CharacteristicValueChanged -= CharacteristicValueChanged;
             }
-            valueChangedHandler1524 = await service.GetCharacteristicAsync(Guid.Parse("00001524-1212-efde-1523-785feabcd123"));
-            valueChangedHandler1524.CharacteristicValueChanged += CharacteristicValueChanged;
-            await valueChangedHandler1524.StartNotificationsAsync();
+            characteristic1524 = await service.GetCharacteristicAsync(Guid.Parse("00001524-1212-efde-1523-785feabcd123"));
+            characteristic1524.CharacteristicValueChanged += CharacteristicValueChanged;
+            await characteristic1524.StartNotificationsAsync();
 
             // Both halves are asked for before waiting; only the 0x27 reply releases SafeWait.
             firstSNHalf = null;
-            await valueChangedHandler1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x28, 0x00, 0x00, 0x00, 0x00, 0xa3, 0x1C });
-            await valueChangedHandler1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x27, 0x00, 0x00, 0x00, 0x00, 0xa3, 0x1B });
+            await characteristic1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x28, 0x00, 0x00, 0x00, 0x00, 0xa3, 0x1C });
+            await characteristic1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x27, 0x00, 0x00, 0x00, 0x00, 0xa3, 0x1B });
 
             if (await SafeWait(token))
             {
@@ -220,18 +220,18 @@ namespace RALNEVEX.BLEDevices.OhCareLiteIGM_1003F
         private async Task GetGlucose(CancellationToken token)
         {
             dataCount = -1;
-            await valueChangedHandler1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x2b, 0x00, 0x00, 0x00, 0x00, 0xa3, 0x1f });
+            await characteristic1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x2b, 0x00, 0x00, 0x00, 0x00, 0xa3, 0x1f });
             var doContinue = await SafeWait(token);
             // Each record is its value (0x26) then its timestamp (0x25); the checksum byte tracks
             // the index, so at most 230 records can be asked for.
             for (var i = 0; doContinue && i < dataCount; i++)
             {
                 var checksum = 0x1a + i;
-                await valueChangedHandler1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x26, Convert.ToByte(i), 0x00, 0x00, 0x00, 0xa3, Convert.ToByte(checksum) });
+                await characteristic1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x26, Convert.ToByte(i), 0x00, 0x00, 0x00, 0xa3, Convert.ToByte(checksum) });
                 doContinue = await SafeWait(token);
                 if (doContinue)
                 {
-                    await valueChangedHandler1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x25, Convert.ToByte(i), 0x00, 0x00, 0x00, 0xa3, Convert.ToByte(checksum - 1) });
+                    await characteristic1524.WriteValueWithResponseAsync(new byte[] { 0x51, 0x25, Convert.ToByte(i), 0x00, 0x00, 0x00, 0xa3, Convert.ToByte(checksum - 1) });
                     doContinue = await SafeWait(token);
                 }
             }
