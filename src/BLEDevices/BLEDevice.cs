@@ -64,14 +64,14 @@ namespace RALNEVEX.BLEDevices
             var allPaired = await Bluetooth.GetPairedDevicesAsync();
             // Every paired device matching a prefix is passed on; an empty list skips connecting
             // without any status change.
-            var thisDevice = allPaired.Where(
+            var matchingDevices = allPaired.Where(
                 x => SupportedPrefixes().Any(y => x.Name?.ToLower().StartsWith(y) == true)
             )
             .ToList();
 
-            if(thisDevice != null && thisDevice.Count > 0)
+            if(matchingDevices != null && matchingDevices.Count > 0)
             {
-                await ConnectBLE(thisDevice);
+                await ConnectBLE(matchingDevices);
             }
         }
 

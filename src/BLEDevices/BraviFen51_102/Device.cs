@@ -28,7 +28,6 @@ namespace RALNEVEX.BLEDevices.BraviFen51_102
         static SemaphoreSlim semaphoreRejectTasksUntilComplete = new SemaphoreSlim(1, 1);
         public Device(DeviceView deviceView) : base(deviceView)
         {
-            this.viewPage = viewPage;
             this.deviceView = deviceView;
         }
         public override List<string> SupportedPrefixes()
@@ -41,9 +40,9 @@ namespace RALNEVEX.BLEDevices.BraviFen51_102
             // Stored readings are added with the second argument true, while live readings from
             // notifications pass false.
             var toadd = BraviFen51_102Store.GetAllPendingUploads();
-            foreach (var runback in toadd)
+            foreach (var item in toadd)
             {
-                deviceView.AddCapturedViewData(new DeviceView.ViewData { CaptureDateTime = runback.CaptureDateTime, Weight=runback.Weight, isLBS=runback.isLBS,SerialNumber=runback.SerialNumber,PatientID=runback.PatientID }, true);
+                deviceView.AddCapturedViewData(new DeviceView.ViewData { CaptureDateTime = item.CaptureDateTime, Weight=item.Weight, isLBS=item.isLBS,SerialNumber=item.SerialNumber,PatientID=item.PatientID }, true);
             }
         }
         public override async Task<bool> IsAnyPaired()

@@ -339,7 +339,7 @@ namespace RALNEVEX.BLEDevices.BraviFen51_1490
             var CurrentTimeService_characteristic = await CurrentTimeService_service.GetCharacteristicAsync(TimeCharacteristic);
             byte[] d = EncodeDateTime(DateTime.Now);
 
-            var result = await CurrentTimeService_characteristic.WriteValueWithResponseAsync(d);
+            await CurrentTimeService_characteristic.WriteValueWithResponseAsync(d);
         }
 
         /// <summary>
@@ -369,10 +369,10 @@ namespace RALNEVEX.BLEDevices.BraviFen51_1490
         {
             UiLogger.Log("GetBP", true);
 
-            Guid WeightService = new Guid("00001810-0000-1000-8000-00805f9b34fb"); //UUID 0x1810
+            Guid BloodPressureService = new Guid("00001810-0000-1000-8000-00805f9b34fb"); //UUID 0x1810
             Guid BloodPressureMeasurementCharacteristic = new Guid("00002a35-0000-1000-8000-00805f9b34fb");
 
-            var service = await device.Gatt.GetPrimaryServiceAsync(WeightService);
+            var service = await device.Gatt.GetPrimaryServiceAsync(BloodPressureService);
             var characteristic = await service.GetCharacteristicAsync(BloodPressureMeasurementCharacteristic);
 
             // The value-changed handler is attached once per connection, so repeated GetBP calls

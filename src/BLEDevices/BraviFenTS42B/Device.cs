@@ -163,8 +163,8 @@ namespace RALNEVEX.BLEDevices.BraviFenTS42B
         private void BleDevice_ConnectionChanged(object sender, EventArgs e)
         {
             BluetoothDevice device = null;
-            var z = e as BluetoothDevice.ConnectionChangedEventArgs;
-            switch (z.NewState)
+            var args = e as BluetoothDevice.ConnectionChangedEventArgs;
+            switch (args.NewState)
             {
                 case ConnectionState.Connected:
                     device = sender as BluetoothDevice;
@@ -186,7 +186,7 @@ namespace RALNEVEX.BLEDevices.BraviFenTS42B
                     }
                     finally
                     {
-                        PerformAdditionalDisconnectTasks(z.BLEDeviceId);
+                        PerformAdditionalDisconnectTasks(args.BLEDeviceId);
                     }
                     break;
                 case ConnectionState.Disconnecting:

@@ -29,7 +29,6 @@ public class Device : BLEDevice
 
     public Device(DeviceView deviceView) : base(deviceView)
     {
-        this.viewPage = viewPage;
         this.deviceView = deviceView;
     }
 
@@ -313,25 +312,25 @@ public class Device : BLEDevice
         var serviceUuid = new Guid("00001822-0000-1000-8000-00805f9b34fb");
         var SPo2Characteristic = new Guid("00002A5E-0000-1000-8000-00805f9b34fb");
         var serv = await device.Gatt.GetPrimaryServiceAsync(serviceUuid);
-        var m_ch = await serv.GetCharacteristicAsync(SPo2Characteristic);
+        var readingCharacteristic = await serv.GetCharacteristicAsync(SPo2Characteristic);
         UiLogger.Log("setting CharacteristicValueChanged");
         // The handler is attached before notifications start so that no value arriving right after
         // subscription is lost.
-        m_ch.CharacteristicValueChanged += CharacteristicValueChanged;
+        readingCharacteristic.CharacteristicValueChanged += CharacteristicValueChanged;
         didit = true;
         // Notifications on the reading characteristic must be active before the command below is
         // written, because the reading comes back as a notification, not as the write's result.
-        await m_ch.StartNotificationsAsync();
+        await readingCharacteristic.StartNotificationsAsync();
         UiLogger.Log("StartedNotificationsAsync");
         var TxCharacteristic = new Guid("00002A52-0000-1000-8000-00805f9b34fb");
-        var r_ch = await serv.GetCharacteristicAsync(TxCharacteristic);
+        var controlCharacteristic = await serv.GetCharacteristicAsync(TxCharacteristic);
 
         byte[] getReadingBytes = new byte[2];
         // Two-byte command written to the control characteristic to request a spot reading; the
         // reply arrives on the notification characteristic subscribed above.
-        getReadingBytes[0] = (byte)1;
-        getReadingBytes[1] = (byte)1;
-        await r_ch.WriteValueWithResponseAsync(getReadingBytes);
+        getReadingBytes[0] = 1;
+        getReadingBytes[1] = 1;
+        await controlCharacteristic.WriteValueWithResponseAsync(getReadingBytes);
         UiLogger.Log("sent command to get sp02");
     }
 

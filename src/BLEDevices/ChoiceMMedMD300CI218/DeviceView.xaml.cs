@@ -242,7 +242,7 @@ namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218
                     foreach (DataModels.Models.ChoiceMMedMD300CI218 r in records)
                     {
                         // make a cloud save call
-                        RestAPI.CRACRequest.ChoiceMMedMD300CI218Request cracAWQRequest = new RestAPI.CRACRequest.ChoiceMMedMD300CI218Request()
+                        RestAPI.CRACRequest.ChoiceMMedMD300CI218Request request = new RestAPI.CRACRequest.ChoiceMMedMD300CI218Request()
                         {
                             CaptureDateTime = r.CaptureDateTime,
                             SPo2 = r.SPo2,
@@ -253,7 +253,7 @@ namespace RALNEVEX.BLEDevices.ChoiceMMedMD300CI218
                         };
                         // A null or unsuccessful response leaves the record pending, so the next
                         // pass retries it.
-                        RestAPI.CRACResponse.ChoiceMMedMD300CI218Response response = await CRACMethods.SubmitChoiceMMedMD300CI218(cracAWQRequest, Security.SOEURL);
+                        RestAPI.CRACResponse.ChoiceMMedMD300CI218Response response = await CRACMethods.SubmitChoiceMMedMD300CI218(request, Security.SOEURL);
 
                         if (response != null && response.IsSuccess)
                         {

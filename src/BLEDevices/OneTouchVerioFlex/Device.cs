@@ -50,7 +50,6 @@ namespace RALNEVEX.BLEDevices.OneTouchVerioFlex
 
         public Device(DeviceView deviceView) : base(deviceView)
         {
-            viewPage = viewPage;
             this.deviceView = deviceView;
         }
 

@@ -260,9 +260,9 @@ public partial class DeviceView : ContentView , IBLEDevice
         {
             try
             {
-                List<DataModels.Models.OneTouch> matchPointData = Dal.OneTouchStore.GetAllPendingUploads();
+                List<DataModels.Models.OneTouch> pendingUploads = Dal.OneTouchStore.GetAllPendingUploads();
 
-                foreach(var x in matchPointData)
+                foreach(var x in pendingUploads)
                 {
                     var request = new RestAPI.CRACRequest.OneTouchRequest
                     {
